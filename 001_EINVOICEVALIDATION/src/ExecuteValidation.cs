@@ -183,10 +183,11 @@ namespace EINVOICE.VALIDATION
             // exactly.
             string code = ((int)codeError).ToString().PadLeft(3,'0');
                 ErrorMessage message = ReturnMessageError(code);
-                // The invoice id is prefixed to the message only when it is present. Note that
-                // this changes the cached catalogue entry itself rather than a copy made here.
+                // The invoice id is prefixed to the message only when it is present. The prefix
+                // goes into a copy, so the cached catalogue entry stays as it is.
                 if (!string.IsNullOrEmpty(hoadon.DHOADONID))
                 {
+                    message = new ErrorMessage() { CODE = message.CODE, EN_DESCRIPTION = message.EN_DESCRIPTION, VN_DESCRIPTION = message.VN_DESCRIPTION };
                     message.VN_DESCRIPTION = "Lỗi hóa đơn DHOADONID = " + hoadon.DHOADONID + " : " + message.VN_DESCRIPTION;
                    message.EN_DESCRIPTION = "Error DHOADONID = " + hoadon.DHOADONID + " : " + message.VN_DESCRIPTION;
                 }
