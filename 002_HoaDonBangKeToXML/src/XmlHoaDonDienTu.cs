@@ -1,8 +1,5 @@
 using System.Data;
 using System.Data.SqlClient;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography.Xml;
-using Ecm_Thanh_Toan;
 
 namespace HoaDonBangKeToXML
 {

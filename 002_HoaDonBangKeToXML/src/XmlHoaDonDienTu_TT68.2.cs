@@ -1,16 +1,13 @@
 using System;
 using System.Data;
-using System.Linq;
 using System.Text;
 using System.Xml;
-using System.Web;
 using System.Data.SqlClient;
-using System.Threading;
 using System.Globalization;
-using System.Xml.Serialization;
 
 namespace HoaDonBangKeToXML
 {
+    using Common = global::Common.Common;
     public static partial class XmlHoaDonDienTu_TT68
     {
 

@@ -4,16 +4,12 @@ using System.Globalization;
 using System.Xml;
 using System.Data;
 using System.Threading;
-using System.Net.NetworkInformation;
 using System.Text;
-using System.Security.Cryptography;
-using ici.foundation.services;
-using System.Web.Services;
-using System.Web.Services.Protocols;
 
 
 namespace HoaDonBangKeToXML
 {
+    using Common = global::Common.Common;
     public static partial class XmlHoaDonDienTu_TT68
     {
         /// <summary>

@@ -1,22 +1,15 @@
 using System;
-using System.Linq;
 using System.Text;
 using System.Xml;
 using System.Threading;
 using System.Globalization;
-using MsgLib;
-using System.Xml.XPath;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Data;
 using System.Data.SqlClient;
-using System.Windows.Forms;
-using MessageBox = System.Windows.Forms.MessageBox;
-using UtilityLib;
 using HoaDonBangKeToXML.ND_CP_2025_70;
 
 namespace HoaDonBangKeToXML
 {
+    using Common = global::Common.Common;
     public static partial class XmlHoaDonDienTu_TT68
     {
         /// <summary>

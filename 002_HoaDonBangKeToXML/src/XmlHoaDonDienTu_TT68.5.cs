@@ -1,22 +1,12 @@
 using System;
-using System.Linq;
 using System.Text;
 using System.Xml;
-using System.Windows.Forms;
-using System.Globalization;
-using FRM.Core.CustomExceptions;
-using ici.foundation;
 using System.Data.SqlClient;
 using System.Data;
-using ici.foundation.database2;
-using System.Web;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography;
-using System.Security.Cryptography.Xml;
-using com.zalvaren.phan_mem_sinh_hoa_don;
 
 namespace HoaDonBangKeToXML
 {
+    using Common = global::Common.Common;
     public static partial class XmlHoaDonDienTu_TT68
     {
         public static String MaSoThue = "";
@@ -64,7 +54,7 @@ namespace HoaDonBangKeToXML
 
                 DataTable dtMaVAT = SqlHelper.ExecuteDataset(connection, CommandType.Text, strMaVAT).Tables[0];
 
-                string pt_thanh_toan = Common.CheckNullString(dsMaster.Tables[0].Rows[0]["TEN_HINHTHUCTT"]) == "" ? Common.CheckNullString(dsMaster.Tables[0].Rows[0]["MA_HINHTHUCTT"]) : "";
+                string pt_thanh_toan = Common.CheckNullString(dsMaster.Tables[0].Rows[0]["TEN_HINHTHUCTT"]) == "" ? Common.CheckNullString(dsMaster.Tables[0].Rows[0]["MA_HINHTHUCTT"]) : Common.CheckNullString(dsMaster.Tables[0].Rows[0]["TEN_HINHTHUCTT"]);
 
                 #region tạo xml
                 string tenhoadon = "Hóa đơn giá trị gia tăng";

@@ -1,4 +1,3 @@
-using Common;
 using System;
 using System.Data;
 using System.Data.SqlClient;
@@ -6,11 +5,10 @@ using System.Text;
 using System.Xml;
 using System.Globalization;
 using System.Threading;
-using ici.foundation.utils;
-using System.Drawing.Imaging;
 
 namespace HoaDonBangKeToXML
 {
+    using Common = global::Common.Common;
     public static partial class XmlHoaDonDienTu_TT68
     {
        

@@ -3,16 +3,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Text;
 using System.Xml;
-using Common;
-using System.Net.Mail;
-using Ict.Common;
-using System.Web;
-using System.Security.Cryptography.X509Certificates;
-using System.Threading;
-using System.Globalization;
-using Ict.HDDT.BusinessFacade.DataSetHDDTTableAdapters;
-using Gma.QrCodeNet.Encoding;
-using Gma.QrCodeNet.Encoding.Windows.Render;
 
 namespace HoaDonBangKeToXML
 {

@@ -1,5 +1,3 @@
-using Common;
-using Comon;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -11,6 +9,7 @@ using System.Xml.Serialization;
 
 namespace HoaDonBangKeToXML
 {
+    using Common = global::Common.Common;
     public class Xml_CTuThueTNCN
     {
 
@@ -72,14 +71,14 @@ namespace HoaDonBangKeToXML
                 }
 
                 String sql = "";
-                sql = string.Format("SELECT a.*,b.TEN_LOAI_HOA_DON,c.TEN_HINHTHUCTT,a.TRANG_THAI_DIEU_CHINH,a.[NGAY_DIEU_CHINH],a.[NOI_DUNG_DIEU_CHINH],\r\n"
-                    + "a.[SO_HOA_DON_GOC],a.[KY_HIEU_GOC],a.[NGAY_HOA_DON_GOC],a.[MAU_SO_GOC],dv.EMAIL,a.DHOADONID_GOC,\r\n"
+                sql = string.Format("SELECT a.*,b.TEN_LOAI_HOA_DON,c.TEN_HINHTHUCTT,dt.TRANG_THAI_DIEU_CHINH,dt.[NGAY_DIEU_CHINH],dt.[NOI_DUNG_DIEU_CHINH],\r\n"
+                    + "dt.[SO_HOA_DON_GOC],dt.[KY_HIEU_GOC],dt.[NGAY_HOA_DON_GOC],dt.[MAU_SO_GOC],dv.EMAIL,dt.DHOADONID_GOC,\r\n"
                     + "ca.MA_QUOC_TICH,ca.NGUOI_NOP_QUOC_TICH,ca.IS_CA_NHAN_CU_TRU,ca.NGUOI_NOP_SO_CMT,ca.NGUOI_NOP_NOI_CAP,\r\n"
                     + "ca.NGUOI_TAO_NGAY_CAP,ca.KHOAN_THU_NHAP,ca.NGAY_TINH_THU_NHAP,ca.THU_NHAP_THANG,ca.THU_NHAP_NAM,\r\n"
                     + "ca.TONG_TN_CHIU_THUE,ca.TONG_TN_TINH_THUE,ca.TONG_THU_NHAP,ca.TONG_THUE_TNCN,ca.TONG_TNCN_DUOC_NHAN,cb.TEN_KTN,\r\n"
                     + "ca.KHOAN_DONG_BAOHIEM_BATBUOC,ca.TONG_THUE_KHAU_TRU,ca.TONG_TNCN_DUOC_NHAN,\r\n"
                     + "ca.TU_THANG, ca.DEN_THANG\r\n"
-                    + " FROM DHOADON a \r\n"
+                    + " FROM DHOADON a left join DHOADON_DIEN_TU dt on a.DHOADONID=dt.DHOADONID \r\n"
                     + " left join SDONVI dv on a.BEN_BAN_MA_DV=dv.MA_DV\r\n"
                     + " left join SLOAI_HOA_DON b on a.MA_LOAI_HOA_DON=b.MA_LOAI_HOA_DON \r\n"
                     + " left join SHINHTHUCTT c on a.MA_HINHTHUCTT=c.MA_HINHTHUCTT \r\n"
@@ -350,14 +349,14 @@ namespace HoaDonBangKeToXML
                 }
 
                 String sql = "";
-                sql = string.Format("SELECT a.*,b.TEN_LOAI_HOA_DON,c.TEN_HINHTHUCTT,a.TRANG_THAI_DIEU_CHINH,a.[NGAY_DIEU_CHINH],a.[NOI_DUNG_DIEU_CHINH],\r\n"
-                    + "a.[SO_HOA_DON_GOC],a.[KY_HIEU_GOC],a.[NGAY_HOA_DON_GOC],a.[MAU_SO_GOC],dv.EMAIL,a.DHOADONID_GOC,\r\n"
+                sql = string.Format("SELECT a.*,b.TEN_LOAI_HOA_DON,c.TEN_HINHTHUCTT,dt.TRANG_THAI_DIEU_CHINH,dt.[NGAY_DIEU_CHINH],dt.[NOI_DUNG_DIEU_CHINH],\r\n"
+                    + "dt.[SO_HOA_DON_GOC],dt.[KY_HIEU_GOC],dt.[NGAY_HOA_DON_GOC],dt.[MAU_SO_GOC],dv.EMAIL,dt.DHOADONID_GOC,\r\n"
                     + "ca.MA_QUOC_TICH,ca.NGUOI_NOP_QUOC_TICH,ca.IS_CA_NHAN_CU_TRU,ca.NGUOI_NOP_SO_CMT,ca.NGUOI_NOP_NOI_CAP,\r\n"
                     + "ca.NGUOI_TAO_NGAY_CAP,ca.KHOAN_THU_NHAP,ca.NGAY_TINH_THU_NHAP,ca.THU_NHAP_THANG,ca.THU_NHAP_NAM,\r\n"
                     + "ca.TONG_TN_CHIU_THUE,ca.TONG_TN_TINH_THUE,ca.TONG_THU_NHAP,ca.TONG_THUE_TNCN,ca.TONG_TNCN_DUOC_NHAN,cb.TEN_KTN,\r\n"
                     + "ca.KHOAN_DONG_BAOHIEM_BATBUOC,ca.TONG_THUE_KHAU_TRU,ca.TONG_TNCN_DUOC_NHAN,\r\n"
                     + "ca.TU_THANG, ca.DEN_THANG\r\n"
-                    + " FROM DHOADON a \r\n"
+                    + " FROM DHOADON a left join DHOADON_DIEN_TU dt on a.DHOADONID=dt.DHOADONID \r\n"
                     + " left join SDONVI dv on a.BEN_BAN_MA_DV=dv.MA_DV\r\n"
                     + " left join SLOAI_HOA_DON b on a.MA_LOAI_HOA_DON=b.MA_LOAI_HOA_DON \r\n"
                     + " left join SHINHTHUCTT c on a.MA_HINHTHUCTT=c.MA_HINHTHUCTT \r\n"

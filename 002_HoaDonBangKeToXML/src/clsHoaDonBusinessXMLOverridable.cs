@@ -1,11 +1,8 @@
 using System.Data;
 using System.Data.SqlClient;
 
-using System.Web;
-using System.Windows;
 
 // Common
-using Common;
 
 namespace HoaDonBangKeToXML
 {

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Xml.Serialization;
 
 namespace HoaDonBangKeToXML.ND_CP_2025_70
 {
+    using Common = global::Common.Common;
     /// <summary>
     /// Builds submission XML for the three registration forms. The runtime type of the form object
     /// must match the LOAI_TO_KHAI passed with it.
