@@ -22,7 +22,7 @@ namespace Tests
         // schema: another schema file; null for db/schema.sql
         protected SqlStandIn(string schema)
         {
-            string root = Path.GetDirectoryName(typeof(SqlStandIn).Assembly.Location);
+            string root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "EInvoice.slnx")))
             {
                 root = Path.GetDirectoryName(root) ?? throw new DirectoryNotFoundException("EInvoice.slnx");

@@ -38,7 +38,7 @@ namespace PEmail
         private string eStrWhere = "";
         private string UserName = "";
         private bool isSendUser = false;
-        private string StartupPathConfig = "";
+        private string StartupPathConfig = AppDomain.CurrentDomain.BaseDirectory;
 
         private string urlWebPost = "";
         private bool IsPost = false;
@@ -72,7 +72,7 @@ namespace PEmail
                 string sUserID = DefaultIfNullOrEmpty(setDoc.SelectSingleNode("Root/Login/UserID").InnerText, "sa");
                 eSecurity oSecurity = new eSecurity();
                 string PASS_DATABASE = oSecurity.Decrypt_TripleDES(setDoc.SelectSingleNode("Root/Login/txtDatabasePassword").InnerText, "<TRIPLEDES_KEY>");
-                string strConnection1 = "server=" + DatabaseIP + ";User ID=" + sUserID + ";database=" + DatabaseName + ";Pwd=" + PASS_DATABASE + ";Connection Reset=FALSE";
+                string strConnection1 = "server=" + DatabaseIP + ";User ID=" + sUserID + ";database=" + DatabaseName + ";Pwd=" + PASS_DATABASE;
                 
                 string loi = "";
                 bool bool_retVal = Dao.Get_Connect(strConnection1, ref loi);
