@@ -6,6 +6,7 @@ namespace Tests
     // Part 004 through clsValidXML.ValidationXML, on documents in the tax authority's format. The
     // class keeps its results in static fields, so all its tests stay in this one class, which
     // xunit runs one test at a time.
+    [Collection("Database")]
     public class ValidXmlTests
     {
         private const string NBan = "<Ten>Công ty A</Ten><MST>0100000002</MST><DChi>Hà Nội</DChi>";

@@ -410,8 +410,8 @@ namespace HoaDonBangKeToXML
                         strXml.Append("<HDSo>" + Common.ConvertXMLData(drDm["SO_HOP_DONG_VAN_CHUYEN"].ToString().Trim()) + "</HDSo>");
                         strXml.Append("<PTVChuyen>" + Common.ConvertXMLData(drDm["MA_PHUONG_TIEN_VAN_CHUYEN"].ToString().Trim()) + "</PTVChuyen>");
                     }
-                    // This value holds nested elements, not plain text, so DLieu contains child
-                    // elements. Each inner value is escaped on its own.
+                    // The value is built as nested tags, each inner value escaped on its own, and
+                    // DLieu holds it as text.
                     string m_strDiaChi = "<DC>" + Common.ConvertXMLData(drDm["BEN_BAN_DIA_CHI"].ToString().Trim()) + "</DC>";
                     if (drDm["BEN_BAN_DIEN_THOAI"].ToString().Trim()!="") m_strDiaChi = m_strDiaChi + "<DT>" + Common.ConvertXMLData(drDm["BEN_BAN_DIEN_THOAI"].ToString().Trim()) + "</DT>";
                     if (drDm["BEN_BAN_NGAN_HANG_TEN"].ToString().Trim()!="") m_strDiaChi = m_strDiaChi + "<NH>" + Common.ConvertXMLData(drDm["BEN_BAN_NGAN_HANG_TEN"].ToString().Trim()) + "</NH>";
@@ -419,7 +419,7 @@ namespace HoaDonBangKeToXML
                     if (drDm["BEN_BAN_FAX"].ToString().Trim()!="") m_strDiaChi = m_strDiaChi + "<FX>" + Common.ConvertXMLData(drDm["BEN_BAN_FAX"].ToString().Trim()) + "</FX>";
                     if (drDm["LENH_DIEU_DONG_CUA"].ToString().Trim()!="") m_strDiaChi = m_strDiaChi + "<LDD>" + Common.ConvertXMLData(drDm["LENH_DIEU_DONG_CUA"].ToString().Trim()) + "</LDD>";
                     if (drDm["LENH_DIEU_DONG_VE_VIEC"].ToString() != "") m_strDiaChi = m_strDiaChi + "<VV>" + Common.ConvertXMLData(drDm["LENH_DIEU_DONG_VE_VIEC"].ToString()) + "</VV>";
-                    strTTtKhac = strTTtKhac + "<TTin><TTruong>BanMR</TTruong><KDLieu>string</KDLieu><DLieu>" + m_strDiaChi + "</DLieu></TTin>";
+                    strTTtKhac = strTTtKhac + "<TTin><TTruong>BanMR</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.ConvertXMLData(m_strDiaChi) + "</DLieu></TTin>";
                 }
 
                 strTTtKhac += CreateNoteExtension_TT68_HoaDon(2, MA_LOAI_HOA_DON, trang_thai_hddt.ToString(), drDm, m_dtMainDetail, dsExtension, false);

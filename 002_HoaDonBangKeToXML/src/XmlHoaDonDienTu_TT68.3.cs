@@ -176,10 +176,10 @@ namespace HoaDonBangKeToXML
                         DataTable tbl = null;
                         if (isSuDungTran == 0) tbl = SqlHelper.ExecuteDataset(connection, CommandType.Text, strSql,
                             new SqlParameter("@MAU_SO", dr["MAU_SO_GOC"].ToString()), new SqlParameter("@KY_HIEU", dr["KY_HIEU_GOC"].ToString()),
-                            new SqlParameter("@SO_HOA_DON", dr["SO_HOA_DON_GOC"].ToString()), new SqlParameter("@BEN_BAN_MA_DV", dr["BEN_BAN_MA_DV"].ToString())).Tables[0];
+                            new SqlParameter("@SO_HOA_DON", dr["SO_HOA_DON_GOC"].ToString()), new SqlParameter("@BEN_BAN_MA_DV", dr["BEN_BAN_MA_SO_THUE"].ToString())).Tables[0];
                         else tbl = SqlHelper.ExecuteDataset(sTransaction, CommandType.Text, strSql,
                             new SqlParameter("@MAU_SO", dr["MAU_SO_GOC"].ToString()), new SqlParameter("@KY_HIEU", dr["KY_HIEU_GOC"].ToString()),
-                            new SqlParameter("@SO_HOA_DON", dr["SO_HOA_DON_GOC"].ToString()), new SqlParameter("@BEN_BAN_MA_DV", dr["BEN_BAN_MA_DV"].ToString())).Tables[0];
+                            new SqlParameter("@SO_HOA_DON", dr["SO_HOA_DON_GOC"].ToString()), new SqlParameter("@BEN_BAN_MA_DV", dr["BEN_BAN_MA_SO_THUE"].ToString())).Tables[0];
                         if (tbl.Rows.Count > 0 && Common.CheckNullInt(tbl.Rows[0]["IS_TT68"]) == 3) isloaiHD32_GOC = 1;
                     }
                     xmls.Append("<TTHDLQuan>");
@@ -213,7 +213,7 @@ namespace HoaDonBangKeToXML
                 xmls.Append("<NDHDon>");
                 xmls.Append("<NBan>");
                 xmls.Append("<Ten>" + Common.ConvertXMLData(dr["BEN_BAN_TEN_DON_VI"].ToString().Trim()) + "</Ten>");
-                xmls.Append("<MST>" + dr["BEN_BAN_MA_DON_VI"].ToString().Trim() + "</MST>");
+                xmls.Append("<MST>" + dr["BEN_BAN_MA_SO_THUE"].ToString().Trim() + "</MST>");
                 if (TypeTT32 != "05" && TypeTT32 != "06")
                 {
                     xmls.Append("<DChi>" + Common.ConvertXMLData(dr["BEN_BAN_DIA_CHI"].ToString().Trim()) + "</DChi>");
@@ -247,8 +247,8 @@ namespace HoaDonBangKeToXML
                         xmls.Append("<HDSo>" + Common.ConvertXMLData(dr["SO_HOP_DONG_VAN_CHUYEN"].ToString().Trim()) + "</HDSo>");
                         xmls.Append("<PTVChuyen>" + Common.ConvertXMLData(dr["MA_PHUONG_TIEN_VAN_CHUYEN"].ToString().Trim()) + "</PTVChuyen>");
                     }
-                    // Seller contact details for layouts 05 and 06 are packed as child tags inside
-                    // one BanMR DLieu. Empty parts are skipped.
+                    // Seller contact details for layouts 05 and 06 are packed as child tags, held
+                    // as text in one BanMR DLieu. Empty parts are skipped.
                     string strDIaChi = "<DC>" + Common.ConvertXMLData(dr["BEN_BAN_DIA_CHI"].ToString().Trim()) + "</DC>";
                     if (dr["BEN_BAN_DIEN_THOAI"].ToString().Trim() != "")
                         strDIaChi = strDIaChi + "<DT>" + Common.ConvertXMLData(dr["BEN_BAN_DIEN_THOAI"].ToString().Trim()) + "</DT>";
@@ -262,7 +262,7 @@ namespace HoaDonBangKeToXML
                         strDIaChi = strDIaChi + "<LDD>" + Common.ConvertXMLData(dr["LENH_DIEU_DONG_CUA"].ToString().Trim()) + "</LDD>";
                     if (dr["LENH_DIEU_DONG_VE_VIEC"].ToString().Trim() != "")
                         strDIaChi = strDIaChi + "<VV>" + Common.ConvertXMLData(dr["LENH_DIEU_DONG_VE_VIEC"].ToString().Trim()) + "</VV>";
-                    strTTinKhac = strTTinKhac + "<TTin><TTruong>BanMR</TTruong><KDLieu>string</KDLieu><DLieu>" + strDIaChi + "</DLieu></TTin>";
+                    strTTinKhac = strTTinKhac + "<TTin><TTruong>BanMR</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.ConvertXMLData(strDIaChi) + "</DLieu></TTin>";
                 }
                 if (!String.IsNullOrEmpty(strTTinKhac)) xmls.Append("<TTKhac>" + strTTinKhac + "</TTKhac>");
                 strTTinKhac = "";
@@ -281,9 +281,7 @@ namespace HoaDonBangKeToXML
                     xmls.Append("<DChi>" + Common.ConvertXMLData(BenMuaDiaChi.Replace("\n", "")) + "</DChi>");
                     if (!string.IsNullOrEmpty(BenMuaMa))
                         xmls.Append("<MKHang>" + Common.ConvertXMLData(BenMuaMa.Trim().Replace("\n", "")) + "</MKHang>");
-                    // Whether SDThoai appears depends on the stored BEN_MUA_DIEN_THOAI. Its text
-                    // comes from the DienThoai argument.
-                    if (!string.IsNullOrEmpty(dr["BEN_MUA_DIEN_THOAI"].ToString().Trim()))
+                    if (!string.IsNullOrEmpty(DienThoai.Trim()))
                         xmls.Append("<SDThoai>" + Common.ConvertXMLData(DienThoai.Trim().Replace("\n", "")) + "</SDThoai>");
                     if (!string.IsNullOrEmpty(BenMuaHoTen.Trim()))
                         xmls.Append("<HVTNMHang>" + Common.ConvertXMLData(BenMuaHoTen.Trim().Replace("\n", "")) + "</HVTNMHang>");
@@ -460,7 +458,7 @@ namespace HoaDonBangKeToXML
                 {
                     // Sign multiplier for every amount in TToan, including the rate summaries. It
                     // is -1 in three cases: state 9; discount state 9 without state 5; or discount
-                    // state 9 with state 5 when TONG_TIEN_HANG or TONG_THANH_TOAN is positive. In
+                    // state 9 with state 5 when TONG_TIEN_HANG or TONG_TIEN_THANH_TOAN is positive. In
                     // state 9 the amounts are also passed through Math.Abs first, so 1,000,000 and
                     // -1,000,000 both come out as -1000000. When SYSPARA sets
                     // DIEU_CHINH_CHIET_KHAU_TIEN_DUONG to "1", the multiplier stays 1, and the
@@ -470,7 +468,7 @@ namespace HoaDonBangKeToXML
                     {
                         if (tthaidc == 9 || (tthaidcCKT == 9 && tthaidc != 5))
                             isCheckMauSoXuatHuyGiamTru = -1;
-                        else if (tthaidcCKT == 9 && tthaidc == 5 && (Common.CheckNullNumber(dr["TONG_TIEN_HANG"]) > 0 || Common.CheckNullNumber(dr["TONG_THANH_TOAN"]) > 0))
+                        else if (tthaidcCKT == 9 && tthaidc == 5 && (Common.CheckNullNumber(dr["TONG_TIEN_HANG"]) > 0 || Common.CheckNullNumber(dr["TONG_TIEN_THANH_TOAN"]) > 0))
                             isCheckMauSoXuatHuyGiamTru = -1;
                     }
                     xmls.Append("<TToan>");

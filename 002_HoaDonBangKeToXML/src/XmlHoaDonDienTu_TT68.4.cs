@@ -484,7 +484,6 @@ namespace HoaDonBangKeToXML
                         AppendTag(_strXml, dr, "TOTAL_MEASUREMENT", "TotalMeasurement");
                        
                         AppendTag(_strXml, dr, "TOTAL_WEIGHT", "TotalWeight");
-                        AppendTag(_strXml, dr, "CHUNG_LOAI_XE", "CLXe");
 
                         _strXml.Append("</HHDVu>");
                     }

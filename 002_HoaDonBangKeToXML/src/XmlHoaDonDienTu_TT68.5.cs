@@ -11,8 +11,8 @@ namespace HoaDonBangKeToXML
     {
         public static String MaSoThue = "";
         /// <summary>
-        /// Builds the invoice XML from the first master row and all detail rows. It returns "" on
-        /// empty input or on any failure.
+        /// Builds the invoice XML from the first master row and all detail rows. It returns "", with
+        /// error set, on empty input or on any failure.
         /// </summary>
         public static string CreateHDDTXMLFromImporHVNtXml_TT123(DataSet dsMaster, DataSet dsDetail, ref MsgError error, SqlConnection connection)
         {
@@ -28,10 +28,12 @@ namespace HoaDonBangKeToXML
                 // Opens the connection if needed and never closes it. The caller keeps ownership.
                 if (connection.State != ConnectionState.Open)
                     connection.Open();
-                // An empty master or detail set returns "" and leaves error untouched. Only an
-                // exception fills error.
+                // An empty master or detail set returns "" with error set, as a failure does.
                 if (dsMaster == null || dsMaster.Tables[0].Rows.Count <= 0)
+                {
+                    error = MsgLib.LoiXuatHoaDon;
                     return "";
+                }
 
                 string ma_hd = "01";
 
@@ -39,7 +41,10 @@ namespace HoaDonBangKeToXML
                 DataRow row_chung = dsMaster.Tables[0].Rows[0];
 
                 if (dsDetail == null || dsDetail.Tables[0].Rows.Count <= 0)
+                {
+                    error = MsgLib.LoiXuatHoaDon;
                     return "";
+                }
 
                 string sqlPBan = "select PHIEN_BAN_XML from SLOAI_HOA_DON where MA_LOAI_HOA_DON = '01'";
                 DataTable dtPBan = SqlHelper.ExecuteDataset(connection, CommandType.Text, sqlPBan).Tables[0];

@@ -314,7 +314,7 @@ namespace HoaDonBangKeToXML
                         XmlTTKhac += "<LDD>" + Common.ConvertXMLData(row["LENH_DIEU_DONG_CUA"].ToString().Trim()) + "</LDD>";
                     if (row["LENH_DIEU_DONG_VE_VIEC"].ToString() != "")
                         XmlTTKhac += "<VV>" + Common.ConvertXMLData(row["LENH_DIEU_DONG_VE_VIEC"].ToString()) + "</VV>";
-                    xmlSubItem += "<TTin><TTruong>BanMR</TTruong><KDLieu>string</KDLieu><DLieu>" + XmlTTKhac + "</DLieu></TTin>";
+                    xmlSubItem += "<TTin><TTruong>BanMR</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.ConvertXMLData(XmlTTKhac) + "</DLieu></TTin>";
 
 
 
@@ -543,6 +543,7 @@ namespace HoaDonBangKeToXML
                             xmlBuild_HDon.Append(@"</HHDVu>");
                         }
                         xmlBuild_HDon.Append(@"</DSHHDVu>");
+                        xmlSubItem = "";
                     }
                 }
                 #endregion

@@ -390,11 +390,11 @@ namespace HoaDonBangKeToXML
                     if ((stringNoteCheck + sNote).Length>400)
                     {
                         IsOverload = true;
-                        strNote_Master_Info += "<TTin><TTruong>BanMR</TTruong><KDLieu>string</KDLieu><DLieu>" + stringNoteCheck + "</DLieu></TTin>";
+                        strNote_Master_Info += "<TTin><TTruong>BanMR</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.Common.ConvertXMLData(stringNoteCheck) + "</DLieu></TTin>";
                     }
                     else
                     {
-                        strNote_Master_Info += "<TTin><TTruong>BanMR</TTruong><KDLieu>string</KDLieu><DLieu><DC>" + sNote + "</DC>" + stringNoteCheck + "</DLieu></TTin>";
+                        strNote_Master_Info += "<TTin><TTruong>BanMR</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.Common.ConvertXMLData("<DC>" + sNote + "</DC>" + stringNoteCheck) + "</DLieu></TTin>";
                     }
                    
                 }

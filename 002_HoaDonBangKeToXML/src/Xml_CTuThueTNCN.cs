@@ -459,8 +459,8 @@ namespace HoaDonBangKeToXML
 
                 // The taxpayer name falls back to BEN_MUA_HO_TEN when the organisation name is
                 // empty.
-                string BEN_MUA_TEN_DV = Common.ConvertXMLData(dr["BEN_MUA_TEN_DV"].ToString().Trim());
-                if (String.IsNullOrEmpty(BEN_MUA_TEN_DV)) BEN_MUA_TEN_DV = Common.ConvertXMLData(dr["BEN_MUA_HO_TEN"].ToString().Trim());
+                string BEN_MUA_TEN_DV = dr["BEN_MUA_TEN_DV"].ToString().Trim();
+                if (String.IsNullOrEmpty(BEN_MUA_TEN_DV)) BEN_MUA_TEN_DV = dr["BEN_MUA_HO_TEN"].ToString().Trim();
                 chungTu.Data.ContentInfo.TaxpayerInfo.Name = BEN_MUA_TEN_DV;
                 if (!string.IsNullOrEmpty(dr["BEN_MUA_MA_DV"].ToString().Trim()))
                 {

@@ -188,6 +188,7 @@ namespace EVTARO.ValidXML
             string KHMSHDon = string.Empty;
             string strKyHieuHD = string.Empty;
             refXML = refXML.Replace("<?xml version='1.0' encoding='utf-8'?>", "");
+            refXML = refXML.Replace("<?xml version=\"1.0\" encoding=\"utf-8\"?>", "");
             refXML = refXML.Replace("<?xml version='1.0'>", "");
             // The xmldsig prefix declaration on each root is replaced by a default namespace
             // declaration. This puts every unprefixed element into the namespace that the loaded
@@ -196,6 +197,8 @@ namespace EVTARO.ValidXML
             refXML = refXML.Replace("<BTHDLieu xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\">", "<BTHDLieu xmlns =\"http://www.w3.org/2001/XMLSchema\">");
             refXML = refXML.Replace("<TBao xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\">", "<TBao xmlns =\"http://www.w3.org/2001/XMLSchema\">");
             refXML = refXML.Replace("<TKhai xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\">", "<TKhai xmlns =\"http://www.w3.org/2001/XMLSchema\">");
+            // The rewrite drops the root's xmlns:ds, so each prefixed signature declares it again.
+            if (!refXML.Contains("<ds:Signature xmlns:ds=")) refXML = refXML.Replace("<ds:Signature", "<ds:Signature xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\"");
             // Only a bare root tag within the first 30 characters is rewritten, so an element of
             // the same name deeper in the document is left alone. When the tag is missing, IndexOf
             // gives -1, which also passes this test, and Replace then does nothing.

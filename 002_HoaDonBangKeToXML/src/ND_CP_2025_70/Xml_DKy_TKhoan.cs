@@ -1,3 +1,6 @@
+using System;
+using System.Xml.Serialization;
+
 namespace HoaDonBangKeToXML.ND_CP_2025_70
 {
     /// <summary>
@@ -20,18 +23,27 @@ namespace HoaDonBangKeToXML.ND_CP_2025_70
         }
     }
 
-    // Items of the lists in Xml_ToKhai_HDDT.clsNDTKhai. Each names an organisation by its tax code
-    // and name; STT is written only when it has a value.
+    // Items of the lists in Xml_ToKhai_HDDT.clsNDTKhai, with the elements the tax authority's
+    // format gives them (NĐ 70/2025). STT, an optional DNgay and null strings are left out.
 
     // Tổ chức được cấp phát ký hiệu
     public class TCGP
     {
         public int? STT { get; set; }
-        public string MST { get; set; }
-        public string TTChuc { get; set; }
+        public string TTCGP { get; set; }
+        public string MSTTCGP { get; set; }
+        [XmlElement(DataType = "date")]
+        public DateTime TNgay { get; set; }
+        [XmlElement(DataType = "date")]
+        public DateTime? DNgay { get; set; }
+        public string GChu { get; set; }
         public bool ShouldSerializeSTT()
         {
             return STT.HasValue;
+        }
+        public bool ShouldSerializeDNgay()
+        {
+            return DNgay.HasValue;
         }
     }
 
@@ -39,11 +51,20 @@ namespace HoaDonBangKeToXML.ND_CP_2025_70
     public class TCTN
     {
         public int? STT { get; set; }
-        public string MST { get; set; }
-        public string TTChuc { get; set; }
+        public string TTCTN { get; set; }
+        public string MSTTCTN { get; set; }
+        [XmlElement(DataType = "date")]
+        public DateTime TNgay { get; set; }
+        [XmlElement(DataType = "date")]
+        public DateTime? DNgay { get; set; }
+        public string GChu { get; set; }
         public bool ShouldSerializeSTT()
         {
             return STT.HasValue;
+        }
+        public bool ShouldSerializeDNgay()
+        {
+            return DNgay.HasValue;
         }
     }
 
@@ -51,11 +72,20 @@ namespace HoaDonBangKeToXML.ND_CP_2025_70
     public class DVHTPT
     {
         public int? STT { get; set; }
-        public string MST { get; set; }
-        public string TTChuc { get; set; }
+        public string TDVHTPT { get; set; }
+        public string MSTDVHTPT { get; set; }
+        [XmlElement(DataType = "date")]
+        public DateTime TNgay { get; set; }
+        [XmlElement(DataType = "date")]
+        public DateTime? DNgay { get; set; }
+        public string GChu { get; set; }
         public bool ShouldSerializeSTT()
         {
             return STT.HasValue;
+        }
+        public bool ShouldSerializeDNgay()
+        {
+            return DNgay.HasValue;
         }
     }
 
@@ -63,8 +93,14 @@ namespace HoaDonBangKeToXML.ND_CP_2025_70
     public class TNSDung
     {
         public int? STT { get; set; }
-        public string MST { get; set; }
-        public string TTChuc { get; set; }
+        [XmlElement(DataType = "date")]
+        public DateTime TNgay { get; set; }
+        [XmlElement(DataType = "date")]
+        public DateTime DNgay { get; set; }
+        public string TTCGP { get; set; }
+        public string MSTTCGP { get; set; }
+        public string Seri { get; set; }
+        public string GChu { get; set; }
         public bool ShouldSerializeSTT()
         {
             return STT.HasValue;
@@ -75,8 +111,17 @@ namespace HoaDonBangKeToXML.ND_CP_2025_70
     public class DKTH
     {
         public int? STT { get; set; }
+        public string TLHDon { get; set; }
+        public int KHMSHDon { get; set; }
+        public string KHHDon { get; set; }
+        public string Ten { get; set; }
         public string MST { get; set; }
-        public string TTChuc { get; set; }
+        public string MDich { get; set; }
+        [XmlElement(DataType = "date")]
+        public DateTime TNgay { get; set; }
+        [XmlElement(DataType = "date")]
+        public DateTime DNgay { get; set; }
+        public string GChu { get; set; }
         public bool ShouldSerializeSTT()
         {
             return STT.HasValue;
