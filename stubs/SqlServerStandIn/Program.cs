@@ -2,8 +2,8 @@
 // It speaks TDS 7.4 on 127.0.0.1, as Mono's System.Data.SqlClient uses it (PRELOGIN without
 // encryption, LOGIN7 with any login, SQL batches, RPC sp_executesql, transaction requests), and
 // executes the statements on SQLite (Microsoft.Data.Sqlite), translating T-SQL dialect only.
-// Usage: dotnet SqlServerStandIn.dll <port> <schema.sql>   (port 0: any free port)
-// It loads the schema into a new database (a temporary file), prints one line
+// Usage: dotnet SqlServerStandIn.dll <port> <schema.sql> [rows.sql ...]   (port 0: any free port)
+// It loads the schema, then any files of plain INSERTs, into a new database (a temporary file), prints one line
 // "listening on 127.0.0.1:<port>" and serves until it is killed.
 using System;
 using System.Collections.Generic;
@@ -27,9 +27,9 @@ static class Program
 
     static int Main(string[] args)
     {
-        if (args.Length != 2)
+        if (args.Length < 2)
         {
-            Console.Error.WriteLine("usage: dotnet SqlServerStandIn.dll <port> <schema.sql>");
+            Console.Error.WriteLine("usage: dotnet SqlServerStandIn.dll <port> <schema.sql> [rows.sql ...]");
             return 2;
         }
         if (!File.Exists(args[1]))
@@ -42,7 +42,8 @@ static class Program
         signals = new[] { PosixSignal.SIGTERM, PosixSignal.SIGINT }.Select(s => PosixSignalRegistration.Create(s, c => RemoveDatabase(dbPath))).ToArray();
         using (var conn = Open())
         {
-            if (raw.sqlite3_exec(conn.Handle, "PRAGMA journal_mode=WAL;" + Dialect.Schema(File.ReadAllText(args[1])), out string error) != 0)
+            string rows = string.Concat(args.Skip(2).Select(File.ReadAllText));
+            if (raw.sqlite3_exec(conn.Handle, "PRAGMA journal_mode=WAL;" + Dialect.Schema(File.ReadAllText(args[1])) + rows, out string error) != 0)
             {
                 Console.Error.WriteLine("schema " + args[1] + ": " + error);
                 RemoveDatabase(dbPath);
