@@ -208,6 +208,9 @@ namespace Tests
                 Assert.Equal(ConnectionState.Open, cn.State);
                 Assert.Equal("", HopLe(xml));
                 Assert.Equal("TM", Mot(xml, "HTTToan"));
+                DataSet tenHinhThuc = MasterHVN(1);
+                tenHinhThuc.Tables[0].Rows[0]["TEN_HINHTHUCTT"] = "Tiền mặt";
+                Assert.Equal("Tiền mặt", Mot(XmlHoaDonDienTu_TT68.CreateHDDTXMLFromImporHVNtXml_TT123(tenHinhThuc, chiTiet, ref e, cn), "HTTToan"));
                 // groups in STHUE's order of rates; the tax total is TONG_VAT + TONG_VAT5 when TONG_TIEN_THUE is 0
                 Assert.Equal(new[] { "5%", "10%" }, ThueSuat(xml).Keys);
                 Assert.Equal(new[] { "100000/5000", "200000/20000" }, ThueSuat(xml).Values);
@@ -291,6 +294,7 @@ namespace Tests
 
                 // a version below 2.1.0 is raised to it; a message type with no row takes 2.1.0
                 kq = Xml_Helper.MakeStringXML(cn, Xml_Helper.LOAI_TO_KHAI.TO_KHAI_CTDT, new Xml_ToKhai_CTDT.TKhai());
+                Assert.Equal("", HopLe(kq.XmlGenerated));
                 Assert.Equal(new[] { "TKhai", "2.1.0" }, new[] { XDocument.Parse(kq.XmlGenerated).Root.Name.LocalName, Mot(kq.XmlGenerated, "PBan") });
                 var dk = new Xml_DKy_TKhoan.TKDNghi();
                 dk.DLTKDNghi.PBan = "";
