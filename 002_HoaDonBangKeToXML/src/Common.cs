@@ -45,24 +45,7 @@ namespace Common
         /// </summary>
         public static double CheckNullNumber(object value)
         {
-            if (value == null || value is DBNull)
-                return 0;
-            string text = value as string;
-            if (text != null)
-            {
-                double d;
-                if (double.TryParse(text.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out d))
-                    return d;
-                return 0;
-            }
-            try
-            {
-                return Convert.ToDouble(value, CultureInfo.InvariantCulture);
-            }
-            catch (Exception)
-            {
-                return 0;
-            }
+            return (double)ToDecimal(value);
         }
 
         /// <summary>
