@@ -144,6 +144,8 @@ namespace Tests
 
             Assert.Equal("Lỗi hóa đơn DHOADONID = 101 : Ký hiệu không được rỗng.", m1.VN_DESCRIPTION);
             Assert.Equal("Lỗi hóa đơn DHOADONID = 102 : Ký hiệu không được rỗng.", m2.VN_DESCRIPTION);
+            Assert.Equal("Error DHOADONID = 101 : Invoice symbol must not be empty.", m1.EN_DESCRIPTION);
+            Assert.Equal("Error DHOADONID = 102 : Invoice symbol must not be empty.", m2.EN_DESCRIPTION);
         }
     }
 }

@@ -162,7 +162,7 @@ namespace EINVOICE.VALIDATION
                 if (nodeError.SelectSingleNode("CODE")!=null)
                 {
                     erroMsg.CODE = nodeError.SelectSingleNode("CODE").InnerText;
-                    erroMsg.EN_DESCRIPTION = nodeError.SelectSingleNode("CODE").InnerText;
+                    erroMsg.EN_DESCRIPTION = nodeError.SelectSingleNode("EN_DESCRIPTION").InnerText;
                     erroMsg.VN_DESCRIPTION = nodeError.SelectSingleNode("VN_DESCRIPTION").InnerText;
                     list.Add(erroMsg);
                 }
@@ -189,7 +189,7 @@ namespace EINVOICE.VALIDATION
                 {
                     message = new ErrorMessage() { CODE = message.CODE, EN_DESCRIPTION = message.EN_DESCRIPTION, VN_DESCRIPTION = message.VN_DESCRIPTION };
                     message.VN_DESCRIPTION = "Lỗi hóa đơn DHOADONID = " + hoadon.DHOADONID + " : " + message.VN_DESCRIPTION;
-                   message.EN_DESCRIPTION = "Error DHOADONID = " + hoadon.DHOADONID + " : " + message.VN_DESCRIPTION;
+                   message.EN_DESCRIPTION = "Error DHOADONID = " + hoadon.DHOADONID + " : " + message.EN_DESCRIPTION;
                 }
                 return message;
             }
@@ -716,7 +716,7 @@ namespace EINVOICE.VALIDATION
             }
             if (IsCheckError(ERROR_HOADON.DongTienThanhToan_DO_DAI_TOI_DA))
             {
-                if (!clsCommon.checkInCategory(hoadon.DongTienThanhToan, "", ""))
+                if (!clsCommon.checkLengthOfString(hoadon.DongTienThanhToan, 0, 3))
                 {
                     return ERROR_HOADON.DongTienThanhToan_DO_DAI_TOI_DA;
                 }
