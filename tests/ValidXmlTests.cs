@@ -84,6 +84,13 @@ namespace Tests
             Assert.Equal("", KiemTra(Mau(loai), true));
         }
 
+        // A leading XML declaration, in whatever quotes and encoding name, does not hide the root.
+        [Fact]
+        public void KhaiBaoXmlNgoacKepDuocBoQua()
+        {
+            Assert.Equal("", KiemTra("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n" + Mau("HDGTGT"), true));
+        }
+
         // The count covers the whole inner text of TTKhac, TTin tags included (74 characters
         // here), less line breaks and tabs: exactly 500 passes. The element named is the one
         // after </TTKhac>.

@@ -1,4 +1,5 @@
 using System.Xml;
+using System.Text.RegularExpressions;
 using System.Reflection;
 using System.Xml.Schema;
 using System.IO;
@@ -185,10 +186,11 @@ namespace EVTARO.ValidXML
             // reset on every call. Two calls running at the same time would share them.
             checkXML = true;
             strError = "";
+            strOutput = "";
             string KHMSHDon = string.Empty;
             string strKyHieuHD = string.Empty;
             refXML = refXML.Replace("<?xml version='1.0' encoding='utf-8'?>", "");
-            refXML = refXML.Replace("<?xml version=\"1.0\" encoding=\"utf-8\"?>", "");
+            refXML = Regex.Replace(refXML, "<\\?xml [^>]*\\?>", "");
             refXML = refXML.Replace("<?xml version='1.0'>", "");
             // The xmldsig prefix declaration on each root is replaced by a default namespace
             // declaration. This puts every unprefixed element into the namespace that the loaded
@@ -217,8 +219,8 @@ namespace EVTARO.ValidXML
             // including the space before '='.
             if (refXML.Contains("<HDon xmlns =\"http://www.w3.org/2001/XMLSchema\">"))
             {
-                // The return value is ignored. If the tag is missing, strOutput keeps a value left
-                // over from an earlier call or an earlier document.
+                // The return value is ignored. If a tag is missing, strOutput keeps what it held
+                // before in this call, which starts empty.
                 GetValueThe(refXML, "<KHMSHDon>", "</KHMSHDon>", ref strOutput);
                 KHMSHDon = strOutput;
                 GetValueThe(refXML, "<KHHDon>", "</KHHDon>", ref strOutput);
