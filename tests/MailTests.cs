@@ -130,12 +130,12 @@ namespace Tests
         }
 
         [Fact]
-        public void XmlToHTMLString_AppliesTheXslt_AndGivesEmptyTextWhenItCannot()
+        public void XmlToHTMLString_AppliesTheXslt_AndThrowsWhenItCannot()
         {
             Mail mail = new Mail();
 
             Assert.Equal("<p>Số 0000001</p>", mail.XmlToHTMLString("<HDon><SHDon>0000001</SHDon></HDon>", Xslt));
-            Assert.Equal("", mail.XmlToHTMLString("<HDon>", Xslt));
+            Assert.ThrowsAny<System.Xml.XmlException>(() => mail.XmlToHTMLString("<HDon>", Xslt));
         }
 
         // The HTML template's {COLUMN} placeholders take the row's values: dates dd/MM/yyyy, decimals
@@ -185,6 +185,24 @@ namespace Tests
             Assert.Single(smtp.ReceivedEmail);
             Assert.Equal(new object[] { 2, 5 }, Row("SELECT EMAIL_ISSEND, EMAIL_COUNTSEND FROM DHOADON_EMAIL WHERE DHOADON_EMAILID = @id", 1));
             Assert.Equal(new object[] { 5, 5 }, Row("SELECT EMAIL_ISSEND, EMAIL_COUNTSEND FROM DHOADON_EMAIL WHERE DHOADON_EMAILID = @id", 2));
+        }
+
+        // SYSPARA's eStrWhere narrows the whole queue, the rows marked 1 as well as those tried again.
+        [Fact]
+        public void SendEmailAndSendEmailByUser_SendOnlyTheRowsTheConfiguredFilterKeeps()
+        {
+            UnitConfig(relay.Port, "mau.html", "<p>{SO_HOA_DON}</p>");
+            db.Insert("SYSPARA", new { CODE = "eStrWhere", ECUSSTRING = " AND M.MA_DV = '" + MaDv + "'" });
+            Invoice(1);
+            Invoice(2);
+            Exec("UPDATE DHOADON_EMAIL SET MA_DV = '0999999999' WHERE DHOADON_EMAILID = @x", 2m);
+
+            new Mail().SendEmail();
+            new Mail().SendEmailByUser("nv02", MaDv);
+
+            Assert.Single(smtp.ReceivedEmail);
+            Assert.Equal(2, Row("SELECT EMAIL_ISSEND FROM DHOADON_EMAIL WHERE DHOADON_EMAILID = @id", 1)[0]);
+            Assert.Equal(1, Row("SELECT EMAIL_ISSEND FROM DHOADON_EMAIL WHERE DHOADON_EMAILID = @id", 2)[0]);
         }
 
         // Only valid addresses receive; with none the row is marked 5 and nothing is sent.

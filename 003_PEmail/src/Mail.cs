@@ -173,7 +173,10 @@ namespace PEmail
 
                 bkq = true;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Common.GhiLog("LoadEmailConfig_User", ex);
+            }
             return bkq;
         }
 
@@ -279,7 +282,7 @@ namespace PEmail
             strSQL.Append(" DT.TU,DT.DEN,DT.TEN_NGUOI_BAN_HANG,DT.SO_HOA_DON_GOC,DT.KY_HIEU_GOC,DT.MAU_SO_GOC,DT.NGAY_HOA_DON_GOC,DT.GUID_DHOADON_GOC,DT.DEPOSIT, ");
             strSQL.Append(" DT.TONG_THANH_TOAN_GOC,DT.LEVEL_DEPOSIT,DT.TONG_TIEN_HANG_GOC,DT.Khoan,DT.TIEU_THU,DT.HE_THONG_NUOC  ");
             strSQL.Append(" FROM DHOADON_EMAIL as M join DHOADON as H on M.DHOADONID = H.DHOADONID join DHOADON_DIEN_TU DT on DT.DHOADONID = H.DHOADONID ");
-            DataTable emailTable = Dao.Get_Table(strSQL.ToString() + " WHERE  M.EMAIL_ISSEND = 1 OR (M.EMAIL_ISSEND = 5 AND ISNULL(M.EMAIL_COUNTSEND, 0) < " + errMaxSend + ") " + eStrWhere + " ORDER BY DHOADON_EMAILID ASC");
+            DataTable emailTable = Dao.Get_Table(strSQL.ToString() + " WHERE  (M.EMAIL_ISSEND = 1 OR (M.EMAIL_ISSEND = 5 AND ISNULL(M.EMAIL_COUNTSEND, 0) < " + errMaxSend + ")) " + eStrWhere + " ORDER BY DHOADON_EMAILID ASC");
 
             foreach (DataRow dr in emailTable.Rows)
             {
@@ -705,7 +708,7 @@ namespace PEmail
             strSQL.Append(" DT.TU,DT.DEN,DT.TEN_NGUOI_BAN_HANG,DT.SO_HOA_DON_GOC,DT.KY_HIEU_GOC,DT.MAU_SO_GOC,DT.NGAY_HOA_DON_GOC,DT.GUID_DHOADON_GOC,DT.DEPOSIT, ").AppendLine();
             strSQL.Append(" DT.TONG_THANH_TOAN_GOC,DT.LEVEL_DEPOSIT,DT.TONG_TIEN_HANG_GOC,DT.Khoan,DT.TIEU_THU,DT.HE_THONG_NUOC  ").AppendLine();
             strSQL.Append(" FROM DHOADON_EMAIL as M join DHOADON as H on M.DHOADONID = H.DHOADONID join DHOADON_DIEN_TU DT on DT.DHOADONID = H.DHOADONID ").AppendLine();
-            string strSQL_Query = strSQL.ToString() + " WHERE  M.EMAIL_ISSEND = 1 OR (M.EMAIL_ISSEND = 5 AND ISNULL(M.EMAIL_COUNTSEND, 0) < " + errMaxSend + ") " + eStrWhere + " ORDER BY DHOADON_EMAILID ASC";
+            string strSQL_Query = strSQL.ToString() + " WHERE  (M.EMAIL_ISSEND = 1 OR (M.EMAIL_ISSEND = 5 AND ISNULL(M.EMAIL_COUNTSEND, 0) < " + errMaxSend + ")) " + eStrWhere + " ORDER BY DHOADON_EMAILID ASC";
             DataTable emailTable = Dao.Get_Table(strSQL_Query);
 
             foreach (DataRow dr in emailTable.Rows)
@@ -881,7 +884,7 @@ namespace PEmail
         {
             try
             {
-                string _t = d.ToString("###,###,###,##0.0##");
+                string _t = d.ToString("###,###,###,##0.0##", CultureInfo.InvariantCulture);
                 _t = _t.Replace(",", "*");
                 _t = _t.Replace(".", ",");
                 _t = _t.Replace("*", ".");
@@ -913,7 +916,7 @@ namespace PEmail
             catch (Exception ex)
             {
                 Common.GhiLog("XmlToHTMLString", ex);
-                return "";
+                throw;
             }
         }
 
