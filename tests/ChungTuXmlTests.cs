@@ -127,6 +127,35 @@ namespace Tests
             Assert.Equal("-100000/-10000", ThueSuat(xml)["10%"]);
         }
 
+        // A payment method and the seller's lookup URL with "&" are written escaped.
+        [Fact]
+        public void HoaDonTuXmlNhap_KyTuDacBietTrongHinhThucTTVaUrl()
+        {
+            string url = "https://tracuu.congtya.vn/?mst=0100000005&ma=G3";
+            db.Insert("SYSPARA", new { MA_DV = "0100000005", CODE = "URL_WEB_TRA_CUU", ECUSSTRING = url });
+            HoaDonNhap(3, new { BEN_BAN_MA_SO_THUE = "0100000005", HINH_THUC_THANH_TOAN = "TM & CK", TIEN_THUE_VAT = 10000m, TONG_TIEN_HANG = 100000m, TONG_TIEN_THANH_TOAN = 110000m },
+                HangNhap("H1", 1, 10));
+            var e = new MsgError();
+            string xml = TuXmlNhap(3, "G3", ref e);
+
+            Assert.Equal("", HopLe(xml));
+            Assert.Equal("TM & CK", Mot(xml, "HTTToan"));
+            Assert.Contains(url, Cac(xml, "DLieu"));
+        }
+
+        // State 9 with a reduced line: the unreduced 5% group, summed negative from its lines,
+        // comes out negative like the reduced group.
+        [Fact]
+        public void HoaDonTuXmlNhap_Huy_ThueSuatGiamVaNhom5PhanTram()
+        {
+            HoaDonNhap(4, new { TRANG_THAI_DIEU_CHINH = 9, TIEN_THUE_VAT = 21000m, TONG_TIEN_HANG = 300000m, TONG_TIEN_THANH_TOAN = 321000m },
+                HangNhap("H1", -1, 5), new { MA_HANG = "H2", TEN_HANG = "Hàng H2", SO_LUONG = 2m, THANH_TIEN = 200000m, VAT = 10.0, VAT_TIEN = 16000m, IS_GIAM_TRU_30 = 20 });
+            var e = new MsgError();
+            string xml = TuXmlNhap(4, "G4", ref e);
+
+            Assert.Equal(new[] { "-100000/-5000", "-200000/-16000" }, new[] { ThueSuat(xml)["5%"], ThueSuat(xml)["8%"] });
+        }
+
         [Fact]
         public void BangKeChietKhau_HoaDonLienQuanVaTongCong()
         {
@@ -230,6 +259,42 @@ namespace Tests
                 e = new MsgError();
                 Assert.Equal("", XmlHoaDonDienTu_TT68.CreateHDDTXMLFromImporHVNtXml_TT123(Bang("MA_NT"), chiTiet, ref e, cn));
                 Assert.False(string.IsNullOrEmpty(e.Description));
+            }
+        }
+
+        // A foreign-currency bill keeps its currency and rate; a payment name with "&" is escaped.
+        [Fact]
+        public void HoaDonHVN_NgoaiTeVaHinhThucTT()
+        {
+            DataSet master = MasterHVN(1);
+            master.Tables[0].Rows[0]["MA_NT"] = "USD";
+            master.Tables[0].Rows[0]["TY_GIA"] = 25450m;
+            master.Tables[0].Rows[0]["TEN_HINHTHUCTT"] = "Tiền mặt & chuyển khoản";
+            var chiTiet = Bang("IS_DIEU_CHINH STT MA_HANG TEN_HANG MA_DVT SO_LUONG DON_GIA THANH_TIEN VAT VAT_TIEN", new object[] { 0, 1, "H1", "Hàng 1", "Cái", 1m, 100m, 100m, 10, 10m });
+            var e = new MsgError();
+            using (var cn = new SqlConnection(db.ConnectionString))
+            {
+                string xml = XmlHoaDonDienTu_TT68.CreateHDDTXMLFromImporHVNtXml_TT123(master, chiTiet, ref e, cn);
+                Assert.Equal(new[] { "USD", "25450", "Tiền mặt & chuyển khoản" }, new[] { Mot(xml, "DVTTe"), Mot(xml, "TGia"), Mot(xml, "HTTToan") });
+            }
+        }
+
+        // The voucher's and the forms' serializers are made once: more calls add no generated
+        // assembly.
+        [Fact]
+        public void ChungTuVaToKhai_BoTuanTuHoaDungMotLan()
+        {
+            Func<int> soAssembly = () => AppDomain.CurrentDomain.GetAssemblies().Count(a => a.IsDynamic && a.GetName().Name == "Microsoft.GeneratedCode");
+            var banBan = new XmlThongTu78_NghiDinh123.NBan { Ten = "Công ty A", MST = MaDv };
+            var phienBan = new List<HoaDonBangKeToXML.TT78_ND123.Xml_VersionHelper.VersionTruyenNhan>();
+            string loi;
+            for (int i = 0; i < 3; i++)
+            {
+                int truoc = soAssembly();
+                Assert.NotEqual("", Xml_CTuThueTNCN.CreateDataTemp("CTT56", "AB/25E", new DateTime(2025, 6, 1), banBan, "Hà Nội", out loi));
+                Assert.True(Xml_Helper.MakeStringXML(phienBan, Xml_Helper.LOAI_TO_KHAI.TO_KHAI_CTDT, new Xml_ToKhai_CTDT.TKhai()).Trans);
+                if (i > 0)
+                    Assert.Equal(truoc, soAssembly());
             }
         }
 

@@ -270,6 +270,48 @@ namespace Tests
             Assert.Equal("BK-" + id, V(x, "SBKe"));
         }
 
+        // Free text with "&" (a payment method typed on the invoice, the summary goods name, a
+        // lookup URL with a query string) is written escaped, in list mode as in the others.
+        [Theory]
+        [InlineData("LR")]
+        [InlineData("CK")]
+        [InlineData("TT68")]
+        public void KyTuDacBiet_HinhThucTTTenHangChungVaUrl(string job)
+        {
+            decimal id = 640 + So(job);
+            string maDv = "010000001" + So(job), url = "https://tracuu.congtyd.vn/?mst=" + maDv + "&ma=TC" + id;
+            db.Insert("SYSPARA", new { MA_DV = maDv, CODE = "URL_WEB_TRA_CUU", ECUSSTRING = url });
+            HoaDon(id, new { BEN_BAN_MA_DV = maDv, MA_HINHTHUCTT = (string)null, HINH_THUC_TT = "TM & CK", TONG_TIEN_HANG = 100000m, TONG_TIEN_THUE = 10000m, TONG_THANH_TOAN = 110000m,
+                THONG_BAO_BANG_KE = 1 }, null, Hang(1, 100000, 10));
+            db.Insert("DHOADON_HANG_CHUNG", new { DHOADONID = id, TEN_HANG = "Hàng & dịch vụ <kèm theo>" });
+
+            XDocument x = Xml(job, id, true);
+
+            Assert.Equal("TM & CK", V(x, "HTTToan"));
+            Assert.Equal(url, TTin(Khoi(x, "TTChung"))["DCTC"]);
+            Assert.Equal("Hàng & dịch vụ <kèm theo>", V(x, "THHDVu"));
+        }
+
+        // Reduced lines (IS_GIAM_TRU_30) beside other lines: the reduced 5% group takes its own
+        // lines, not the 10% totals; in status 9 the unreduced 5% group from stored negative
+        // totals comes out negative like every other group.
+        [Theory]
+        [InlineData(1, "0% 50000 0|KHAC:04.00% 100000 4000|8% 200000 16000")]
+        [InlineData(9, "5% -100000 -5000|8% -200000 -16000")]
+        public void TT68_ThueSuatGiam_NhomConLai(int trangThai, string nhom)
+        {
+            decimal id = 660 + trangThai;
+            var giam10 = Hang(1, 200000, 10, 0, new { VAT_TIEN = 16000m, IS_GIAM_TRU_30 = 20 });
+            if (trangThai == 1)
+                HoaDon(id, new { TONG_TIEN_HANG = 350000m, TONG_TIEN_HANG10 = 200000m, TONG_VAT = 16000m, TONG_TIEN_THUE = 20000m, TONG_THANH_TOAN = 370000m }, null,
+                    Hang(1, 100000, 5, 0, new { VAT_TIEN = 4000m, IS_GIAM_TRU_30 = 20 }), giam10, Hang(1, 50000, 0));
+            else
+                HoaDon(id, new { TONG_TIEN_HANG = -300000m, TONG_TIEN_HANG5 = -100000m, TONG_VAT5 = -5000m, TONG_TIEN_THUE = -21000m, TONG_THANH_TOAN = -321000m },
+                    new { TRANG_THAI_DIEU_CHINH = 9 }, Hang(1, 100000, 5), giam10);
+
+            Assert.Equal(nhom.Split('|'), Nhom(Xml("TT68", id)));
+        }
+
         // --- job 2 ---
 
         // Status 9, called directly or reached through LR: lines and totals negative, the related

@@ -235,7 +235,7 @@ namespace HoaDonBangKeToXML
                 if (MA_LOAI_HOA_DON != "05" && MA_LOAI_HOA_DON != "06")
                 {
                     // Types 05 and 06 carry no payment method.
-                    strXml.Append("<HTTToan>" + TEN_HINHTHUCTT + "</HTTToan>");
+                    strXml.Append("<HTTToan>" + Common.ConvertXMLData(TEN_HINHTHUCTT) + "</HTTToan>");
                 }
 
                 //<MSTTCGP>Mã số thuế tổ chức cung cấp giải pháp 0101300842</MSTTCGP>

@@ -145,7 +145,7 @@ namespace HoaDonBangKeToXML
 
                 if (TypeTT32 != "05" && TypeTT32 != "06")
                 {
-                    xmls.Append("<HTTToan>" + PTTThanhToan + "</HTTToan>");
+                    xmls.Append("<HTTToan>" + Common.ConvertXMLData(PTTThanhToan) + "</HTTToan>");
                 }
                 xmls.Append("<MSTTCGP>0100000000</MSTTCGP>");
                 // 3 and 5 are the states that reference an earlier invoice. 9 in either state
@@ -200,7 +200,7 @@ namespace HoaDonBangKeToXML
                 strTTinKhac += "<TTin><TTruong>Mã TC</TTruong><KDLieu>string</KDLieu><DLieu>XXXXXXXXXX</DLieu></TTin>";
                 if (!String.IsNullOrEmpty(glbUrlWebTraCuu))
                 {
-                        strTTinKhac = strTTinKhac + "<TTin><TTruong>DCTC</TTruong><KDLieu>string</KDLieu><DLieu>" + glbUrlWebTraCuu + "</DLieu></TTin>";
+                        strTTinKhac = strTTinKhac + "<TTin><TTruong>DCTC</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.ConvertXMLData(glbUrlWebTraCuu) + "</DLieu></TTin>";
                 }
                 strTTinKhac = strTTinKhac + "<TTin><TTruong>Trang thái DC</TTruong><KDLieu>string</KDLieu><DLieu>" + tthaidc.ToString() + "</DLieu></TTin>";
 
@@ -693,8 +693,8 @@ namespace HoaDonBangKeToXML
                                             }
                                         }
                                         xmls.Append("<LTSuat><TSuat>5%</TSuat>");
-                                        xmls.Append("<ThTien>" + Math.Round(dThtien5 * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</ThTien>");
-                                        xmls.Append("<TThue>" + Math.Round(dTVat5 * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</TThue>");
+                                        xmls.Append("<ThTien>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dThtien5) : dThtien5) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</ThTien>");
+                                        xmls.Append("<TThue>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dTVat5) : dTVat5) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</TThue>");
                                         xmls.Append("</LTSuat>");
                                     }
                                     else

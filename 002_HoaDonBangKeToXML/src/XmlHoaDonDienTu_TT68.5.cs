@@ -87,7 +87,7 @@ namespace HoaDonBangKeToXML
                 else
                     sNoiDung.Append("<NLap></NLap>");
 
-                if (row_chung["MA_NT"].ToString().ToUpper() != "VND")
+                if (row_chung["MA_NT"].ToString().ToUpper() == "VND")
                 {
                     sNoiDung.Append("<DVTTe>VND</DVTTe>");
                     sNoiDung.Append("<TGia>1</TGia>");
@@ -103,7 +103,7 @@ namespace HoaDonBangKeToXML
                 // always taken.
                 if (ma_hd != "05" && ma_hd != "06")
                 {
-                    sNoiDung.Append("<HTTToan>" + pt_thanh_toan + "</HTTToan>");
+                    sNoiDung.Append("<HTTToan>" + Common.ConvertXMLData(pt_thanh_toan) + "</HTTToan>");
                 }
                 #region MSTTCGP - mã số thuế của doanh nghiệp cung cấp giải pháp HDDT
                 sNoiDung.Append("<MSTTCGP>0000000001</MSTTCGP>");

@@ -203,7 +203,7 @@ namespace HoaDonBangKeToXML
                 // fields below.
                 if (MA_LOAI_HOA_DON != "05" && MA_LOAI_HOA_DON != "06")
                 {
-                    xmlBuild_HDon.Append(@"<HTTToan>" + HINH_THUC_TT + "</HTTToan>");
+                    xmlBuild_HDon.Append(@"<HTTToan>" + Common.ConvertXMLData(HINH_THUC_TT) + "</HTTToan>");
                 }
                 xmlBuild_HDon.Append(@"<MSTTCGP>0000000000</MSTTCGP>");
                 string xmlSubItem = "";
@@ -397,7 +397,7 @@ namespace HoaDonBangKeToXML
                     xmlBuild_HDon.Append(@"<HHDVu>");
                     xmlBuild_HDon.Append(@"<TChat>1</TChat>");
                     xmlBuild_HDon.Append(@"<STT>1</STT>");
-                    xmlBuild_HDon.Append(@"<THHDVu>" + sTenHangChung + "</THHDVu>");
+                    xmlBuild_HDon.Append(@"<THHDVu>" + Common.ConvertXMLData(sTenHangChung) + "</THHDVu>");
                     xmlBuild_HDon.Append(@"<ThTien>" + Math.Abs(Math.Round(Common.CheckNullNumber(row["TONG_TIEN_HANG"]) - Common.CheckNullNumber(row["TONG_CHIET_KHAU"]), 6)).ToString() + "</ThTien>");
 
                     if (MA_LOAI_HOA_DON == "01" || MA_LOAI_HOA_DON == "03")

@@ -194,8 +194,8 @@ namespace HoaDonBangKeToXML
                     sbOutput.Append("<HDDCKPTQuan>1</HDDCKPTQuan>");
                 // In summary mode, a non-empty custom tag replaces SBKe/NBKe entirely. The default
                 // pair is written only when that call returned nothing and no error. If it
-                // returned an error text, neither is written and stringError is not copied into
-                // error.
+                // returned an error text, neither is written and the text goes into error, as in
+                // the TToan section below.
                 if (IsBangKe)
                 {
                     string stringError = "";
@@ -219,6 +219,11 @@ namespace HoaDonBangKeToXML
                         else
                             sbOutput.Append("<NBKe></NBKe>");
                     }
+                    else
+                    {
+                        error = MsgLib.LoiXuatHoaDon;
+                        error.Description = stringError;
+                    }
                 }
                 // Amounts are declared in VND at rate 1 when the currency is not VND, the foreign
                 // total is positive, and the VND total exceeds it by more than 1. Otherwise the
@@ -239,7 +244,7 @@ namespace HoaDonBangKeToXML
                 // three codes to switch tag sets.
                 if (ma_loai_hoa_don_dieu_chinh != "05" && ma_loai_hoa_don_dieu_chinh != "06"&& ma_loai_hoa_don_dieu_chinh != "11")
                 {
-                    sbOutput.Append("<HTTToan>" + strHinhThucHD + "</HTTToan>");
+                    sbOutput.Append("<HTTToan>" + Common.Common.ConvertXMLData(strHinhThucHD) + "</HTTToan>");
                 }
                 sbOutput.Append("<MSTTCGP>0100000001</MSTTCGP>");
 
@@ -301,7 +306,7 @@ namespace HoaDonBangKeToXML
                 strNote_Master_Info += "<TTin><TTruong>Mã TC</TTruong><KDLieu>string</KDLieu><DLieu>" + dr["MA_NHAN_HOA_DON"].ToString() + "</DLieu></TTin>";
                 if (!string.IsNullOrEmpty(glbUrlWebTraCuu))
                 {
-                    strNote_Master_Info += "<TTin><TTruong>DCTC</TTruong><KDLieu>string</KDLieu><DLieu>" + glbUrlWebTraCuu + "</DLieu></TTin>";
+                    strNote_Master_Info += "<TTin><TTruong>DCTC</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.Common.ConvertXMLData(glbUrlWebTraCuu) + "</DLieu></TTin>";
                 }
                 strNote_Master_Info += "<TTin><TTruong>Trang thái DC</TTruong><KDLieu>string</KDLieu><DLieu>" + TrangThaiDieuChinh.ToString() + "</DLieu></TTin>";
                 // The section argument follows document order: 1 TTChung, 2 seller, 3 buyer, 4
@@ -513,7 +518,7 @@ namespace HoaDonBangKeToXML
                     sbOutput.Append("<HHDVu>");
                     sbOutput.Append("<TChat>1</TChat>");
                     sbOutput.Append("<STT>1</STT>");
-                    sbOutput.Append("<THHDVu>" + stringTenHangChung + "</THHDVu>");
+                    sbOutput.Append("<THHDVu>" + Common.Common.ConvertXMLData(stringTenHangChung) + "</THHDVu>");
                     sbOutput.Append("<ThTien>" + Math.Abs(Math.Round(Common.Common.CheckNullNumber(dr["TONG_TIEN_HANG"]) - Common.Common.CheckNullNumber(dr["TONG_CHIET_KHAU"]), 6)) + "</ThTien>");
                     // TSuat is written only when every line shares one VAT value; mixed rates
                     // leave it out. The mapping is: 0 or more gives "n%", -1 gives KCT, -2 gives
@@ -1039,8 +1044,8 @@ namespace HoaDonBangKeToXML
                                         dVatTmp = dTienVAT5;
                                         dThanh_Tien = dTienHang5;
                                         sbOutput.Append("<LTSuat><TSuat>5%</TSuat>");
-                                        sbOutput.Append("<ThTien>" + (Math.Round(dThanh_Tien * iSignOn, 6)) + "</ThTien>");
-                                        sbOutput.Append("<TThue>" + (Math.Round(dVatTmp * iSignOn, 6)) + "</TThue>");
+                                        sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dThanh_Tien) : dThanh_Tien) * iSignOn, 6)) + "</ThTien>");
+                                        sbOutput.Append("<TThue>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dVatTmp) : dVatTmp) * iSignOn, 6)) + "</TThue>");
                                         sbOutput.Append("</LTSuat>");
                                     }
                                     else
@@ -1217,9 +1222,10 @@ namespace HoaDonBangKeToXML
                                     // Mixed invoice, meaning some lines are reduced and some are
                                     // not. One group is written per distinct VAT value that has
                                     // lines reduced by iGT30. The master 10% totals are the
-                                    // starting point only when no unreduced 10% line exists.
-                                    // Otherwise amount and tax start at 0. Each part still at 0 is
-                                    // then summed from this rate's reduced lines.
+                                    // starting point of the 10% group only when no unreduced
+                                    // 10% line exists. Otherwise amount and tax start at 0. Each
+                                    // part still at 0 is then summed from this rate's reduced
+                                    // lines.
                                     DataTable tableVat30 = dsItem.Tables[0].DefaultView.ToTable(true, "VAT");
                                     for(int i =0; i< tableVat30.Rows.Count;i++ )
                                     {
@@ -1232,7 +1238,7 @@ namespace HoaDonBangKeToXML
                                             string dv30 = "";
 
                                             DataRow[] drsGt10 = dsItem.Tables[0].Select("(VAT=10) and (IS_GIAM_TRU_30=0 or IS_GIAM_TRU_30 is null)");
-                                            if(drsGt10.Length==0)
+                                            if(drsGt10.Length==0 && iVat == 10)
                                             { 
                                                 amount30 = Common.Common.CheckNullNumberD(dr["TONG_TIEN_HANG10"]);
                                                 dTienVAT = Common.Common.CheckNullNumberD(dr["TONG_VAT"]);

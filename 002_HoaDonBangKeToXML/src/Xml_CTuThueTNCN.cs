@@ -15,8 +15,8 @@ namespace HoaDonBangKeToXML
 
         /// <summary>
         /// Returns the voucher XML for one record, or an empty string with error set when an
-        /// exception is caught. Pass a non-zero isSuDungTran together with sTransaction to run
-        /// every query inside the caller's transaction.
+        /// exception is caught or the serializer fails. Pass a non-zero isSuDungTran together
+        /// with sTransaction to run every query inside the caller's transaction.
         /// </summary>
         public static string CreateHDDTXML_ThuNhapCaNhan_TT123(decimal dHoadonId, ref MsgError error, System.Data.SqlClient.SqlConnection connection, string glbUrlWebTraCuu, bool isBangKe_ShowHangChung
         , System.Data.SqlClient.SqlTransaction sTransaction = null, int isSuDungTran = 0, int isChiNhanh = 0)
@@ -520,10 +520,12 @@ namespace HoaDonBangKeToXML
 
 
                 XmlHelper.OutputTaoXML createXmlTiep = XmlHelper.MakeStringXML(chungTu);
-                // When serialization fails, Trans stays false and an empty string is returned; the
-                // caller's error is not set on this path.
+                // When serialization fails, Trans stays false and an empty string is returned,
+                // with the serializer's message in error.
                 if (createXmlTiep.Trans)
                     return createXmlTiep.XmlGenerated;
+                error = MsgLib.LoiXuatHoaDon;
+                error.Description = createXmlTiep.ErrMsg;
                 return string.Empty;
             }
             catch (Exception ex)
@@ -597,10 +599,11 @@ namespace HoaDonBangKeToXML
                 chungTu.Data.ContentInfo.IncomeDeduction.TTNTThue = "";
 
                 // If serialization fails without throwing out of MakeStringXML, the result is
-                // empty and MsgErr stays "".
+                // empty and MsgErr holds the serializer's message.
                 XmlHelper.OutputTaoXML createXmlTiep = XmlHelper.MakeStringXML(chungTu);
                 if (createXmlTiep.Trans)
                     return createXmlTiep.XmlGenerated;
+                MsgErr = createXmlTiep.ErrMsg;
                 return string.Empty;
             }
             catch (Exception ex)
@@ -749,6 +752,8 @@ namespace HoaDonBangKeToXML
         #region [XML HELPER]
         public static class XmlHelper
         {
+            private static readonly Lazy<XmlSerializer> voucherSerializer = new Lazy<XmlSerializer>(() => new XmlSerializer(typeof(XmlTNCN_Struct.Voucher), new XmlRootAttribute("CTu")));
+
             public static OutputTaoXML MakeStringXML(XmlTNCN_Struct.Voucher chungTu)
             {
                 OutputTaoXML objectOutput = new OutputTaoXML();
@@ -756,8 +761,9 @@ namespace HoaDonBangKeToXML
                 {
                     CheckAndSetNewVersion(ref chungTu);
                     // The root attribute makes the top element CTu instead of the class name
-                    // Voucher.
-                    XmlSerializer jsonSerializer = new XmlSerializer(typeof(XmlTNCN_Struct.Voucher), new XmlRootAttribute("CTu"));
+                    // Voucher. The serializer is built once and kept, since each one built with a
+                    // root attribute makes a new assembly that is never unloaded.
+                    XmlSerializer jsonSerializer = voucherSerializer.Value;
                     string stringWriter = "";
                     using (var writer = new Utf8StringWriter())
                     {

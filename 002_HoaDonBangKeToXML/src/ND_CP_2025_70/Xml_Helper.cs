@@ -151,11 +151,6 @@ namespace HoaDonBangKeToXML.ND_CP_2025_70
 
                 if (xml == null) return output;
 
-                xml.UnknownAttribute += new XmlAttributeEventHandler(MySeri_UnknownAttribute);
-                xml.UnknownElement += new XmlElementEventHandler(MySeri_UnknownElement);
-                xml.UnknownNode += new XmlNodeEventHandler(MySeri_UnknownNode);
-                xml.UnreferencedObject += new UnreferencedObjectEventHandler(MySeri_UnreferencedObject);
-
                 string strXMLInput = "";
                 using (Utf8StringWriter strWriter = new Utf8StringWriter())
                 {
@@ -182,16 +177,32 @@ namespace HoaDonBangKeToXML.ND_CP_2025_70
             return output;
         }
 
+        private static readonly Dictionary<Type, XmlSerializer> serializers = new Dictionary<Type, XmlSerializer>();
+
         /// <summary>
-        /// A new serializer is built on every call.
+        /// The serializer for T, built with its handlers on the first call and kept: a serializer
+        /// built with overrides makes a new assembly each time, which is never unloaded.
         /// </summary>
         private static XmlSerializer CreateSerializer<T>()
         {
-            XmlAttributeOverrides overrides = new XmlAttributeOverrides();
+            lock (serializers)
+            {
+                XmlSerializer xml;
+                if (serializers.TryGetValue(typeof(T), out xml))
+                    return xml;
 
-            ProcessOverrides(typeof(T), overrides);
+                XmlAttributeOverrides overrides = new XmlAttributeOverrides();
 
-            return new XmlSerializer(typeof(T), overrides);
+                ProcessOverrides(typeof(T), overrides);
+
+                xml = new XmlSerializer(typeof(T), overrides);
+                xml.UnknownAttribute += new XmlAttributeEventHandler(MySeri_UnknownAttribute);
+                xml.UnknownElement += new XmlElementEventHandler(MySeri_UnknownElement);
+                xml.UnknownNode += new XmlNodeEventHandler(MySeri_UnknownNode);
+                xml.UnreferencedObject += new UnreferencedObjectEventHandler(MySeri_UnreferencedObject);
+                serializers[typeof(T)] = xml;
+                return xml;
+            }
         }
 
         private static void ProcessOverrides(Type type, XmlAttributeOverrides overrides)
