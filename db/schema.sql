@@ -1,4 +1,4 @@
--- The database that parts 002 and 003 read (33 tables); loaded by the SQL Server stand-in in stubs/ for tests and the example.
+-- The database that HoaDonBangKeToXML and PEmail read (33 tables); loaded by the SQL Server stand-in in stubs/ for tests and the example.
 
 CREATE TABLE DHOADON (
     DHOADONID DECIMAL(18,0) NOT NULL PRIMARY KEY,

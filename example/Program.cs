@@ -1,6 +1,7 @@
 // The example: what a caller of the four libraries does with one invoice, in order. It reads the
-// invoice from the database and checks it (part 001), builds its XML (part 002), validates that XML
-// (part 004) and sends its queued e-mail (part 003), printing what each step returned.
+// invoice from the database and checks it (EINVOICE.VALIDATION), builds its XML
+// (HoaDonBangKeToXML), validates that XML (EVTARO.ValidXML) and sends its queued e-mail (PEmail),
+// printing what each step returned.
 // Usage: mono Example.exe <database server, e.g. 127.0.0.1,1433> <folder of EINVOICENET.CONFIG>
 // example/run.sh starts it with the SQL Server stand-in (db/schema.sql and example/sample.sql)
 // and a local SMTP server.
@@ -27,19 +28,19 @@ static class Program
                 + "SELECT * FROM DHOADON_HANG WHERE DHOADONID = @id ORDER BY STT");
             ExecuteValidation.SetType(VALID_TYPE.LUU_HOA_DON);
             ErrorMessage loi = ExecuteValidation.ValidHoaDon(dsHoaDon) ?? ExecuteValidation.ValidHoaDonHang(dsHoaDon.Tables[1].Rows);
-            Console.WriteLine("1. part 001, ExecuteValidation.ValidHoaDon / ValidHoaDonHang: " + (loi == null ? "no error" : loi.CODE + " " + loi.VN_DESCRIPTION));
+            Console.WriteLine("1. EINVOICE.VALIDATION, ExecuteValidation.ValidHoaDon / ValidHoaDonHang: " + (loi == null ? "no error" : loi.CODE + " " + loi.VN_DESCRIPTION));
 
             MsgError error = new MsgError();
             string xml = XmlHoaDonDienTu_TT68.CreateHDDTXML_LorneRen_TT123(DHoaDonId, ref error, connection, "", false);
-            Console.WriteLine("2. part 002, XmlHoaDonDienTu_TT68.CreateHDDTXML_LorneRen_TT123: " + (xml == "" ? "error " + error.Description : xml));
+            Console.WriteLine("2. HoaDonBangKeToXML, XmlHoaDonDienTu_TT68.CreateHDDTXML_LorneRen_TT123: " + (xml == "" ? "error " + error.Description : xml));
 
             string strError = "";
             bool hopLe = clsValidXML.ValidationXML(xml, ref strError);
-            Console.WriteLine("3. part 004, clsValidXML.ValidationXML: " + hopLe + " " + strError);
+            Console.WriteLine("3. EVTARO.ValidXML, clsValidXML.ValidationXML: " + hopLe + " " + strError);
 
             new Mail().SendEmailByID("", MaDv, DHoaDonId.ToString(), new List<byte[]>(), args[1]);
             DataRow email = Select(connection, "SELECT EMAIL_TO, EMAIL_ISSEND, EMAIL_COUNTSEND, EMAIL_ERRORSEND FROM DHOADON_EMAIL WHERE DHOADONID = @id").Tables[0].Rows[0];
-            Console.WriteLine("4. part 003, Mail.SendEmailByID: e-mail to " + email["EMAIL_TO"] + ", EMAIL_ISSEND " + email["EMAIL_ISSEND"]
+            Console.WriteLine("4. PEmail, Mail.SendEmailByID: e-mail to " + email["EMAIL_TO"] + ", EMAIL_ISSEND " + email["EMAIL_ISSEND"]
                 + " (2 sent, 5 failed), tries " + email["EMAIL_COUNTSEND"] + " " + email["EMAIL_ERRORSEND"]);
         }
     }

@@ -13,8 +13,8 @@ using Xunit;
 
 namespace Tests
 {
-    // Part 002's import, discount-list, delivery-slip, income-tax and registration-form builders,
-    // called as a caller calls them on the SQL Server stand-in; part 004 checks what it covers.
+    // HoaDonBangKeToXML's import, discount-list, delivery-slip, income-tax and registration-form builders,
+    // called as a caller calls them on the SQL Server stand-in; EVTARO.ValidXML checks what it covers.
     [Collection("Database")]
     public class ChungTuXmlTests : IClassFixture<SqlStandIn>
     {

@@ -10,9 +10,9 @@ using Xunit;
 
 namespace Tests
 {
-    // Part 002's invoice builders (XmlHoaDonDienTu_TT68, XmlHoaDonDienTu) as a caller runs them: a
+    // HoaDonBangKeToXML's invoice builders (XmlHoaDonDienTu_TT68, XmlHoaDonDienTu) as a caller runs them: a
     // SqlConnection to the SQL Server stand-in, the rows added with parameterized INSERTs, the HDon
-    // read back and checked against part 004's schema. "LR" is CreateHDDTXML_LorneRen_TT123, "CK"
+    // read back and checked against EVTARO.ValidXML's schema. "LR" is CreateHDDTXML_LorneRen_TT123, "CK"
     // CreateHDDTXML_LorneRen_CKTM_TT123, "TT68" CreateHDDTXML_TT123_ChietKhauThuongMai.
     [Collection("Database")]
     public class HoaDonXmlTests : IClassFixture<SqlStandIn>
@@ -97,7 +97,7 @@ namespace Tests
                 return HopLe(Goi(job, id, ref e, cn, bangKe), e);
         }
 
-        // The document parses and passes part 004's schema for its form (1 or 2).
+        // The document parses and passes EVTARO.ValidXML's schema for its form (1 or 2).
         static XDocument HopLe(string xml, MsgError e = null)
         {
             Assert.Null(e?.Description);

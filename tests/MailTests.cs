@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Part 003 through PEmail.Mail, as a caller runs it: EINVOICENET.CONFIG beside the program points
+    // PEmail.Mail, as a caller runs it: EINVOICENET.CONFIG beside the program points
     // at the SQL Server stand-in, the database says where to send, and netDumbster receives.
     // Mail reads the config file from one folder, so these tests stay in this one class, which
     // xunit runs one test at a time; each test has a new database.

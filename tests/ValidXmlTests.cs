@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Part 004 through clsValidXML.ValidationXML, on documents in the tax authority's format. The
+    // EVTARO.ValidXML through clsValidXML.ValidationXML, on documents in the tax authority's format. The
     // class keeps its results in static fields, so all its tests stay in this one class, which
     // xunit runs one test at a time.
     [Collection("Database")]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Part 001 through ExecuteValidation, with the invoice DataSet a caller builds: a DHOADON
+    // EINVOICE.VALIDATION through ExecuteValidation, with the invoice DataSet a caller builds: a DHOADON
     // header table and DHOADON_HANG lines, typed as the database returns them.
     public class ValidationTests
     {

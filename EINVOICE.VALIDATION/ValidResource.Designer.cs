@@ -26,7 +26,7 @@ namespace EINVOICE.VALIDATION {
         internal static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("EINVOICE.VALIDATION.src.ValidResource", typeof(ValidResource).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("EINVOICE.VALIDATION.ValidResource", typeof(ValidResource).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;
