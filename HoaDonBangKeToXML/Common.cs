@@ -10,11 +10,9 @@ using System.Xml;
 namespace Common
 {
     /// <summary>
-    /// Shared helpers of the invoice builders. The class is not static so that the other names it
-    /// is reached under (Ict.Common.Common, Ict.HDDT.BusinessFacade.Common) can derive from it;
-    /// every member is static.
+    /// Shared helpers of the invoice builders.
     /// </summary>
-    public class Common
+    public static class Common
     {
         /// <summary>
         /// null and DBNull give ""; anything else gives its ToString().
@@ -166,14 +164,4 @@ namespace Common
             return Ict.HDDT.DA.SqlHelper.ExecuteDataset(sTransaction, CommandType.Text, sql, parameters.ToArray()).Tables[0];
         }
     }
-}
-
-namespace Ict.Common
-{
-    public class Common : global::Common.Common { }
-}
-
-namespace Ict.HDDT.BusinessFacade
-{
-    public class Common : global::Common.Common { }
 }

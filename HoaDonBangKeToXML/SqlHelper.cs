@@ -10,7 +10,7 @@ namespace Ict.HDDT.DA
     /// as it was found. A batch of several SELECTs fills one table of the DataSet each (Table,
     /// Table1, ...).
     /// </summary>
-    public class SqlHelper
+    public static class SqlHelper
     {
         public static DataSet ExecuteDataset(SqlConnection connection, CommandType commandType, string commandText, params SqlParameter[] commandParameters)
         {
@@ -102,9 +102,4 @@ namespace Ict.HDDT.DA
             }
         }
     }
-}
-
-namespace HoaDonBangKeToXML
-{
-    public class SqlHelper : Ict.HDDT.DA.SqlHelper { }
 }

@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Data;
 using System.Data.SqlClient;
 using HoaDonBangKeToXML.ND_CP_2025_70;
+using Ict.HDDT.DA;
 
 namespace HoaDonBangKeToXML
 {

@@ -3,6 +3,7 @@ using System.Text;
 using System.Xml;
 using System.Data.SqlClient;
 using System.Data;
+using Ict.HDDT.DA;
 
 namespace HoaDonBangKeToXML
 {

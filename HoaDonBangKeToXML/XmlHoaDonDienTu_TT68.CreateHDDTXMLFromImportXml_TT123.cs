@@ -5,6 +5,7 @@ using System.Xml;
 using System.Data;
 using System.Threading;
 using System.Text;
+using Ict.HDDT.DA;
 
 
 namespace HoaDonBangKeToXML

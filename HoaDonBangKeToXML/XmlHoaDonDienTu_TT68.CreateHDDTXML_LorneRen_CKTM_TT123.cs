@@ -5,6 +5,7 @@ using System.Text;
 using System.Xml;
 using System.Globalization;
 using System.Threading;
+using Ict.HDDT.DA;
 
 namespace HoaDonBangKeToXML
 {

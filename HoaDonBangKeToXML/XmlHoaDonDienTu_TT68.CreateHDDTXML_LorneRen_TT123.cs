@@ -4,6 +4,7 @@ using System.Text;
 using System.Xml;
 using System.Data.SqlClient;
 using System.Globalization;
+using Ict.HDDT.DA;
 
 namespace HoaDonBangKeToXML
 {

@@ -58,7 +58,7 @@ namespace HoaDonBangKeToXML
                 // leaves behind.
                 string ma_loai_hoa_don_dieu_chinh = dsMaster.Tables[0].Rows[0]["MA_LOAI_HOA_DON"].ToString();
                 string ma_dv = dsMaster.Tables[0].Rows[0]["BEN_BAN_MA_DV"].ToString();
-                Ict.Common.Common.DecryptCus(ma_dv, ref dsMaster);
+                Common.Common.DecryptCus(ma_dv, ref dsMaster);
                 DataRow dr = dsMaster.Tables[0].Rows[0];
 
 
@@ -98,7 +98,7 @@ namespace HoaDonBangKeToXML
                 {
                     if ((Common.Common.CheckNullString(drSysPara["CODE"]) == "URL_WEB_TRA_CUU") && string.IsNullOrEmpty(glbUrlWebTraCuu))
                     {
-                        glbUrlWebTraCuu = Ict.Common.Common.CheckNullString(drSysPara["ECUSSTRING"]);
+                        glbUrlWebTraCuu = Common.Common.CheckNullString(drSysPara["ECUSSTRING"]);
                     }
 
                     if (drSysPara["CODE"].ToString() == "DIEU_CHINH_CHIET_KHAU_TIEN_DUONG" && drSysPara["ECUSSTRING"].ToString() == "1")
@@ -251,10 +251,10 @@ namespace HoaDonBangKeToXML
                 // The discount-status column is read only when a.* returned it, and is 0
                 // otherwise. Status 9 in either field triggers the same handling throughout: lines
                 // forced to TChat 3, and amounts made absolute and signed by iSignOn.
-                int TrangThaiDieuChinh = Ict.Common.Common.CheckNullInt(dr["TRANG_THAI_DIEU_CHINH"]);
+                int TrangThaiDieuChinh = Common.Common.CheckNullInt(dr["TRANG_THAI_DIEU_CHINH"]);
                 int TrangThaiDieuChinh_ForCKTM = 0;
                 if (dsMaster.Tables[0].Columns.Contains("TRANG_THAI_DIEU_CHINH_CK_THUONG_MAI"))
-                    TrangThaiDieuChinh_ForCKTM = Ict.Common.Common.CheckNullInt(dr["TRANG_THAI_DIEU_CHINH_CK_THUONG_MAI"]);
+                    TrangThaiDieuChinh_ForCKTM = Common.Common.CheckNullInt(dr["TRANG_THAI_DIEU_CHINH_CK_THUONG_MAI"]);
 
                 string strNote_Master = "";
                 string strNote_Master_Info = "";
@@ -618,9 +618,9 @@ namespace HoaDonBangKeToXML
                                 if (drItem["DON_GIA"] != DBNull.Value)
                                 {
                                     if ((drItem["SLOAI_DIEU_CHINHID"] == DBNull.Value || Common.Common.CheckNullNumber(drItem["DC_DON_GIA"]) == 1))
-                                        sbOutput.Append("<DGia>" + (Math.Round(Convert.ToDecimal(Math.Abs(Ict.Common.Common.CheckNullNumber(drItem["DON_GIA"]))), 6) * iSignOnItem) + "</DGia>");
+                                        sbOutput.Append("<DGia>" + (Math.Round(Convert.ToDecimal(Math.Abs(Common.Common.CheckNullNumber(drItem["DON_GIA"]))), 6) * iSignOnItem) + "</DGia>");
                                     else
-                                        sbOutput.Append("<DGia>" + Math.Round(Convert.ToDecimal(Math.Abs(Ict.Common.Common.CheckNullNumber(drItem["DON_GIA"]))), 6) + "</DGia>");
+                                        sbOutput.Append("<DGia>" + Math.Round(Convert.ToDecimal(Math.Abs(Common.Common.CheckNullNumber(drItem["DON_GIA"]))), 6) + "</DGia>");
                                 }
                                 double dCHIET_KHAU_TIEN = 0;
                                 // Discount tags are written only for types other than 05 and 06,
@@ -631,18 +631,18 @@ namespace HoaDonBangKeToXML
                                 {
                                     if (Common.Common.CheckNullNumber(drItem["CHIET_KHAU_TIEN"]) > 0)
                                     {
-                                        if (Ict.Common.Common.CheckNullNumber(drItem["DON_GIA"]) * Ict.Common.Common.CheckNullNumber(drItem["SO_LUONG"]) - Ict.Common.Common.CheckNullNumber(drItem["CHIET_KHAU_TIEN"]) / 3 > Common.Common.CheckNullNumber(drItem["THANH_TIEN"]))
+                                        if (Common.Common.CheckNullNumber(drItem["DON_GIA"]) * Common.Common.CheckNullNumber(drItem["SO_LUONG"]) - Common.Common.CheckNullNumber(drItem["CHIET_KHAU_TIEN"]) / 3 > Common.Common.CheckNullNumber(drItem["THANH_TIEN"]))
                                             dCHIET_KHAU_TIEN = Common.Common.CheckNullNumber(drItem["CHIET_KHAU_TIEN"]);
                                         else
                                             IsAddTrangThaiDC = true;
                                         if ((drItem["SLOAI_DIEU_CHINHID"] == DBNull.Value || Common.Common.CheckNullNumber(drItem["DC_CHIET_KHAU"]) == 1))
                                         {
-                                            sbOutput.Append("<TLCKhau>" + (Math.Round(Ict.Common.Common.CheckNullNumber(drItem["CHIET_KHAU_PHAN_TRAM"]), 4) * iSignOnItem) + "</TLCKhau>");
+                                            sbOutput.Append("<TLCKhau>" + (Math.Round(Common.Common.CheckNullNumber(drItem["CHIET_KHAU_PHAN_TRAM"]), 4) * iSignOnItem) + "</TLCKhau>");
                                             sbOutput.Append("<STCKhau>" + (Math.Round(Common.Common.CheckNullNumber(drItem["CHIET_KHAU_TIEN"]), 6) * iSignOnItem) + "</STCKhau>");
                                         }
                                         else
                                         {
-                                            sbOutput.Append("<TLCKhau>" + Math.Round(Ict.Common.Common.CheckNullNumber(drItem["CHIET_KHAU_PHAN_TRAM"]), 4) + "</TLCKhau>");
+                                            sbOutput.Append("<TLCKhau>" + Math.Round(Common.Common.CheckNullNumber(drItem["CHIET_KHAU_PHAN_TRAM"]), 4) + "</TLCKhau>");
                                             sbOutput.Append("<STCKhau>" + Math.Round(Common.Common.CheckNullNumber(drItem["CHIET_KHAU_TIEN"]), 6) + "</STCKhau>");
                                         }
                                        
@@ -651,9 +651,9 @@ namespace HoaDonBangKeToXML
                                 if (strTChat_Item != "4")
                                 {
                                     if ((drItem["SLOAI_DIEU_CHINHID"] == DBNull.Value || Common.Common.CheckNullNumber(drItem["DC_THANH_TIEN"]) == 1))
-                                        sbOutput.Append("<ThTien>" + (Math.Round(Math.Abs(Ict.Common.Common.CheckNullNumber(drItem["THANH_TIEN"])) * iSignOnItem, 6)) + "</ThTien>");
+                                        sbOutput.Append("<ThTien>" + (Math.Round(Math.Abs(Common.Common.CheckNullNumber(drItem["THANH_TIEN"])) * iSignOnItem, 6)) + "</ThTien>");
                                     else
-                                        sbOutput.Append("<ThTien>" + Math.Round(Math.Abs(Ict.Common.Common.CheckNullNumber(drItem["THANH_TIEN"])), 6) + "</ThTien>");
+                                        sbOutput.Append("<ThTien>" + Math.Round(Math.Abs(Common.Common.CheckNullNumber(drItem["THANH_TIEN"])), 6) + "</ThTien>");
 
                                     if ((ma_loai_hoa_don_dieu_chinh == "01" || ma_loai_hoa_don_dieu_chinh == "03" || ma_loai_hoa_don_dieu_chinh == "11"))
                                     {
@@ -667,7 +667,7 @@ namespace HoaDonBangKeToXML
                                         // digits beyond two are kept as printed.
                                         string VAT_CAL = "KHAC";
                                         decimal decVAt = Common.Common.CheckNullNumberD(drItem["VAT"]);
-                                        int igt30 = Ict.HDDT.BusinessFacade.Common.CheckNullInt(drItem["IS_GIAM_TRU_30"]);
+                                        int igt30 = Common.Common.CheckNullInt(drItem["IS_GIAM_TRU_30"]);
                                         if (decVAt >= 0)
                                         {
                                             VAT_CAL = decVAt + "%";
@@ -675,7 +675,7 @@ namespace HoaDonBangKeToXML
                                             {
                                                 decimal dvat30 = (Convert.ToDecimal((100 - igt30) * decVAt) / 100);
                                                 if (dvat30 == 8)
-                                                    VAT_CAL = Ict.HDDT.BusinessFacade.Common.CheckNullInt(dvat30) + "%";
+                                                    VAT_CAL = Common.Common.CheckNullInt(dvat30) + "%";
                                                 else
                                                 {
                                                     int vt = dvat30.ToString().IndexOf(".");
@@ -732,7 +732,7 @@ namespace HoaDonBangKeToXML
                                     }
                                 }
                                 string stringTTin = "";
-                                int IsDieuChinh = Ict.Common.Common.CheckNullInt(drItem["IS_DIEU_CHINH"]);
+                                int IsDieuChinh = Common.Common.CheckNullInt(drItem["IS_DIEU_CHINH"]);
                                 // In status 9, every line other than TChat 4 gets TCDChinh 2. In
                                 // status 5 it is set per line: IS_DIEU_CHINH -1 gives 2, 1 gives
                                 // 1, and 0 gives none.
@@ -820,7 +820,7 @@ namespace HoaDonBangKeToXML
                                         iSignOnItem = Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]);
                                     if (Common.Common.CheckNullInt(drVat[i]["TINH_CHAT"]) == 3)
                                         iSignOnItem = -1;
-                                    dVatTmp += Ict.Common.Common.CheckNullNumberD(drVat[i]["THANH_TIEN"])*iSignOnItem;
+                                    dVatTmp += Common.Common.CheckNullNumberD(drVat[i]["THANH_TIEN"])*iSignOnItem;
 
 
                                 }
@@ -841,7 +841,7 @@ namespace HoaDonBangKeToXML
                                         iSignOnItem = Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]);
                                     if (Common.Common.CheckNullInt(drVat[i]["TINH_CHAT"]) == 3)
                                         iSignOnItem = -1;
-                                    dVatTmp += Ict.Common.Common.CheckNullNumberD(drVat[i]["THANH_TIEN"]) * iSignOnItem;
+                                    dVatTmp += Common.Common.CheckNullNumberD(drVat[i]["THANH_TIEN"]) * iSignOnItem;
                                 }
                                 sbOutput.Append("<LTSuat><TSuat>KCT</TSuat>");
                                 sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dVatTmp) : dVatTmp) * iSignOn, 6)) + "</ThTien>");
@@ -865,7 +865,7 @@ namespace HoaDonBangKeToXML
                                             iSignOnItem = Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]);
                                         if (Common.Common.CheckNullInt(drVat[i]["TINH_CHAT"]) == 3)
                                             iSignOnItem = -1;
-                                        dVatTmp += Ict.Common.Common.CheckNullNumberD(drVat[i]["THANH_TIEN"]) * iSignOnItem;
+                                        dVatTmp += Common.Common.CheckNullNumberD(drVat[i]["THANH_TIEN"]) * iSignOnItem;
 
 
                                     }
@@ -913,9 +913,9 @@ namespace HoaDonBangKeToXML
                                                 iSignOnItem = -1;
 
                                             if (IsTongTienVat)
-                                                dTienVAT5 += Ict.Common.Common.CheckNullNumberD(drVat[i]["VAT_TIEN"]) * iSignOnItem;
+                                                dTienVAT5 += Common.Common.CheckNullNumberD(drVat[i]["VAT_TIEN"]) * iSignOnItem;
                                             if (IsTongTienHang)
-                                                dTienHang5 += Ict.Common.Common.CheckNullNumberD(drVat[i]["THANH_TIEN"]) * iSignOnItem;
+                                                dTienHang5 += Common.Common.CheckNullNumberD(drVat[i]["THANH_TIEN"]) * iSignOnItem;
                                         }
                                     }
                                     dVatTmp = dTienVAT5;
@@ -949,9 +949,9 @@ namespace HoaDonBangKeToXML
                                                 iSignOnItem = -1;
 
                                             if (IsTongTienVat)
-                                                dTienVAT10 += Ict.Common.Common.CheckNullNumberD(drVat[i]["VAT_TIEN"]) * iSignOnItem;
+                                                dTienVAT10 += Common.Common.CheckNullNumberD(drVat[i]["VAT_TIEN"]) * iSignOnItem;
                                             if (IsTongTienHang)
-                                                dTienHang10 += Ict.Common.Common.CheckNullNumberD(drVat[i]["THANH_TIEN"]) * iSignOnItem;
+                                                dTienHang10 += Common.Common.CheckNullNumberD(drVat[i]["THANH_TIEN"]) * iSignOnItem;
                                         }
                                     }
                                     dVatTmp = dTienVAT10;
@@ -974,7 +974,7 @@ namespace HoaDonBangKeToXML
                                         string VAT_GROUP = "";
                                         DataRow[] drsVatReal = dtThue.Select("VAT=" + decVat.ToString() + " AND IS_XML=1");
                                         if (drsVatReal.Length > 0)
-                                            VAT_GROUP = Ict.Common.Common.CheckNullInt(decVat).ToString();
+                                            VAT_GROUP = Common.Common.CheckNullInt(decVat).ToString();
                                         else
                                         {
                                             int vt = decVat.ToString().IndexOf(".");
@@ -1036,9 +1036,9 @@ namespace HoaDonBangKeToXML
                                                     iSignOnItem = -1;
 
                                                 if (IsTongTienVat)
-                                                    dTienVAT5 += Ict.Common.Common.CheckNullNumberD(drVat[i]["VAT_TIEN"]) * iSignOnItem;
+                                                    dTienVAT5 += Common.Common.CheckNullNumberD(drVat[i]["VAT_TIEN"]) * iSignOnItem;
                                                 if (IsTongTienHang)
-                                                    dTienHang5 += Ict.Common.Common.CheckNullNumberD(drVat[i]["THANH_TIEN"]) * iSignOnItem;
+                                                    dTienHang5 += Common.Common.CheckNullNumberD(drVat[i]["THANH_TIEN"]) * iSignOnItem;
                                             }
                                         }
                                         dVatTmp = dTienVAT5;
@@ -1066,8 +1066,8 @@ namespace HoaDonBangKeToXML
                                                 if (Common.Common.CheckNullInt(drVat5NotGt30[i]["TINH_CHAT"]) == 3)
                                                     iSignOnItem = -1;
 
-                                                dVatTmp += Ict.Common.Common.CheckNullNumberD(drVat5NotGt30[i]["VAT_TIEN"]) * iSignOnItem;
-                                                dThanh_Tien += Ict.Common.Common.CheckNullNumberD(drVat5NotGt30[i]["THANH_TIEN"]) * iSignOnItem;
+                                                dVatTmp += Common.Common.CheckNullNumberD(drVat5NotGt30[i]["VAT_TIEN"]) * iSignOnItem;
+                                                dThanh_Tien += Common.Common.CheckNullNumberD(drVat5NotGt30[i]["THANH_TIEN"]) * iSignOnItem;
                                             }
                                             sbOutput.Append("<LTSuat><TSuat>5%</TSuat>");
                                             sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dThanh_Tien) : dThanh_Tien) * iSignOn, 6)) + "</ThTien>");
@@ -1097,8 +1097,8 @@ namespace HoaDonBangKeToXML
                                             if (Common.Common.CheckNullInt(drVat[i]["TINH_CHAT"]) == 3)
                                                 iSignOnItem = -1;
 
-                                            dVatTmp += Ict.Common.Common.CheckNullNumberD(drVat[i]["VAT_TIEN"]) * iSignOnItem;
-                                            dThanh_Tien += Ict.Common.Common.CheckNullNumberD(drVat[i]["THANH_TIEN"]) * iSignOnItem;
+                                            dVatTmp += Common.Common.CheckNullNumberD(drVat[i]["VAT_TIEN"]) * iSignOnItem;
+                                            dThanh_Tien += Common.Common.CheckNullNumberD(drVat[i]["THANH_TIEN"]) * iSignOnItem;
                                         }
                                         sbOutput.Append("<LTSuat><TSuat>10%</TSuat>");
                                         sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dThanh_Tien) : dThanh_Tien) * iSignOn, 6)) + "</ThTien>");
@@ -1123,8 +1123,8 @@ namespace HoaDonBangKeToXML
                                                 if (Common.Common.CheckNullInt(drVat5NotGt30[i]["TINH_CHAT"]) == 3)
                                                     iSignOnItem = -1;
 
-                                                dVatTmp += Ict.Common.Common.CheckNullNumberD(drVat5NotGt30[i]["VAT_TIEN"]) * iSignOnItem;
-                                                dThanh_Tien += Ict.Common.Common.CheckNullNumberD(drVat5NotGt30[i]["THANH_TIEN"]) * iSignOnItem;
+                                                dVatTmp += Common.Common.CheckNullNumberD(drVat5NotGt30[i]["VAT_TIEN"]) * iSignOnItem;
+                                                dThanh_Tien += Common.Common.CheckNullNumberD(drVat5NotGt30[i]["THANH_TIEN"]) * iSignOnItem;
                                             }
                                             sbOutput.Append("<LTSuat><TSuat>10%</TSuat>");
                                             sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dThanh_Tien) : dThanh_Tien) * iSignOn, 6)) + "</ThTien>");
@@ -1134,7 +1134,7 @@ namespace HoaDonBangKeToXML
                                     }
                                 }
                                 // vat 30
-                                int iGT30 = Ict.Common.Common.CheckNullInt(drVat30[0]["IS_GIAM_TRU_30"]);
+                                int iGT30 = Common.Common.CheckNullInt(drVat30[0]["IS_GIAM_TRU_30"]);
                                 // iGT30 is taken from the first reduced line only. The groups
                                 // below match lines by that exact value, so reduced lines with
                                 // another percentage are not counted in them. When every line is
@@ -1146,11 +1146,11 @@ namespace HoaDonBangKeToXML
                                 // gives 3.5, uses the 5% totals and is labelled "KHAC:03.50%".
                                 if (drVat30.Length == dsItem.Tables[0].Rows.Count)
                                 {
-                                    int vat30 = Ict.Common.Common.CheckNullInt(drVat30[0]["VAT"]);
+                                    int vat30 = Common.Common.CheckNullInt(drVat30[0]["VAT"]);
                                     string dv30 = "";
                                     decimal dvat30 =  (Convert.ToDecimal((100 -iGT30) * vat30 )/ 100);
                                     if (dvat30 == 8)
-                                        dv30 = Ict.HDDT.BusinessFacade.Common.CheckNullInt(dvat30).ToString();
+                                        dv30 = Common.Common.CheckNullInt(dvat30).ToString();
                                     else
                                     {
                                         int vt = dvat30.ToString().IndexOf(".");
@@ -1208,9 +1208,9 @@ namespace HoaDonBangKeToXML
                                                 iSignOnItem = -1;
 
                                             if (IsTongTienVat)
-                                                dTienVAT += Ict.Common.Common.CheckNullNumberD(drVatGT[i]["VAT_TIEN"]) * iSignOnItem;
+                                                dTienVAT += Common.Common.CheckNullNumberD(drVatGT[i]["VAT_TIEN"]) * iSignOnItem;
                                             if (IsTongTienHang)
-                                                dTienHang += Ict.Common.Common.CheckNullNumberD(drVatGT[i]["THANH_TIEN"]) * iSignOnItem;
+                                                dTienHang += Common.Common.CheckNullNumberD(drVatGT[i]["THANH_TIEN"]) * iSignOnItem;
                                         }
                                     }
                                     sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dTienHang) : dTienHang) * iSignOn, 6)) + "</ThTien>");
@@ -1260,9 +1260,9 @@ namespace HoaDonBangKeToXML
                                                         iSignOnItem = -1;
 
                                                     if (IsTongTienVat)
-                                                        dTienVAT += Ict.Common.Common.CheckNullNumberD(drVatGT[kk]["VAT_TIEN"]) * iSignOnItem;
+                                                        dTienVAT += Common.Common.CheckNullNumberD(drVatGT[kk]["VAT_TIEN"]) * iSignOnItem;
                                                     if (IsTongTienHang)
-                                                        amount30 += Ict.Common.Common.CheckNullNumberD(drVatGT[kk]["THANH_TIEN"]) * iSignOnItem;
+                                                        amount30 += Common.Common.CheckNullNumberD(drVatGT[kk]["THANH_TIEN"]) * iSignOnItem;
                                                 }
                                             }
                                             // When there is a single distinct rate and no
@@ -1276,7 +1276,7 @@ namespace HoaDonBangKeToXML
                                             // 700 / 100 = 7, which is labelled "KHAC:07.00%".
                                             decimal decVatFinal = (Convert.ToDecimal((100 -iGT30) * iVat )/ 100);
                                             if (decVatFinal == 8)
-                                                dv30 = Ict.HDDT.BusinessFacade.Common.CheckNullInt(decVatFinal).ToString();
+                                                dv30 = Common.Common.CheckNullInt(decVatFinal).ToString();
                                             else
                                             {
                                                 int vt = decVatFinal.ToString().IndexOf(".");
@@ -1311,7 +1311,7 @@ namespace HoaDonBangKeToXML
 
                         //  END THONG TIN TONG TIEN
 
-                        double dTongTienHang = Ict.Common.Common.CheckNullNumber(dr["TONG_TIEN_HANG"]);
+                        double dTongTienHang = Common.Common.CheckNullNumber(dr["TONG_TIEN_HANG"]);
                         // Total tax is TONG_TIEN_THUE when that column exists and is non-zero.
                         // Otherwise it is TONG_VAT + TONG_VAT5, for example 100,000 + 25,000 gives
                         // 125000.
@@ -1332,7 +1332,7 @@ namespace HoaDonBangKeToXML
                     else
                     if (ma_loai_hoa_don_dieu_chinh == "02" || ma_loai_hoa_don_dieu_chinh == "04")
                     {
-                        strNote_Master_Info = "<TTin><TTruong>Tổng tiền hàng</TTruong><KDLieu>numeric</KDLieu><DLieu>" + Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(Ict.Common.Common.CheckNullNumber(dr["TONG_TIEN_HANG"])) : Common.Common.CheckNullNumber(dr["TONG_TIEN_HANG"])) * iSignOn, 6) + "</DLieu></TTin>";
+                        strNote_Master_Info = "<TTin><TTruong>Tổng tiền hàng</TTruong><KDLieu>numeric</KDLieu><DLieu>" + Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(Common.Common.CheckNullNumber(dr["TONG_TIEN_HANG"])) : Common.Common.CheckNullNumber(dr["TONG_TIEN_HANG"])) * iSignOn, 6) + "</DLieu></TTin>";
                     }
                     
 
@@ -1357,7 +1357,7 @@ namespace HoaDonBangKeToXML
                     // non-zero value in status 5.
                     if (Common.Common.CheckNullNumber(dr["TONG_CHIET_KHAU"]) > 0 || (TrangThaiDieuChinh == 5 && Common.Common.CheckNullNumber(dr["TONG_CHIET_KHAU"]) != 0))
                         sbOutput.Append("<TTCKTMai>" + Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(Common.Common.CheckNullNumber(dr["TONG_CHIET_KHAU"])) : Common.Common.CheckNullNumber(dr["TONG_CHIET_KHAU"])) * iSignOn, 6) + "</TTCKTMai>");
-                    sbOutput.Append("<TgTTTBSo>" + Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(Ict.Common.Common.CheckNullNumber(dr["TONG_THANH_TOAN"])) : Common.Common.CheckNullNumber(dr["TONG_THANH_TOAN"])) * iSignOn, 6) + "</TgTTTBSo>");
+                    sbOutput.Append("<TgTTTBSo>" + Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(Common.Common.CheckNullNumber(dr["TONG_THANH_TOAN"])) : Common.Common.CheckNullNumber(dr["TONG_THANH_TOAN"])) * iSignOn, 6) + "</TgTTTBSo>");
                     sbOutput.Append("<TgTTTBChu>" + dr["TONG_THANH_TOAN_BANG_CHU"].ToString() + "</TgTTTBChu>");
 
                     strNote_Master_Info += CreateNoteExtension_TT68_HoaDon(4, ma_loai_hoa_don_dieu_chinh, TrangThaiDieuChinh.ToString(), dr, dtConfigTable, dsExtendMaster, false);
@@ -1419,7 +1419,7 @@ namespace HoaDonBangKeToXML
                 string stringXML = sbOutput.ToString();
 
                 // Invalid characters are removed before the parse below.
-                Ict.Common.Common.RemoveAll_InvalidChar(ref stringXML);
+                Common.Common.RemoveAll_InvalidChar(ref stringXML);
 
                 //doc xml 
                 XmlDocument xml = new XmlDocument();

@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using System.Xml.Serialization;
+using Ict.HDDT.DA;
 
 namespace HoaDonBangKeToXML
 {
