@@ -49,7 +49,6 @@ namespace PEmail
         {
             try
             {
-                string AppStart = StartupPathConfig;
                 string sPath = StartupPathConfig;
                 if (!Directory.Exists(sPath))
                 {
@@ -72,10 +71,10 @@ namespace PEmail
                 string sUserID = DefaultIfNullOrEmpty(setDoc.SelectSingleNode("Root/Login/UserID").InnerText, "sa");
                 eSecurity oSecurity = new eSecurity();
                 string PASS_DATABASE = oSecurity.Decrypt_TripleDES(setDoc.SelectSingleNode("Root/Login/txtDatabasePassword").InnerText, "<TRIPLEDES_KEY>");
-                string strConnection1 = "server=" + DatabaseIP + ";User ID=" + sUserID + ";database=" + DatabaseName + ";Pwd=" + PASS_DATABASE;
+                string strConnection = "server=" + DatabaseIP + ";User ID=" + sUserID + ";database=" + DatabaseName + ";Pwd=" + PASS_DATABASE;
                 
                 string loi = "";
-                bool bool_retVal = Dao.Get_Connect(strConnection1, ref loi);
+                bool bool_retVal = Dao.Get_Connect(strConnection, ref loi);
                 if (bool_retVal == false)
                 {
                     Common.GhiLog("LoadApp", loi);
@@ -192,7 +191,7 @@ namespace PEmail
                 }
 
                 DataRow rCauHinh = tbl.Rows[0];
-                eIsSuDungEmail = rCauHinh["IS_SU_DUNG"].ToString().Equals("1") ? true : false;
+                eIsSuDungEmail = rCauHinh["IS_SU_DUNG"].ToString().Equals("1");
                 if (eIsSuDungEmail == false)
                 {
                     Common.GhiLog("LoadEmailConfig", "Hệ thống hiện đang cấu hình IS_SU_DUNG = 0");
@@ -221,7 +220,7 @@ namespace PEmail
                 }
 
                 ePassword = rCauHinh["PASSWORD"].ToString();
-                eSSL = rCauHinh["ENABLE_SSL"].ToString() == "1" ? true : false;
+                eSSL = rCauHinh["ENABLE_SSL"].ToString() == "1";
 
                 eTemplate = rCauHinh["EMAIL_TEMPLATE_DATA"].ToString();
                 eTemplateFile = rCauHinh["EMAIL_TEMPLATE_FILE"].ToString();
@@ -248,7 +247,7 @@ namespace PEmail
                 if (tbl.Rows.Count > 0)
                 {
                     urlWebPost = tbl.Rows[0]["URL_WEB_POST"].ToString();
-                    IsPost = tbl.Rows[0]["IS_SU_DUNG_POST"].ToString().Equals("1") ? true : false;
+                    IsPost = tbl.Rows[0]["IS_SU_DUNG_POST"].ToString().Equals("1");
                 }
                 return true;
             }
@@ -314,7 +313,7 @@ namespace PEmail
                     StringBuilder sbBody = new StringBuilder(eTemplate);
                     if (System.IO.Path.GetExtension(eTemplateFile).Equals(".html"))
                     {
-                        CultureInfo vietnamCulture = new CultureInfo("en-US");
+                        CultureInfo enUsCulture = new CultureInfo("en-US");
                         foreach (DataColumn col in dr.Table.Columns)
                         {
                             string _Value = string.Empty;
@@ -322,7 +321,7 @@ namespace PEmail
                             {
                                 if (col.DataType == typeof(System.DateTime))
                                 {
-                                    _Value = ((System.DateTime)dr[col.ColumnName]).ToString("dd/MM/yyyy", vietnamCulture);
+                                    _Value = ((System.DateTime)dr[col.ColumnName]).ToString("dd/MM/yyyy", enUsCulture);
                                 }
                                 else if (col.DataType == typeof(System.Decimal))
                                 {
@@ -381,17 +380,17 @@ namespace PEmail
                     // add recipients
                     char[] charSeperators = new char[] { ',', ';' };
                     string[] strToAddress = dr["EMAIL_TO"].ToString().Trim().Split(charSeperators);
-                    foreach (string temp in strToAddress)
+                    foreach (string address in strToAddress)
                     {
-                        if (temp.Trim().Length == 0) continue;
+                        if (address.Trim().Length == 0) continue;
                         try
                         {
-                            MailAddress toAddress = new MailAddress(temp.Trim());
+                            MailAddress toAddress = new MailAddress(address.Trim());
                         }
                         catch
                         { continue; }
 
-                        email.To.Add(temp.Trim());
+                        email.To.Add(address.Trim());
                     }
 
                     if (email.To.Count == 0)
@@ -403,11 +402,11 @@ namespace PEmail
                     if (!string.IsNullOrEmpty(Bcc_email))
                     {
                         string[] BccEmail = Bcc_email.Trim().Split(charSeperators);
-                        foreach (string temp in BccEmail)
+                        foreach (string address in BccEmail)
                         {
-                            if (!string.IsNullOrEmpty(temp))
+                            if (!string.IsNullOrEmpty(address))
                             {
-                                email.Bcc.Add(temp);
+                                email.Bcc.Add(address);
                             }
                         }
                     }
@@ -500,7 +499,7 @@ namespace PEmail
                     StringBuilder sbBody = new StringBuilder(eTemplate);
                     if (System.IO.Path.GetExtension(eTemplateFile).Equals(".html"))
                     {
-                        CultureInfo vietnamCulture = new CultureInfo("en-US");
+                        CultureInfo enUsCulture = new CultureInfo("en-US");
                         foreach (DataColumn col in dr.Table.Columns)
                         {
                             string _Value = string.Empty;
@@ -508,7 +507,7 @@ namespace PEmail
                             {
                                 if (col.DataType == typeof(System.DateTime))
                                 {
-                                    _Value = ((System.DateTime)dr[col.ColumnName]).ToString("dd/MM/yyyy", vietnamCulture);
+                                    _Value = ((System.DateTime)dr[col.ColumnName]).ToString("dd/MM/yyyy", enUsCulture);
                                 }
                                 else if (col.DataType == typeof(System.Decimal))
                                 {
@@ -560,17 +559,17 @@ namespace PEmail
                     // add recipients
                     char[] charSeperators = new char[] { ',', ';' };
                     string[] strToAddress = dr["EMAIL_TO"].ToString().Trim().Split(charSeperators);
-                    foreach (string temp in strToAddress)
+                    foreach (string address in strToAddress)
                     {
-                        if (temp.Trim().Length == 0) continue;
+                        if (address.Trim().Length == 0) continue;
                         try
                         {
-                            MailAddress toAddress = new MailAddress(temp.Trim());
+                            MailAddress toAddress = new MailAddress(address.Trim());
                         }
                         catch
                         { continue; }
 
-                        email.To.Add(temp.Trim());
+                        email.To.Add(address.Trim());
                     }
 
                     if (email.To.Count == 0)
@@ -582,11 +581,11 @@ namespace PEmail
                     if (!string.IsNullOrEmpty(Bcc_email))
                     {
                         string[] BccEmail = Bcc_email.Trim().Split(charSeperators);
-                        foreach (string temp in BccEmail)
+                        foreach (string address in BccEmail)
                         {
-                            if (!string.IsNullOrEmpty(temp))
+                            if (!string.IsNullOrEmpty(address))
                             {
-                                email.Bcc.Add(temp);
+                                email.Bcc.Add(address);
                             }
                         }
                     }
@@ -642,17 +641,17 @@ namespace PEmail
                 // add recipients
                 char[] charSeperators = new char[] { ',', ';' };
                 string[] strToAddress = MailTo.Trim().Split(charSeperators);
-                foreach (string temp in strToAddress)
+                foreach (string address in strToAddress)
                 {
-                    if (temp.Trim().Length == 0) continue;
+                    if (address.Trim().Length == 0) continue;
                     try
                     {
-                        MailAddress toAddress = new MailAddress(temp.Trim());
+                        MailAddress toAddress = new MailAddress(address.Trim());
                     }
                     catch
                     { continue; }
 
-                    email.To.Add(temp.Trim());
+                    email.To.Add(address.Trim());
                 }
 
                 if (email.To.Count == 0)
@@ -664,11 +663,11 @@ namespace PEmail
                 if (!string.IsNullOrEmpty(MailBcc))
                 {
                     string[] BccEmail = MailBcc.Trim().Split(charSeperators);
-                    foreach (string temp in BccEmail)
+                    foreach (string address in BccEmail)
                     {
-                        if (!string.IsNullOrEmpty(temp))
+                        if (!string.IsNullOrEmpty(address))
                         {
-                            email.Bcc.Add(temp);
+                            email.Bcc.Add(address);
                         }
                     }
                 }
@@ -741,7 +740,7 @@ namespace PEmail
                     StringBuilder sbBody = new StringBuilder(eTemplate);
                     if (System.IO.Path.GetExtension(eTemplateFile).Equals(".html"))
                     {
-                        CultureInfo vietnamCulture = new CultureInfo("en-US");
+                        CultureInfo enUsCulture = new CultureInfo("en-US");
                         foreach (DataColumn col in dr.Table.Columns)
                         {
                             string _Value = string.Empty;
@@ -749,7 +748,7 @@ namespace PEmail
                             {
                                 if (col.DataType == typeof(System.DateTime))
                                 {
-                                    _Value = ((System.DateTime)dr[col.ColumnName]).ToString("dd/MM/yyyy", vietnamCulture);
+                                    _Value = ((System.DateTime)dr[col.ColumnName]).ToString("dd/MM/yyyy", enUsCulture);
                                 }
                                 else if (col.DataType == typeof(System.Decimal))
                                 {
@@ -808,17 +807,17 @@ namespace PEmail
                     // add recipients
                     char[] charSeperators = new char[] { ',', ';' };
                     string[] strToAddress = dr["EMAIL_TO"].ToString().Trim().Split(charSeperators);
-                    foreach (string temp in strToAddress)
+                    foreach (string address in strToAddress)
                     {
-                        if (temp.Trim().Length == 0) continue;
+                        if (address.Trim().Length == 0) continue;
                         try
                         {
-                            MailAddress toAddress = new MailAddress(temp.Trim());
+                            MailAddress toAddress = new MailAddress(address.Trim());
                         }
                         catch
                         { continue; }
 
-                        email.To.Add(temp.Trim());
+                        email.To.Add(address.Trim());
                     }
 
                     if (email.To.Count == 0)
@@ -830,11 +829,11 @@ namespace PEmail
                     if (!string.IsNullOrEmpty(Bcc_email))
                     {
                         string[] BccEmail = Bcc_email.Trim().Split(charSeperators);
-                        foreach (string temp in BccEmail)
+                        foreach (string address in BccEmail)
                         {
-                            if (!string.IsNullOrEmpty(temp))
+                            if (!string.IsNullOrEmpty(address))
                             {
-                                email.Bcc.Add(temp);
+                                email.Bcc.Add(address);
                             }
                         }
                     }
@@ -884,11 +883,11 @@ namespace PEmail
         {
             try
             {
-                string _t = d.ToString("###,###,###,##0.0##", CultureInfo.InvariantCulture);
-                _t = _t.Replace(",", "*");
-                _t = _t.Replace(".", ",");
-                _t = _t.Replace("*", ".");
-                return _t;
+                string kq = d.ToString("###,###,###,##0.0##", CultureInfo.InvariantCulture);
+                kq = kq.Replace(",", "*");
+                kq = kq.Replace(".", ",");
+                kq = kq.Replace("*", ".");
+                return kq;
             }
             catch (Exception ex)
             {

@@ -11,7 +11,7 @@ namespace PEmail
         public static string Encrypt(string source)
         {
             HashAlgorithm hashMD5 = new MD5CryptoServiceProvider();
-            byte[] hashBytes = Encoding.UTF8.GetBytes(source);
+            byte[] plainBytes = Encoding.UTF8.GetBytes(source);
             byte[] keyByte;
 
             keyByte = hashMD5.ComputeHash(Encoding.UTF8.GetBytes(MisteryKey));
@@ -23,14 +23,14 @@ namespace PEmail
             objDES.Padding = PaddingMode.PKCS7;
 
             ICryptoTransform Transforms = objDES.CreateEncryptor();
-            byte[] result = Transforms.TransformFinalBlock(hashBytes, 0, hashBytes.Length);
+            byte[] result = Transforms.TransformFinalBlock(plainBytes, 0, plainBytes.Length);
             objDES.Clear();
             return Convert.ToBase64String(result,0,result.Length);
         }
 
         public static string Decrypt(string source)
         {
-            byte[] hashBytes = Convert.FromBase64String(source);
+            byte[] cipherBytes = Convert.FromBase64String(source);
             byte[] keyByte;
 
             HashAlgorithm hashMD5 = new MD5CryptoServiceProvider();
@@ -43,9 +43,9 @@ namespace PEmail
             objDES.Padding = PaddingMode.PKCS7;
 
             ICryptoTransform Transforms = objDES.CreateDecryptor();
-            byte[] b = Transforms.TransformFinalBlock(hashBytes, 0, hashBytes.Length);
+            byte[] result = Transforms.TransformFinalBlock(cipherBytes, 0, cipherBytes.Length);
             objDES.Clear();
-            return Encoding.UTF8.GetString(b);
+            return Encoding.UTF8.GetString(result);
         }
     }
 }

@@ -9,7 +9,7 @@ namespace ESecurity
     {
         public string Decrypt_TripleDES(string source, string key)
         {
-            byte[] hashBytes = Convert.FromBase64String(source);
+            byte[] cipherBytes = Convert.FromBase64String(source);
             byte[] keyByte;
 
             HashAlgorithm hashMD5 = new MD5CryptoServiceProvider();
@@ -22,9 +22,9 @@ namespace ESecurity
             objDES.Padding = PaddingMode.PKCS7;
 
             ICryptoTransform Transforms = objDES.CreateDecryptor();
-            byte[] b = Transforms.TransformFinalBlock(hashBytes, 0, hashBytes.Length);
+            byte[] result = Transforms.TransformFinalBlock(cipherBytes, 0, cipherBytes.Length);
             objDES.Clear();
-            return Encoding.UTF8.GetString(b);
+            return Encoding.UTF8.GetString(result);
         }
     }
 }
