@@ -211,8 +211,7 @@ namespace EINVOICE.VALIDATION
                 if (errorCode > 0)
                 {
                     string code = ((int)errorCode).ToString().PadLeft(3, '0');
-                    ErrorMessage message = ReturnMessageError(code);
-                    return message;
+                    return ReturnMessageError(code);
                 }
             }
             // Null means every line item passed. An empty row collection also gives null.
@@ -328,11 +327,11 @@ namespace EINVOICE.VALIDATION
         #endregion
         public static ErrorMessage ReturnMessageError(string code)
         {
-            List<ErrorMessage> List = LoadXMLFileError();
+            List<ErrorMessage> listError = LoadXMLFileError();
 
             // The first catalogue entry with a matching code wins, so duplicate codes after the
             // first are never used.
-            var message = List.Where(x => x.CODE==code).FirstOrDefault();
+            var message = listError.Where(x => x.CODE==code).FirstOrDefault();
             if (message != null)
             {
                 return message;
@@ -788,11 +787,7 @@ namespace EINVOICE.VALIDATION
                 ERROR_HOADON errorCode = ValidatatePropertiesHangHoa(item);
                 if (errorCode > 0)
                 {
-                    string code = ((int)errorCode).ToString().PadLeft(3, '0');
-                    if (!String.IsNullOrEmpty(code))
-                    {
-                        return errorCode;
-                    }
+                    return errorCode;
                 }
             }
             return 0;
