@@ -80,7 +80,6 @@ namespace EVTARO.ValidXML
                     string output = string.Empty;
                     int Pos1 = strXml.IndexOf(TheTTKhacStart);
                     int Pos2 = strXml.IndexOf(TheTTKhacEnd);
-                    int len = strXml.Length;
                     // The length is (Pos2 - Pos1) + 9, so the slice runs from the opening tag
                     // through the whole closing tag. With Pos1 = 10 and Pos2 = 30 it takes 29
                     // characters, and both tags are then removed by Replace.
@@ -101,14 +100,12 @@ namespace EVTARO.ValidXML
                     strXml = strXml.Substring(Pos2 + TheTTKhacEnd.Length);
                     if (output.Length > 500)
                     {
-                        string strPosError = string.Empty;
                         // After the cut, the first tag left in the text is whatever follows
                         // </TTKhac>. Usually that is the parent's closing tag, and with '/'
                         // removed it names the element shown in the error.
                         int Pos1Error = strXml.IndexOf("<");
                         int Pos2Error = strXml.IndexOf(">");
-                        strPosError = strXml.Substring(Pos1Error, Pos2Error - Pos1Error + 1).Replace("/", "");
-                        strTheGocError = strPosError;
+                        strTheGocError = strXml.Substring(Pos1Error, Pos2Error - Pos1Error + 1).Replace("/", "");
                         // This is the number of characters over the limit. A 512-character value
                         // gives 12.
                         SLVuotQua = output.Length - 500;
@@ -240,7 +237,7 @@ namespace EVTARO.ValidXML
                     // slip.
                     if (!string.IsNullOrEmpty(strKyHieuHD) && strKyHieuHD.Length == 6)
                     {
-                        char chkKyHieu = Convert.ToChar(strKyHieuHD.Substring(3, 1));
+                        char chkKyHieu = strKyHieuHD[3];
                         if (chkKyHieu == 'N')
                         {
                             loaiTB = LoaiTB.PXKKNCNB;
@@ -429,9 +426,9 @@ namespace EVTARO.ValidXML
                 // on to the end is what brings them all up. The static fields keep only the last
                 // message.
                 readerSettings.ValidationEventHandler += new ValidationEventHandler(ValidationCallBack);
-                XmlReader reader2 = XmlReader.Create(new StringReader(refXML), readerSettings);
-                while (reader2.Read()) ;
-                reader2.Close();
+                XmlReader xmlReader = XmlReader.Create(new StringReader(refXML), readerSettings);
+                while (xmlReader.Read()) ;
+                xmlReader.Close();
             }
             catch (Exception ex)
             {
@@ -455,7 +452,6 @@ namespace EVTARO.ValidXML
                 if (type == XmlSeverityType.Error)
                 {
                     checkXML = false;
-                    GetError(args.Message);
                     strError = "ERROR:" + GetError(args.Message);
                 }
                 if (type == XmlSeverityType.Warning)
