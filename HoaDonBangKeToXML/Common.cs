@@ -156,7 +156,7 @@ namespace Common
         {
             List<SqlParameter> parameters = new List<SqlParameter>();
             parameters.Add(new SqlParameter("@MA_DV", maDv ?? ""));
-            parameters.Add(new SqlParameter("@IS_CHI_NHANH", (object)(isChiNhanh != 0 ? 1 : 0)));
+            parameters.Add(new SqlParameter("@IS_CHI_NHANH", isChiNhanh != 0 ? 1 : 0));
             if (!string.IsNullOrEmpty(maLoaiHoaDon))
                 parameters.Add(new SqlParameter("@MA_LOAI_HOA_DON", maLoaiHoaDon));
             if (isSuDungTran == 0)

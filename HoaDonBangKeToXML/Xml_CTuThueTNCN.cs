@@ -7,6 +7,7 @@ using System.Threading;
 using System.Xml;
 using System.Xml.Serialization;
 using Ict.HDDT.DA;
+using static HoaDonBangKeToXML.TRANG_THAI_DIEU_CHINH_HOA_DON;
 
 namespace HoaDonBangKeToXML
 {
@@ -52,13 +53,9 @@ namespace HoaDonBangKeToXML
 
             System.Data.DataSet dstTonghop = null;
             System.Data.DataSet dst = null;
-            System.Data.DataSet dstThue = null;
             System.Data.DataSet dstDonVi = null;
-            System.Data.DataSet dstDvi = null;
-            System.Data.DataSet dstTT33_Hang = null;
             System.Data.DataSet dstTT32Khac = null;
 
-            string MappingDVT_CTM = string.Empty;
             try
             {
                 // Open the connection only when running outside a caller's transaction; with
@@ -95,8 +92,6 @@ namespace HoaDonBangKeToXML
                 // result with error set.
                 System.Data.DataRow dr = dstTonghop.Tables[0].Rows[0];
 
-                double isBangKe = Common.CheckNullNumber(dstTonghop.Tables[0].Rows[0]["THONG_BAO_BANG_KE"]);
-
                 sql = String.Format("SELECT h.*, s.TEN_DVT As TEN_DVT2 FROM DHOADON_HANG h LEFT JOIN SDVT s ON h.MA_DVT=s.MA_DVT WHERE DHOADONID={0}", dHoadonId);
                 if (isSuDungTran == 0)
                     dst = SqlHelper.ExecuteDataset(connection, CommandType.Text, sql);
@@ -128,10 +123,6 @@ namespace HoaDonBangKeToXML
                 }
                 #endregion
 
-                String sHinhThucTT = dstTonghop.Tables[0].Rows[0]["TEN_HINHTHUCTT"].ToString();
-                if (string.IsNullOrEmpty(sHinhThucTT))
-                    sHinhThucTT = dstTonghop.Tables[0].Rows[0]["HINH_THUC_TT"].ToString();
-
                 //lay khuyen nghi 32
                 sql = String.Format("SELECT * FROM DHOADON_HANG_EXTENSION WHERE DHOADONID = {0}", dHoadonId);
                 if (isSuDungTran == 0)
@@ -146,7 +137,6 @@ namespace HoaDonBangKeToXML
                 bool isThemStt = true, isThemHangHoa = true;
                 Common.GetTableConfigXML_32KhuyenNghi(connection, dr["BEN_BAN_MA_DV"].ToString(), ref tableConfig_32KhuyenNghi, ref tableConfig_32KhuyenNghiHang, ref isThemStt, ref isThemHangHoa, sTransaction, isSuDungTran, isChiNhanh);
 
-                String idHoaDon = dr["MA_LOAI_HOA_DON"].ToString();
                 StringBuilder xmlData = new StringBuilder("");
                 xmlData.Append("<?xml version='1.0' encoding='utf-8'?>");
 
@@ -170,7 +160,7 @@ namespace HoaDonBangKeToXML
                 String ttin = "";
                 // Only adjustment states 3 and 5 produce the related-document block; TCCTu is "1"
                 // for state 3 and "2" for state 5.
-                if (trangthaidieuchinh == 3 || trangthaidieuchinh == 5)
+                if (trangthaidieuchinh == (int)HOA_DON_THAY_THE || trangthaidieuchinh == (int)HOA_DON_DIEU_CHINH)
                 {
                     // Defaults to 3 and becomes 1 only when the original record exists and its
                     // IS_TT68 is 3; with no original id it stays 3.
@@ -187,7 +177,7 @@ namespace HoaDonBangKeToXML
                     }
 
                     xmlData.Append("<TTHDLQuan>");
-                    xmlData.Append("<TCCTu>" + (trangthaidieuchinh == 3 ? "1" : "2") + "</TCCTu>");
+                    xmlData.Append("<TCCTu>" + (trangthaidieuchinh == (int)HOA_DON_THAY_THE ? "1" : "2") + "</TCCTu>");
                     xmlData.Append("<LCTCLQuan>" + isTT68.ToString() + "</LCTCLQuan>");//lay bien hdgoc.ttu68
                     xmlData.Append("<KHMSCTCLQuan>" + dr["MAU_SO_GOC"].ToString() + "</KHMSCTCLQuan>");
                     xmlData.Append("<KHCTCLQuan>" + dr["KY_HIEU_GOC"].ToString() + "</KHCTCLQuan>");
@@ -222,7 +212,7 @@ namespace HoaDonBangKeToXML
                 xmlData.Append("<TCTTNhap>");
                 xmlData.Append("<Ten>" + Common.ConvertXMLData(dr["BEN_BAN_TEN_DV"].ToString().Trim()) + "</Ten>");
                 xmlData.Append("<MST>" + dr["BEN_BAN_MA_DV"].ToString().Trim() + "</MST>");
-                xmlData.Append("<DChi>" + Common.ConvertXMLData(dr["BEN_BAN_DIA_CHI"].ToString().Trim().Trim()) + "</DChi>");
+                xmlData.Append("<DChi>" + Common.ConvertXMLData(dr["BEN_BAN_DIA_CHI"].ToString().Trim()) + "</DChi>");
                 xmlData.Append("<SDThoai>" + Common.ConvertXMLData(dr["BEN_BAN_DIEN_THOAI"].ToString().Trim()) + "</SDThoai>");
 
                 if (!String.IsNullOrEmpty(ttin))
@@ -336,9 +326,8 @@ namespace HoaDonBangKeToXML
             System.Data.DataSet dstTonghop = null;
             System.Data.DataSet dst = null;
             System.Data.DataSet dstDonVi = null;
-            System.Data.DataSet dstDvi = null;
+            System.Data.DataSet dstTT32Khac = null;
 
-            string MappingDVT_CTM = string.Empty;
             try
             {
                 if (isSuDungTran == 0)
@@ -373,8 +362,6 @@ namespace HoaDonBangKeToXML
                 // result with error set.
                 System.Data.DataRow dr = dstTonghop.Tables[0].Rows[0];
 
-                double isBangKe = Common.CheckNullNumber(dstTonghop.Tables[0].Rows[0]["THONG_BAO_BANG_KE"]);
-
                 sql = String.Format("SELECT h.*, s.TEN_DVT As TEN_DVT2 FROM DHOADON_HANG h LEFT JOIN SDVT s ON h.MA_DVT=s.MA_DVT WHERE DHOADONID={0}", dHoadonId);
                 if (isSuDungTran == 0)
                     dst = SqlHelper.ExecuteDataset(connection, CommandType.Text, sql);
@@ -406,17 +393,12 @@ namespace HoaDonBangKeToXML
                 }
                 #endregion
 
-                String sHinhThucTT = dstTonghop.Tables[0].Rows[0]["TEN_HINHTHUCTT"].ToString();
-                if (string.IsNullOrEmpty(sHinhThucTT))
-                    sHinhThucTT = dstTonghop.Tables[0].Rows[0]["HINH_THUC_TT"].ToString();
-
                 //lay khuyen nghi 32
                 sql = String.Format("SELECT * FROM DHOADON_HANG_EXTENSION WHERE DHOADONID = {0}", dHoadonId);
                 if (isSuDungTran == 0)
-                    dstDvi = SqlHelper.ExecuteDataset(connection, CommandType.Text, sql);
-                else dstDvi = SqlHelper.ExecuteDataset(sTransaction, CommandType.Text, sql);
+                    dstTT32Khac = SqlHelper.ExecuteDataset(connection, CommandType.Text, sql);
+                else dstTT32Khac = SqlHelper.ExecuteDataset(sTransaction, CommandType.Text, sql);
 
-                string idHoaDon = dr["MA_LOAI_HOA_DON"].ToString();
                 string tenLoaiHoaDon = dr["TEN_LOAI_HOA_DON"].ToString();
                 if (string.IsNullOrEmpty(tenLoaiHoaDon))
                     tenLoaiHoaDon = "Chứng từ khấu trừ thuế TNCN";
@@ -520,13 +502,13 @@ namespace HoaDonBangKeToXML
                 chungTu.Data.ContentInfo.IncomeDeduction.SThue = Math.Round(Common.CheckNullNumber(dr["TONG_THUE_TNCN"]) * multiple, 6).ToString();
 
 
-                XmlHelper.OutputTaoXML createXmlTiep = XmlHelper.MakeStringXML(chungTu);
+                XmlHelper.OutputTaoXML output = XmlHelper.MakeStringXML(chungTu);
                 // When serialization fails, Trans stays false and an empty string is returned,
                 // with the serializer's message in error.
-                if (createXmlTiep.Trans)
-                    return createXmlTiep.XmlGenerated;
+                if (output.Trans)
+                    return output.XmlGenerated;
                 error = MsgLib.LoiXuatHoaDon;
-                error.Description = createXmlTiep.ErrMsg;
+                error.Description = output.ErrMsg;
                 return string.Empty;
             }
             catch (Exception ex)
@@ -601,10 +583,10 @@ namespace HoaDonBangKeToXML
 
                 // If serialization fails without throwing out of MakeStringXML, the result is
                 // empty and MsgErr holds the serializer's message.
-                XmlHelper.OutputTaoXML createXmlTiep = XmlHelper.MakeStringXML(chungTu);
-                if (createXmlTiep.Trans)
-                    return createXmlTiep.XmlGenerated;
-                MsgErr = createXmlTiep.ErrMsg;
+                XmlHelper.OutputTaoXML output = XmlHelper.MakeStringXML(chungTu);
+                if (output.Trans)
+                    return output.XmlGenerated;
+                MsgErr = output.ErrMsg;
                 return string.Empty;
             }
             catch (Exception ex)
@@ -764,18 +746,18 @@ namespace HoaDonBangKeToXML
                     // The root attribute makes the top element CTu instead of the class name
                     // Voucher. The serializer is built once and kept, since each one built with a
                     // root attribute makes a new assembly that is never unloaded.
-                    XmlSerializer jsonSerializer = voucherSerializer.Value;
-                    string stringWriter = "";
+                    XmlSerializer serializer = voucherSerializer.Value;
+                    string strXml = "";
                     using (var writer = new Utf8StringWriter())
                     {
                         XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
                         // Registering only the empty prefix keeps the serializer from adding
                         // xmlns:xsi and xmlns:xsd declarations to the root.
                         ns.Add("", "");
-                        jsonSerializer.Serialize(writer, chungTu, ns);
-                        stringWriter = writer.ToString();
+                        serializer.Serialize(writer, chungTu, ns);
+                        strXml = writer.ToString();
                     }
-                    objectOutput.XmlGenerated = stringWriter;
+                    objectOutput.XmlGenerated = strXml;
                     objectOutput.Trans = true;
                 }
                 catch (Exception ex)

@@ -1,9 +1,6 @@
 using System.Data;
 using System.Data.SqlClient;
 
-
-// Common
-
 namespace HoaDonBangKeToXML
 {
 	/// <summary>

@@ -130,28 +130,28 @@ namespace HoaDonBangKeToXML.ND_CP_2025_70
             OutputTaoXML output = new OutputTaoXML();
             try
             {
-                XmlSerializer xml = null;
+                XmlSerializer serializer = null;
 
                 if (type == LOAI_TO_KHAI.TO_KHAI_HDDT)
                 {
-                    xml = CreateSerializer<Xml_ToKhai_HDDT.TKhai>();
+                    serializer = CreateSerializer<Xml_ToKhai_HDDT.TKhai>();
                 }
                 else if (type == LOAI_TO_KHAI.TO_KHAI_CTDT)
                 {
-                    xml = CreateSerializer<Xml_ToKhai_CTDT.TKhai>();
+                    serializer = CreateSerializer<Xml_ToKhai_CTDT.TKhai>();
                 }
                 else if (type == LOAI_TO_KHAI.DANG_KY_TAI_KHOAN)
                 {
-                    xml = CreateSerializer<Xml_DKy_TKhoan.TKDNghi>();
+                    serializer = CreateSerializer<Xml_DKy_TKhoan.TKDNghi>();
                 }
                 else
                 {
                     return output;
                 }
 
-                if (xml == null) return output;
+                if (serializer == null) return output;
 
-                string strXMLInput = "";
+                string strXml = "";
                 using (Utf8StringWriter strWriter = new Utf8StringWriter())
                 {
                     XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
@@ -159,15 +159,15 @@ namespace HoaDonBangKeToXML.ND_CP_2025_70
                     // adding its default xmlns:xsi and xmlns:xsd declarations to the root element.
                     ns.Add("", "");
 
-                    xml.Serialize(strWriter, toKhai, ns);
-                    strXMLInput = strWriter.ToString();
+                    serializer.Serialize(strWriter, toKhai, ns);
+                    strXml = strWriter.ToString();
                 }
 
                 // Both passes run on the finished document text, after serialization.
-                Common.RemoveAll_InvalidChar(ref strXMLInput);
-                Common.RemoveAll_SpaceCharOuterTag(ref strXMLInput);
+                Common.RemoveAll_InvalidChar(ref strXml);
+                Common.RemoveAll_SpaceCharOuterTag(ref strXml);
 
-                output.XmlGenerated = strXMLInput;
+                output.XmlGenerated = strXml;
                 output.Trans = true;
             }
             catch (Exception ex)
@@ -187,21 +187,21 @@ namespace HoaDonBangKeToXML.ND_CP_2025_70
         {
             lock (serializers)
             {
-                XmlSerializer xml;
-                if (serializers.TryGetValue(typeof(T), out xml))
-                    return xml;
+                XmlSerializer serializer;
+                if (serializers.TryGetValue(typeof(T), out serializer))
+                    return serializer;
 
                 XmlAttributeOverrides overrides = new XmlAttributeOverrides();
 
                 ProcessOverrides(typeof(T), overrides);
 
-                xml = new XmlSerializer(typeof(T), overrides);
-                xml.UnknownAttribute += new XmlAttributeEventHandler(MySeri_UnknownAttribute);
-                xml.UnknownElement += new XmlElementEventHandler(MySeri_UnknownElement);
-                xml.UnknownNode += new XmlNodeEventHandler(MySeri_UnknownNode);
-                xml.UnreferencedObject += new UnreferencedObjectEventHandler(MySeri_UnreferencedObject);
-                serializers[typeof(T)] = xml;
-                return xml;
+                serializer = new XmlSerializer(typeof(T), overrides);
+                serializer.UnknownAttribute += new XmlAttributeEventHandler(MySeri_UnknownAttribute);
+                serializer.UnknownElement += new XmlElementEventHandler(MySeri_UnknownElement);
+                serializer.UnknownNode += new XmlNodeEventHandler(MySeri_UnknownNode);
+                serializer.UnreferencedObject += new UnreferencedObjectEventHandler(MySeri_UnreferencedObject);
+                serializers[typeof(T)] = serializer;
+                return serializer;
             }
         }
 

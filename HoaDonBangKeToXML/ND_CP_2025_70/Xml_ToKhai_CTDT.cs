@@ -100,7 +100,7 @@ namespace HoaDonBangKeToXML.ND_CP_2025_70
 
             // Hình thức đăng ký
             [Required]
-            public int HThuc { get; set; } = 1;
+            public int HThuc { get; set; } = (int)HinhThuc.DangKyMoi;
 
             // Tên Người nộp Thuế
             [Required]
@@ -232,7 +232,7 @@ namespace HoaDonBangKeToXML.ND_CP_2025_70
             public DateTime DNgay { get; set; }
 
             // Hình thức thay đổi
-            public int HThuc { get; set; } = 1;
+            public int HThuc { get; set; } = (int)HinhThucCTS.ThemMoi;
 
             /// <summary>
             /// XmlSerializer finds this method by the ShouldSerialize naming convention. Returning

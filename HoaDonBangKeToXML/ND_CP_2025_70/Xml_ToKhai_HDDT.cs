@@ -76,7 +76,7 @@ namespace HoaDonBangKeToXML.ND_CP_2025_70
             public string Ten { get; set; } = "";
 
             // Hình thức đăng ký
-            public int HThuc { get; set; } = 1;
+            public int HThuc { get; set; } = (int)HinhThuc.DangKyMoi;
 
             // Số căn cước công dân, số chứng minh nhân dân
             [StringLength(12)]
@@ -338,7 +338,7 @@ namespace HoaDonBangKeToXML.ND_CP_2025_70
 
             // Hình thức thay đổi
             [Required]
-            public int HThuc { get; set; } = 1;
+            public int HThuc { get; set; } = (int)HinhThucCTS.ThemMoi;
 
             /// <summary>
             /// STT appears only when it has a value; otherwise the element is dropped instead of
