@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Text;
 using System.Xml;
+using static HoaDonBangKeToXML.TRANG_THAI_DIEU_CHINH_HOA_DON;
 
 namespace HoaDonBangKeToXML
 {
@@ -33,8 +34,7 @@ namespace HoaDonBangKeToXML
             DataSet dsExtendItem = null;
             DataSet dsParaExtend = null;
             DataSet dsParaExtend_Ban = null;
-            DataSet dsParaExtend_Ban2 = null;
-            string strUrlWebTraCuu = string.Empty;
+            DataSet dsHangChung = null;
             DataTable dtNhomThueHDBanTK = null;
             try
             {
@@ -56,7 +56,7 @@ namespace HoaDonBangKeToXML
                 // into error with "". The type and seller code are read before DecryptCus.
                 // dsMaster is passed by ref, so dr is taken after that call, from the dataset it
                 // leaves behind.
-                string ma_loai_hoa_don_dieu_chinh = dsMaster.Tables[0].Rows[0]["MA_LOAI_HOA_DON"].ToString();
+                string ma_loai_hoa_don = dsMaster.Tables[0].Rows[0]["MA_LOAI_HOA_DON"].ToString();
                 string ma_dv = dsMaster.Tables[0].Rows[0]["BEN_BAN_MA_DV"].ToString();
                 Common.Common.DecryptCus(ma_dv, ref dsMaster);
                 DataRow dr = dsMaster.Tables[0].Rows[0];
@@ -64,14 +64,14 @@ namespace HoaDonBangKeToXML
 
                 // Summary-line rows are loaded only under this exact condition, and read only
                 // under the same condition in the goods section. The two tests must stay in step,
-                // or dsParaExtend_Ban2 is null there.
+                // or dsHangChung is null there.
                 if (IsBangKe & IsShowHangChung)
                 {
                     strSQL = string.Format("SELECT * FROM DHOADON_HANG_CHUNG WHERE DHOADONID = {0}", dHoadonId);
                     if (isSuDungTran == 0)
-                        dsParaExtend_Ban2 = Ict.HDDT.DA.SqlHelper.ExecuteDataset(connection, CommandType.Text, strSQL);
+                        dsHangChung = Ict.HDDT.DA.SqlHelper.ExecuteDataset(connection, CommandType.Text, strSQL);
                     else
-                        dsParaExtend_Ban2 = Ict.HDDT.DA.SqlHelper.ExecuteDataset(sTransaction, CommandType.Text, strSQL);
+                        dsHangChung = Ict.HDDT.DA.SqlHelper.ExecuteDataset(sTransaction, CommandType.Text, strSQL);
                 }
                     
 
@@ -107,9 +107,9 @@ namespace HoaDonBangKeToXML
 
                 // TEN_HINHTHUCTT comes from a left join and is empty when no SHINHTHUCTT row
                 // matches. HINH_THUC_TT is used then.
-                string strHinhThucHD = dsMaster.Tables[0].Rows[0]["TEN_HINHTHUCTT"].ToString();
-                if (string.IsNullOrEmpty(strHinhThucHD))
-                    strHinhThucHD = dsMaster.Tables[0].Rows[0]["HINH_THUC_TT"].ToString();
+                string strHinhThucTT = dsMaster.Tables[0].Rows[0]["TEN_HINHTHUCTT"].ToString();
+                if (string.IsNullOrEmpty(strHinhThucTT))
+                    strHinhThucTT = dsMaster.Tables[0].Rows[0]["HINH_THUC_TT"].ToString();
                 strSQL = string.Format("SELECT a.*, b.* FROM DHOADON_EXTENSION  a INNER JOIN [DHOADON_EXTENSION_CAUHINH] b on a.MA_TIEU_CHI=b.MA_TIEU_CHI WHERE a.DHOADONID={0} and b.MA_DV='{1}' ", dHoadonId, dsMaster.Tables[0].Rows[0]["BEN_BAN_MA_DV"].ToString().Replace("'", "''"));
 
                 if (isSuDungTran == 0)
@@ -162,7 +162,7 @@ namespace HoaDonBangKeToXML
                 bool IsSoFax32 = true;
                 // Both tables come back by ref. dtConfigTable feeds the invoice-level notes, and
                 // dtConfigTable_32KhuyenNghi feeds the per-line notes.
-                Common.Common.GetTableConfigXML_32KhuyenNghi(connection, dr["BEN_BAN_MA_DV"].ToString(), ref dtConfigTable, ref dtConfigTable_32KhuyenNghi, ref IsChucDanhToChucTu32, ref IsSoFax32, sTransaction, isSuDungTran, isChiNhanh,ma_loai_hoa_don_dieu_chinh);
+                Common.Common.GetTableConfigXML_32KhuyenNghi(connection, dr["BEN_BAN_MA_DV"].ToString(), ref dtConfigTable, ref dtConfigTable_32KhuyenNghi, ref IsChucDanhToChucTu32, ref IsSoFax32, sTransaction, isSuDungTran, isChiNhanh,ma_loai_hoa_don);
 
                 bool IsOverload = false;
                 // The document is built as plain text and is checked only by the parse at the end.
@@ -188,9 +188,9 @@ namespace HoaDonBangKeToXML
                 else
                     sbOutput.Append("<NLap></NLap>");
                 // HDDCKPTQuan is written only for types 02 (value 0) and 04 (value 1).
-                if (ma_loai_hoa_don_dieu_chinh == "02")
+                if (ma_loai_hoa_don == "02")
                     sbOutput.Append("<HDDCKPTQuan>0</HDDCKPTQuan>");
-                else if (ma_loai_hoa_don_dieu_chinh == "04")
+                else if (ma_loai_hoa_don == "04")
                     sbOutput.Append("<HDDCKPTQuan>1</HDDCKPTQuan>");
                 // In summary mode, a non-empty custom tag replaces SBKe/NBKe entirely. The default
                 // pair is written only when that call returned nothing and no error. If it
@@ -242,9 +242,9 @@ namespace HoaDonBangKeToXML
                 }
                 // HTTToan is left out for 05, 06 and 11. The seller and buyer blocks use the same
                 // three codes to switch tag sets.
-                if (ma_loai_hoa_don_dieu_chinh != "05" && ma_loai_hoa_don_dieu_chinh != "06"&& ma_loai_hoa_don_dieu_chinh != "11")
+                if (ma_loai_hoa_don != "05" && ma_loai_hoa_don != "06"&& ma_loai_hoa_don != "11")
                 {
-                    sbOutput.Append("<HTTToan>" + Common.Common.ConvertXMLData(strHinhThucHD) + "</HTTToan>");
+                    sbOutput.Append("<HTTToan>" + Common.Common.ConvertXMLData(strHinhThucTT) + "</HTTToan>");
                 }
                 sbOutput.Append("<MSTTCGP>0100000001</MSTTCGP>");
 
@@ -256,14 +256,12 @@ namespace HoaDonBangKeToXML
                 if (dsMaster.Tables[0].Columns.Contains("TRANG_THAI_DIEU_CHINH_CK_THUONG_MAI"))
                     TrangThaiDieuChinh_ForCKTM = Common.Common.CheckNullInt(dr["TRANG_THAI_DIEU_CHINH_CK_THUONG_MAI"]);
 
-                string strNote_Master = "";
                 string strNote_Master_Info = "";
-                string strNote_Para = "";
                 // The related-invoice block is written only for statuses 3 and 5, with TCHDon 1
                 // and 2. LHDCLQuan stays 3 unless the original is found with IS_TT68 3, which
                 // makes it 1. The original is looked up by DHOADONID_GOC when that is positive.
                 // Otherwise it is looked up by form, series, number and seller. No match keeps 3.
-                if (TrangThaiDieuChinh == 3 || TrangThaiDieuChinh == 5)
+                if (TrangThaiDieuChinh == (int)HOA_DON_THAY_THE || TrangThaiDieuChinh == (int)HOA_DON_DIEU_CHINH)
                 {
                     int Is_TT68_DieuChinh = 3;
                     if (Common.Common.CheckNullNumber(dr["DHOADONID_GOC"])>0)
@@ -290,7 +288,7 @@ namespace HoaDonBangKeToXML
                             Is_TT68_DieuChinh = 1;
                     }
                     sbOutput.Append("<TTHDLQuan>");
-                    sbOutput.Append("<TCHDon>" + (TrangThaiDieuChinh == 3 ? "1" : "2") + "</TCHDon>");
+                    sbOutput.Append("<TCHDon>" + (TrangThaiDieuChinh == (int)HOA_DON_THAY_THE ? "1" : "2") + "</TCHDon>");
                     sbOutput.Append("<LHDCLQuan>" + Is_TT68_DieuChinh.ToString() + "</LHDCLQuan>");
                     sbOutput.Append("<KHMSHDCLQuan>" + dr["MAU_SO_GOC"].ToString() + "</KHMSHDCLQuan>");
                     sbOutput.Append("<KHHDCLQuan>" + dr["KY_HIEU_GOC"].ToString() + "</KHHDCLQuan>");
@@ -312,7 +310,7 @@ namespace HoaDonBangKeToXML
                 // The section argument follows document order: 1 TTChung, 2 seller, 3 buyer, 4
                 // TToan, 5 closing TTKhac. Lines also pass 1, with the line config table and the
                 // item flag.
-                strNote_Master_Info += CreateNoteExtension_TT68_HoaDon(1, ma_loai_hoa_don_dieu_chinh, TrangThaiDieuChinh.ToString(), dr, dtConfigTable, dsExtendMaster, false);
+                strNote_Master_Info += CreateNoteExtension_TT68_HoaDon(1, ma_loai_hoa_don, TrangThaiDieuChinh.ToString(), dr, dtConfigTable, dsExtendMaster, false);
                 if (!string.IsNullOrEmpty(strNote_Master_Info))
                     sbOutput.Append("<TTKhac>" + strNote_Master_Info + "</TTKhac>");
 
@@ -325,11 +323,11 @@ namespace HoaDonBangKeToXML
                 sbOutput.Append("<NBan>");
                 sbOutput.Append("<Ten>" + Common.Common.ConvertXMLData(dr["BEN_BAN_TEN_DV"].ToString().Trim()) + "</Ten>");
                 sbOutput.Append("<MST>" + dr["BEN_BAN_MA_DV"].ToString().Trim() + "</MST>");
-                string sNote = "";
+                string strDiaChiBan = "";
                 // Normal types write seller contact data as tags. For 05, 06 and 11, other tags
                 // are written, and address plus phone, bank, account, fax and transfer-order data
                 // go into a BanMR entry.
-                if (ma_loai_hoa_don_dieu_chinh != "05" && ma_loai_hoa_don_dieu_chinh != "06" && ma_loai_hoa_don_dieu_chinh != "11")
+                if (ma_loai_hoa_don != "05" && ma_loai_hoa_don != "06" && ma_loai_hoa_don != "11")
                 {
                     sbOutput.Append("<DChi>" + Common.Common.ConvertXMLData(dr["BEN_BAN_DIA_CHI"].ToString().Trim()) + "</DChi>");
                     sbOutput.Append("<SDThoai>" + Common.Common.ConvertXMLData(dr["BEN_BAN_DIEN_THOAI"].ToString().Trim()) + "</SDThoai>");
@@ -339,11 +337,11 @@ namespace HoaDonBangKeToXML
                     sbOutput.Append("<TNHang>" + Common.Common.ConvertXMLData(dr["BEN_BAN_NGAN_HANG_TEN"].ToString().Trim()) + "</TNHang>");
                     sbOutput.Append("<Fax>" + Common.Common.ConvertXMLData(dr["BEN_BAN_FAX"].ToString().Trim()) + "</Fax>");
                 }
-                /// THONG TIN THEM TO CHUC BAN
+                // THONG TIN THEM TO CHUC BAN
                 else
                 {
                     // NOI TO CHUC BAN                    
-                    if (ma_loai_hoa_don_dieu_chinh == "05")
+                    if (ma_loai_hoa_don == "05")
                     {
                         sbOutput.Append("<LDDNBo>" + Common.Common.ConvertXMLData(dr["LENH_DIEU_DONG_SO"].ToString().Trim()) + "</LDDNBo>");
                         sbOutput.Append("<DChi>" + Common.Common.ConvertXMLData(dr["MA_KHO_XUAT"].ToString().Trim()) + "</DChi>");
@@ -355,7 +353,7 @@ namespace HoaDonBangKeToXML
                         sbOutput.Append("<TNVChuyen>" + Common.Common.ConvertXMLData(dr["HO_TEN_NGUOI_VAN_CHUYEN"].ToString().Trim()) + "</TNVChuyen>");
                         sbOutput.Append("<PTVChuyen>" + Common.Common.ConvertXMLData(dr["MA_PHUONG_TIEN_VAN_CHUYEN"].ToString().Trim()) + "</PTVChuyen>");
                     }
-                    else if (ma_loai_hoa_don_dieu_chinh == "11")
+                    else if (ma_loai_hoa_don == "11")
                     {
                         sbOutput.Append("<DChi>" + Common.Common.ConvertXMLData(dr["BEN_BAN_DIA_CHI"].ToString().Trim()) + "</DChi>");
                     }
@@ -371,8 +369,8 @@ namespace HoaDonBangKeToXML
                         sbOutput.Append("<HDSo>" + Common.Common.ConvertXMLData(dr["SO_HOP_DONG_VAN_CHUYEN"].ToString().Trim()) + "</HDSo>");
                         sbOutput.Append("<PTVChuyen>" + Common.Common.ConvertXMLData(dr["MA_PHUONG_TIEN_VAN_CHUYEN"].ToString().Trim()) + "</PTVChuyen>");
                     }
-                    // The ?? "" keeps sNote non-null for the length test and the BanMR_DC entry.
-                    sNote = Common.Common.ConvertXMLData(dr["BEN_BAN_DIA_CHI"].ToString().Trim()) ?? "";
+                    // The ?? "" keeps strDiaChiBan non-null for the length test and the BanMR_DC entry.
+                    strDiaChiBan = Common.Common.ConvertXMLData(dr["BEN_BAN_DIA_CHI"].ToString().Trim()) ?? "";
                     string stringNoteCheck = "";
                     if (dr["BEN_BAN_DIEN_THOAI"].ToString().Trim()!="")
                         stringNoteCheck += "<DT>" + Common.Common.ConvertXMLData(dr["BEN_BAN_DIEN_THOAI"].ToString().Trim()) + "</DT>";
@@ -392,20 +390,20 @@ namespace HoaDonBangKeToXML
                     // written as BanMR_DC in the buyer's TTKhac. Lengths include the tag names, so
                     // a 390-character address plus a 13-character <DT> fragment makes 403 and
                     // moves the address.
-                    if ((stringNoteCheck + sNote).Length>400)
+                    if ((stringNoteCheck + strDiaChiBan).Length>400)
                     {
                         IsOverload = true;
                         strNote_Master_Info += "<TTin><TTruong>BanMR</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.Common.ConvertXMLData(stringNoteCheck) + "</DLieu></TTin>";
                     }
                     else
                     {
-                        strNote_Master_Info += "<TTin><TTruong>BanMR</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.Common.ConvertXMLData("<DC>" + sNote + "</DC>" + stringNoteCheck) + "</DLieu></TTin>";
+                        strNote_Master_Info += "<TTin><TTruong>BanMR</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.Common.ConvertXMLData("<DC>" + strDiaChiBan + "</DC>" + stringNoteCheck) + "</DLieu></TTin>";
                     }
                    
                 }
                 // For types other than 05, 06 and 11, the seller TTKhac holds only extension
                 // entries.
-                strNote_Master_Info += CreateNoteExtension_TT68_HoaDon(2, ma_loai_hoa_don_dieu_chinh, TrangThaiDieuChinh.ToString(), dr, dtConfigTable, dsExtendMaster, false);
+                strNote_Master_Info += CreateNoteExtension_TT68_HoaDon(2, ma_loai_hoa_don, TrangThaiDieuChinh.ToString(), dr, dtConfigTable, dsExtendMaster, false);
                 if (!string.IsNullOrEmpty(strNote_Master_Info))
                     sbOutput.Append("<TTKhac>" + strNote_Master_Info + "</TTKhac>");
 
@@ -413,19 +411,19 @@ namespace HoaDonBangKeToXML
 
                 sbOutput.Append("</NBan>");
                 sbOutput.Append("<NMua>");
-                string BEN_MUA_TEN_DV_CHECK = Common.Common.ConvertXMLData(dr["BEN_MUA_TEN_DV"].ToString().Trim());
+                string strTenNguoiMua = Common.Common.ConvertXMLData(dr["BEN_MUA_TEN_DV"].ToString().Trim());
                 // Type 11 takes the buyer name from BEN_MUA_HO_TEN further down and writes no
                 // buyer MST. Other types write unit name and MST, each only when non-empty.
-                if (ma_loai_hoa_don_dieu_chinh != "11")
+                if (ma_loai_hoa_don != "11")
                 {
-                    if (!string.IsNullOrEmpty(BEN_MUA_TEN_DV_CHECK.Trim()))
-                        sbOutput.Append("<Ten>" + BEN_MUA_TEN_DV_CHECK.Trim() + "</Ten>");
+                    if (!string.IsNullOrEmpty(strTenNguoiMua.Trim()))
+                        sbOutput.Append("<Ten>" + strTenNguoiMua.Trim() + "</Ten>");
                     if (!string.IsNullOrEmpty(dr["BEN_MUA_MA_DV"].ToString().Trim()))
                         sbOutput.Append("<MST>" + Common.Common.ConvertXMLData(dr["BEN_MUA_MA_DV"].ToString().Trim()) + "</MST>");
                 }
                 // Buyer fields are left out when empty and have line breaks removed. The seller
                 // fields above are written even when empty.
-                if (ma_loai_hoa_don_dieu_chinh != "05" && ma_loai_hoa_don_dieu_chinh != "06" && ma_loai_hoa_don_dieu_chinh != "11")
+                if (ma_loai_hoa_don != "05" && ma_loai_hoa_don != "06" && ma_loai_hoa_don != "11")
                 {
                     if (!string.IsNullOrEmpty(dr["BEN_MUA_DIA_CHI"].ToString().Trim()))
                         sbOutput.Append("<DChi>" + Common.Common.ConvertXMLData(dr["BEN_MUA_DIA_CHI"].ToString().Trim().Replace("\n", "")) + "</DChi>");
@@ -445,7 +443,7 @@ namespace HoaDonBangKeToXML
                 //NOI TO CHUC
                 else
                 {
-                    if (ma_loai_hoa_don_dieu_chinh == "05")
+                    if (ma_loai_hoa_don == "05")
                     {
                         sbOutput.Append("<DChi>" + Common.Common.ConvertXMLData(dr["MA_KHO_NHAP"].ToString().Trim()) + "</DChi>");
                         if (dr["NGUOI_NHAP_HANG"].ToString().Trim() != "") 
@@ -453,11 +451,11 @@ namespace HoaDonBangKeToXML
                     }
 
                     //BIÊN LAI/ PHIẾU
-                    else if (ma_loai_hoa_don_dieu_chinh == "11")
+                    else if (ma_loai_hoa_don == "11")
                     {
-                        BEN_MUA_TEN_DV_CHECK = Common.Common.ConvertXMLData(dr["BEN_MUA_HO_TEN"].ToString().Trim());
-                        if (!string.IsNullOrEmpty(BEN_MUA_TEN_DV_CHECK.Trim()))
-                            sbOutput.Append("<Ten>" + BEN_MUA_TEN_DV_CHECK.Trim() + "</Ten>");
+                        strTenNguoiMua = Common.Common.ConvertXMLData(dr["BEN_MUA_HO_TEN"].ToString().Trim());
+                        if (!string.IsNullOrEmpty(strTenNguoiMua.Trim()))
+                            sbOutput.Append("<Ten>" + strTenNguoiMua.Trim() + "</Ten>");
                         // A missing passport date writes an empty element.
                         sbOutput.Append("<SHChieu>" + dr["BEN_MUA_SO_HO_CHIEU"].ToString().Trim() + "</SHChieu>");
                         if (dr["BEN_MUA_NGAY_CAP_HO_CHIEU"].ToString() != "")
@@ -480,11 +478,11 @@ namespace HoaDonBangKeToXML
                     }
                 }
 
-                strNote_Master_Info = CreateNoteExtension_TT68_HoaDon(3, ma_loai_hoa_don_dieu_chinh, TrangThaiDieuChinh.ToString(), dr, dtConfigTable, dsExtendMaster, false);
+                strNote_Master_Info = CreateNoteExtension_TT68_HoaDon(3, ma_loai_hoa_don, TrangThaiDieuChinh.ToString(), dr, dtConfigTable, dsExtendMaster, false);
                 // This pairs with the overload branch of the seller block: the address left out of
                 // BanMR goes here.
                 if (IsOverload)
-                    strNote_Master_Info += "<TTin><TTruong>BanMR_DC</TTruong><KDLieu>string</KDLieu><DLieu>" + sNote + "</DLieu></TTin>";
+                    strNote_Master_Info += "<TTin><TTruong>BanMR_DC</TTruong><KDLieu>string</KDLieu><DLieu>" + strDiaChiBan + "</DLieu></TTin>";
 
                 // MST Khac is written only when the buyer has no tax code and an alternative one
                 // is present.
@@ -502,17 +500,17 @@ namespace HoaDonBangKeToXML
                 // This becomes true when the summary line is written, or when any default-built
                 // line has TChat other than 4. The custom goods builder can also set it by ref. In
                 // status 5 it decides whether THTTLTSuat is written.
-                bool IsExistVatOther = false;
+                bool IsCoHang = false;
 
                 bool IsAddTrangThaiDC = false;
 
-                /// THONG TIN HANG HOA
+                // THONG TIN HANG HOA
                 if (IsBangKe & IsShowHangChung)
                 {
-                    IsExistVatOther = true;
+                    IsCoHang = true;
                     string stringTenHangChung = "";
-                    if (dsParaExtend_Ban2.Tables[0].Rows.Count > 0)
-                        stringTenHangChung = dsParaExtend_Ban2.Tables[0].Rows[0]["TEN_HANG"].ToString();
+                    if (dsHangChung.Tables[0].Rows.Count > 0)
+                        stringTenHangChung = dsHangChung.Tables[0].Rows[0]["TEN_HANG"].ToString();
 
                     sbOutput.Append("<DSHHDVu>");
                     sbOutput.Append("<HHDVu>");
@@ -523,7 +521,7 @@ namespace HoaDonBangKeToXML
                     // TSuat is written only when every line shares one VAT value; mixed rates
                     // leave it out. The mapping is: 0 or more gives "n%", -1 gives KCT, -2 gives
                     // KKKNT, and other negatives give KHAC.
-                    if (ma_loai_hoa_don_dieu_chinh == "01" || ma_loai_hoa_don_dieu_chinh == "03" || ma_loai_hoa_don_dieu_chinh == "11")
+                    if (ma_loai_hoa_don == "01" || ma_loai_hoa_don == "03" || ma_loai_hoa_don == "11")
                     {
                         DataTable tableVAT = dsItem.Tables[0].DefaultView.ToTable(true, "VAT");
                         if (tableVAT.Rows.Count == 1)
@@ -549,7 +547,7 @@ namespace HoaDonBangKeToXML
                     // The custom goods builder wins when it returns text. Otherwise the default
                     // list is built, whether or not stringErrorItems was filled. With no lines, no
                     // DSHHDVu is written.
-                    string stringTag = InvoiceGoodsCustomize_TT123(dHoadonId, dsMaster, dsItem, ref IsExistVatOther, ref stringErrorItems, connection, sTransaction, isSuDungTran, IsBangKe);
+                    string stringTag = InvoiceGoodsCustomize_TT123(dHoadonId, dsMaster, dsItem, ref IsCoHang, ref stringErrorItems, connection, sTransaction, isSuDungTran, IsBangKe);
                     if (!string.IsNullOrEmpty(stringTag))
                     {
                         sbOutput.Append(stringTag);
@@ -566,7 +564,7 @@ namespace HoaDonBangKeToXML
                                 // A line's own sign comes from IS_DIEU_CHINH only in status 5;
                                 // everywhere else it is 1.
                                 int iSignOnItem = 1;
-                                if (TrangThaiDieuChinh == 5 && Common.Common.CheckNullInt(drItem["IS_DIEU_CHINH"]) != 0)
+                                if (TrangThaiDieuChinh == (int)HOA_DON_DIEU_CHINH && Common.Common.CheckNullInt(drItem["IS_DIEU_CHINH"]) != 0)
                                     iSignOnItem = Common.Common.CheckNullInt(drItem["IS_DIEU_CHINH"]);
 
                                 // TChat is decided by precedence, and the later assignment wins.
@@ -580,18 +578,18 @@ namespace HoaDonBangKeToXML
                                 if (drItem["IS_KHUYEN_MAI"].ToString() == "1")
                                     strTChat_Item = "2";
 
-                                if (drItem["IS_DIEU_CHINH"].ToString() == "-1" && TrangThaiDieuChinh != 5)
+                                if (drItem["IS_DIEU_CHINH"].ToString() == "-1" && TrangThaiDieuChinh != (int)HOA_DON_DIEU_CHINH)
                                     strTChat_Item = "3";
 
                                 if (dsItem.Tables[0].Columns.Contains("TINH_CHAT") && Common.Common.CheckNullInt(drItem["TINH_CHAT"]) > 0)
                                     strTChat_Item = drItem["TINH_CHAT"].ToString();
 
-                                if ((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9) && strTChat_Item != "4")
+                                if ((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU) && strTChat_Item != "4")
                                     strTChat_Item = "3";
                                 // TChat 4 lines get no ThTien, TSuat, TCDChinh or tax entry, and
-                                // do not set IsExistVatOther.
+                                // do not set IsCoHang.
                                 if (strTChat_Item != "4")
-                                    IsExistVatOther = true;
+                                    IsCoHang = true;
                                 sbOutput.Append("<TChat>" + strTChat_Item + "</TChat>");
                                 if (drItem["STT"].ToString() != "")
                                     sbOutput.Append("<STT>" + drItem["STT"].ToString() + "</STT>");
@@ -627,7 +625,7 @@ namespace HoaDonBangKeToXML
                                 // and only when CHIET_KHAU_TIEN is positive. The percent is
                                 // rounded to 4 places and the amount to 6. Both tags are written
                                 // whichever way the comparison below falls.
-                                if (ma_loai_hoa_don_dieu_chinh != "05" && ma_loai_hoa_don_dieu_chinh != "06")
+                                if (ma_loai_hoa_don != "05" && ma_loai_hoa_don != "06")
                                 {
                                     if (Common.Common.CheckNullNumber(drItem["CHIET_KHAU_TIEN"]) > 0)
                                     {
@@ -655,7 +653,7 @@ namespace HoaDonBangKeToXML
                                     else
                                         sbOutput.Append("<ThTien>" + Math.Round(Math.Abs(Common.Common.CheckNullNumber(drItem["THANH_TIEN"])), 6) + "</ThTien>");
 
-                                    if ((ma_loai_hoa_don_dieu_chinh == "01" || ma_loai_hoa_don_dieu_chinh == "03" || ma_loai_hoa_don_dieu_chinh == "11"))
+                                    if ((ma_loai_hoa_don == "01" || ma_loai_hoa_don == "03" || ma_loai_hoa_don == "11"))
                                     {
                                         // Rate label for one line. When IS_GIAM_TRU_30 is above 0,
                                         // the rate is reduced to (100 - IS_GIAM_TRU_30) * VAT /
@@ -666,66 +664,66 @@ namespace HoaDonBangKeToXML
                                         // result printing as 3.5 gives "KHAC:03.50%". Fraction
                                         // digits beyond two are kept as printed.
                                         string VAT_CAL = "KHAC";
-                                        decimal decVAt = Common.Common.CheckNullNumberD(drItem["VAT"]);
+                                        decimal decVat = Common.Common.CheckNullNumberD(drItem["VAT"]);
                                         int igt30 = Common.Common.CheckNullInt(drItem["IS_GIAM_TRU_30"]);
-                                        if (decVAt >= 0)
+                                        if (decVat >= 0)
                                         {
-                                            VAT_CAL = decVAt + "%";
+                                            VAT_CAL = decVat + "%";
                                             if (igt30 > 0)
                                             {
-                                                decimal dvat30 = (Convert.ToDecimal((100 - igt30) * decVAt) / 100);
+                                                decimal dvat30 = (((100 - igt30) * decVat) / 100);
                                                 if (dvat30 == 8)
                                                     VAT_CAL = Common.Common.CheckNullInt(dvat30) + "%";
                                                 else
                                                 {
                                                     int vt = dvat30.ToString().IndexOf(".");
-                                                    string strTem = "";
-                                                    string strTem2 = "";
+                                                    string strPhanNguyen = "";
+                                                    string strPhanThapPhan = "";
                                                     if (vt >= 0)
                                                     {
-                                                        strTem = "0" + dvat30.ToString().Substring(0, vt);
-                                                        strTem2 = dvat30.ToString().Substring(vt + 1, dvat30.ToString().Length - vt - 1);
-                                                        strTem2 += strTem2.Length <= 1 ? "0" : "";
+                                                        strPhanNguyen = "0" + dvat30.ToString().Substring(0, vt);
+                                                        strPhanThapPhan = dvat30.ToString().Substring(vt + 1, dvat30.ToString().Length - vt - 1);
+                                                        strPhanThapPhan += strPhanThapPhan.Length <= 1 ? "0" : "";
                                                     }
                                                     else
                                                     {
-                                                        strTem = "0" + dvat30.ToString();
-                                                        strTem2 = "00";
+                                                        strPhanNguyen = "0" + dvat30.ToString();
+                                                        strPhanThapPhan = "00";
                                                     }
-                                                    VAT_CAL = "KHAC:" + strTem + "." + strTem2 + "%";
+                                                    VAT_CAL = "KHAC:" + strPhanNguyen + "." + strPhanThapPhan + "%";
 
                                                 }
                                             }
                                             else
                                             if (dtThue.Rows.Count > 0)
                                             {
-                                                DataRow[] drsReal = dtThue.Select("VAT=" + decVAt + " AND IS_XML=1");
+                                                DataRow[] drsReal = dtThue.Select("VAT=" + decVat + " AND IS_XML=1");
                                                 if (drsReal.Length == 0)
                                                 {
 
-                                                    int vt = decVAt.ToString().IndexOf(".");
-                                                    string strTem = "";
-                                                    string strTem2 = "";
+                                                    int vt = decVat.ToString().IndexOf(".");
+                                                    string strPhanNguyen = "";
+                                                    string strPhanThapPhan = "";
                                                     if (vt >= 0)
                                                     {
-                                                        strTem = "0" + decVAt.ToString().Substring(0, vt);
-                                                        strTem2 = decVAt.ToString().Substring(vt + 1, decVAt.ToString().Length - vt - 1);
-                                                        strTem2 += strTem2.Length <= 1 ? "0" : "";
+                                                        strPhanNguyen = "0" + decVat.ToString().Substring(0, vt);
+                                                        strPhanThapPhan = decVat.ToString().Substring(vt + 1, decVat.ToString().Length - vt - 1);
+                                                        strPhanThapPhan += strPhanThapPhan.Length <= 1 ? "0" : "";
                                                     }
                                                     else
                                                     {
-                                                        strTem = "0" + decVAt.ToString();
-                                                        strTem2 = "00";
+                                                        strPhanNguyen = "0" + decVat.ToString();
+                                                        strPhanThapPhan = "00";
                                                     }
-                                                    VAT_CAL = "KHAC" + ":" + strTem + "." + strTem2 + "%";
+                                                    VAT_CAL = "KHAC" + ":" + strPhanNguyen + "." + strPhanThapPhan + "%";
                                                 }
                                             }
                                         }
                                         else
-                                        if (decVAt == -1)
+                                        if (decVat == -1)
                                             VAT_CAL = "KCT";
                                         else
-                                        if (decVAt == -2)
+                                        if (decVat == -2)
                                             VAT_CAL = "KKKNT";
 
                                         sbOutput.Append("<TSuat>" + VAT_CAL + "</TSuat>");
@@ -736,9 +734,9 @@ namespace HoaDonBangKeToXML
                                 // In status 9, every line other than TChat 4 gets TCDChinh 2. In
                                 // status 5 it is set per line: IS_DIEU_CHINH -1 gives 2, 1 gives
                                 // 1, and 0 gives none.
-                                if (TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9)
+                                if (TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU)
                                     IsDieuChinh = -1;
-                                if (IsDieuChinh != 0 && (TrangThaiDieuChinh == 5 || TrangThaiDieuChinh == 9) && strTChat_Item != "4")
+                                if (IsDieuChinh != 0 && (TrangThaiDieuChinh == (int)HOA_DON_DIEU_CHINH || TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU) && strTChat_Item != "4")
                                 {
                                     if (IsDieuChinh == -1)
                                         stringTTin = "<TTin><TTruong>TCDChinh</TTruong><KDLieu>numeric</KDLieu><DLieu>2</DLieu></TTin>";
@@ -746,7 +744,7 @@ namespace HoaDonBangKeToXML
                                         stringTTin = "<TTin><TTruong>TCDChinh</TTruong><KDLieu>numeric</KDLieu><DLieu>1</DLieu></TTin>";
                                 }
 
-                                if ((ma_loai_hoa_don_dieu_chinh == "01" || ma_loai_hoa_don_dieu_chinh == "03" || ma_loai_hoa_don_dieu_chinh == "11") && strTChat_Item != "4")
+                                if ((ma_loai_hoa_don == "01" || ma_loai_hoa_don == "03" || ma_loai_hoa_don == "11") && strTChat_Item != "4")
                                 {
                                     // The line tax entry is written only for 01, 03 and 11.
                                     if ((drItem["SLOAI_DIEU_CHINHID"] == DBNull.Value || Common.Common.CheckNullNumber(drItem["DC_TIEN_THUE"]) == 1))
@@ -757,7 +755,7 @@ namespace HoaDonBangKeToXML
 
                                 // Line extensions use the line config table and receive the line
                                 // sign.
-                                stringTTin += CreateNoteExtension_TT68_HoaDon(1, ma_loai_hoa_don_dieu_chinh, TrangThaiDieuChinh.ToString(), drItem, dtConfigTable_32KhuyenNghi, dsExtendItem, true,iSignOnItem);
+                                stringTTin += CreateNoteExtension_TT68_HoaDon(1, ma_loai_hoa_don, TrangThaiDieuChinh.ToString(), drItem, dtConfigTable_32KhuyenNghi, dsExtendItem, true,iSignOnItem);
 
                                 if (!string.IsNullOrEmpty(stringTTin))
                                     sbOutput.Append("<TTKhac>" + stringTTin + "</TTKhac>");
@@ -770,7 +768,7 @@ namespace HoaDonBangKeToXML
                 }
 
                 // No TToan block is written for 05 and 06.
-                if (ma_loai_hoa_don_dieu_chinh != "05" && ma_loai_hoa_don_dieu_chinh != "06")
+                if (ma_loai_hoa_don != "05" && ma_loai_hoa_don != "06")
                 {
                     // Sign for every invoice total. It can only become -1 while
                     // DIEU_CHINH_CHIET_KHAU_TIEN_DUONG is not "1". It turns -1 when either status
@@ -782,26 +780,23 @@ namespace HoaDonBangKeToXML
                     int iSignOn = 1;
                     if (DieuChinhChietKhauTheoTienDuong==0)
                     {
-                        if ((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9) && TrangThaiDieuChinh != 5)
+                        if ((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU) && TrangThaiDieuChinh != (int)HOA_DON_DIEU_CHINH)
                             iSignOn = -1;
                         else
-                        if (TrangThaiDieuChinh_ForCKTM == 9 && TrangThaiDieuChinh == 5 && (Common.Common.CheckNullNumber(dr["TONG_TIEN_HANG"]) > 0 ||
+                        if (TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU && TrangThaiDieuChinh == (int)HOA_DON_DIEU_CHINH && (Common.Common.CheckNullNumber(dr["TONG_TIEN_HANG"]) > 0 ||
                             Common.Common.CheckNullNumber(dr["TONG_THANH_TOAN"]) > 0))
                         {
                             iSignOn = -1;
                         }
                     }
-                        
-
-                    bool isTienMat = true;
 
                     sbOutput.Append("<TToan>");
 
 
-                    if (ma_loai_hoa_don_dieu_chinh == "01" || ma_loai_hoa_don_dieu_chinh == "03" || ma_loai_hoa_don_dieu_chinh == "11")
+                    if (ma_loai_hoa_don == "01" || ma_loai_hoa_don == "03" || ma_loai_hoa_don == "11")
                     {
                         //  BEGIN THONG TIN TONG TIEN
-                        if (TrangThaiDieuChinh != 5 || (TrangThaiDieuChinh == 5 && (dsItem.Tables[0].Rows.Count > 0 && IsExistVatOther)))
+                        if (TrangThaiDieuChinh != (int)HOA_DON_DIEU_CHINH || (TrangThaiDieuChinh == (int)HOA_DON_DIEU_CHINH && (dsItem.Tables[0].Rows.Count > 0 && IsCoHang)))
                         {
                             sbOutput.Append("<THTTLTSuat>");
 
@@ -816,7 +811,7 @@ namespace HoaDonBangKeToXML
                                 for (int i = 0; i < drVat.Length; i++)
                                 {
                                     int iSignOnItem = 1;
-                                    if (TrangThaiDieuChinh == 5 && Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) != 0)
+                                    if (TrangThaiDieuChinh == (int)HOA_DON_DIEU_CHINH && Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) != 0)
                                         iSignOnItem = Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]);
                                     if (Common.Common.CheckNullInt(drVat[i]["TINH_CHAT"]) == 3)
                                         iSignOnItem = -1;
@@ -825,26 +820,26 @@ namespace HoaDonBangKeToXML
 
                                 }
                                 sbOutput.Append("<LTSuat><TSuat>KKKNT</TSuat>");
-                                sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dVatTmp) : dVatTmp) * iSignOn, 6)) + "</ThTien>");
+                                sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dVatTmp) : dVatTmp) * iSignOn, 6)) + "</ThTien>");
                                 sbOutput.Append("<TThue>0</TThue>");
                                 sbOutput.Append("</LTSuat>");
                             }
 
                             drVat = dsItem.Tables[0].Select("VAT=-1");
-                            if (Common.Common.CheckNullNumber(drVat.Length)>0)
+                            if (drVat.Length > 0)
                             {
                                 decimal dVatTmp = 0;
                                 for (int i = 0; i < drVat.Length; i++)
                                 {
                                     int iSignOnItem = 1;
-                                    if (TrangThaiDieuChinh == 5 && Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) != 0)
+                                    if (TrangThaiDieuChinh == (int)HOA_DON_DIEU_CHINH && Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) != 0)
                                         iSignOnItem = Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]);
                                     if (Common.Common.CheckNullInt(drVat[i]["TINH_CHAT"]) == 3)
                                         iSignOnItem = -1;
                                     dVatTmp += Common.Common.CheckNullNumberD(drVat[i]["THANH_TIEN"]) * iSignOnItem;
                                 }
                                 sbOutput.Append("<LTSuat><TSuat>KCT</TSuat>");
-                                sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dVatTmp) : dVatTmp) * iSignOn, 6)) + "</ThTien>");
+                                sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dVatTmp) : dVatTmp) * iSignOn, 6)) + "</ThTien>");
                                 sbOutput.Append("<TThue>0</TThue>");
                                 sbOutput.Append("</LTSuat>");
                             }
@@ -861,7 +856,7 @@ namespace HoaDonBangKeToXML
                                 else for (int i = 0; i < drVat.Length; i++)
                                     {
                                         int iSignOnItem = 1;
-                                        if (TrangThaiDieuChinh == 5 && Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) != 0)
+                                        if (TrangThaiDieuChinh == (int)HOA_DON_DIEU_CHINH && Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) != 0)
                                             iSignOnItem = Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]);
                                         if (Common.Common.CheckNullInt(drVat[i]["TINH_CHAT"]) == 3)
                                             iSignOnItem = -1;
@@ -870,7 +865,7 @@ namespace HoaDonBangKeToXML
 
                                     }
                                 sbOutput.Append("<LTSuat><TSuat>0%</TSuat>");
-                                sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dVatTmp) : dVatTmp) * iSignOn, 6)) + "</ThTien>");
+                                sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dVatTmp) : dVatTmp) * iSignOn, 6)) + "</ThTien>");
                                 sbOutput.Append("<TThue>0</TThue>");
                                 sbOutput.Append("</LTSuat>");
                             }
@@ -907,7 +902,7 @@ namespace HoaDonBangKeToXML
                                             if (Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) != 0 && (Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) == 1 || Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) == -1))
                                                 iSignOnItem = Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]);
 
-                                            if (TrangThaiDieuChinh == 5 && Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) != 0)
+                                            if (TrangThaiDieuChinh == (int)HOA_DON_DIEU_CHINH && Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) != 0)
                                                 iSignOnItem = Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]);
                                             if (Common.Common.CheckNullInt(drVat[i]["TINH_CHAT"]) == 3)
                                                 iSignOnItem = -1;
@@ -921,8 +916,8 @@ namespace HoaDonBangKeToXML
                                     dVatTmp = dTienVAT5;
                                     dThanh_Tien = dTienHang5 ;
                                     sbOutput.Append("<LTSuat><TSuat>5%</TSuat>");
-                                    sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dThanh_Tien) : dThanh_Tien) * iSignOn, 6)) + "</ThTien>");
-                                    sbOutput.Append("<TThue>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dVatTmp) : dVatTmp) * iSignOn, 6)) + "</TThue>");
+                                    sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dThanh_Tien) : dThanh_Tien) * iSignOn, 6)) + "</ThTien>");
+                                    sbOutput.Append("<TThue>" + (Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dVatTmp) : dVatTmp) * iSignOn, 6)) + "</TThue>");
                                     sbOutput.Append("</LTSuat>");
                                 }
                                 drVat = dsItem.Tables[0].Select("VAT=10");
@@ -943,7 +938,7 @@ namespace HoaDonBangKeToXML
                                             int iSignOnItem = 1;
                                             if (Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) != 0 && (Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) == 1 || Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) == -1))
                                                 iSignOnItem = Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]);
-                                            if (TrangThaiDieuChinh == 5 && Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) != 0)
+                                            if (TrangThaiDieuChinh == (int)HOA_DON_DIEU_CHINH && Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) != 0)
                                                 iSignOnItem = Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]);
                                             if (Common.Common.CheckNullInt(drVat[i]["TINH_CHAT"]) == 3)
                                                 iSignOnItem = -1;
@@ -957,8 +952,8 @@ namespace HoaDonBangKeToXML
                                     dVatTmp = dTienVAT10;
                                     dThanh_Tien = dTienHang10;
                                     sbOutput.Append("<LTSuat><TSuat>10%</TSuat>");
-                                    sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dThanh_Tien) : dThanh_Tien) * iSignOn, 6)) + "</ThTien>");
-                                    sbOutput.Append("<TThue>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dVatTmp) : dVatTmp) * iSignOn, 6)) + "</TThue>");
+                                    sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dThanh_Tien) : dThanh_Tien) * iSignOn, 6)) + "</ThTien>");
+                                    sbOutput.Append("<TThue>" + (Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dVatTmp) : dVatTmp) * iSignOn, 6)) + "</TThue>");
                                     sbOutput.Append("</LTSuat>");
                                 }
 
@@ -978,27 +973,27 @@ namespace HoaDonBangKeToXML
                                         else
                                         {
                                             int vt = decVat.ToString().IndexOf(".");
-                                            string strTem = "";
-                                            string strTem2 = "";
+                                            string strPhanNguyen = "";
+                                            string strPhanThapPhan = "";
                                             if (vt >= 0)
                                             {
-                                                strTem = "0" + decVat.ToString().Substring(0, vt);
-                                                strTem2 = decVat.ToString().Substring(vt + 1, decVat.ToString().Length - vt - 1);
-                                                strTem2 += strTem2.Length <= 1 ? "0" : "";
+                                                strPhanNguyen = "0" + decVat.ToString().Substring(0, vt);
+                                                strPhanThapPhan = decVat.ToString().Substring(vt + 1, decVat.ToString().Length - vt - 1);
+                                                strPhanThapPhan += strPhanThapPhan.Length <= 1 ? "0" : "";
                                             }
                                             else
                                             {
-                                                strTem = "0" + decVat.ToString();
-                                                strTem2 = "00";
+                                                strPhanNguyen = "0" + decVat.ToString();
+                                                strPhanThapPhan = "00";
                                             }
-                                            VAT_GROUP = "KHAC" + ":" + strTem + "." + strTem2 ;
+                                            VAT_GROUP = "KHAC" + ":" + strPhanNguyen + "." + strPhanThapPhan ;
                                         }
 
                                         double dTHANH_TIEN = Common.Common.CheckNullNumber(drVat_Group["TONG_TIEN_HANG"]);
                                         double dVAT = Common.Common.CheckNullNumber(drVat_Group["TONG_TIEN_THUE"]);
                                         sbOutput.Append("<LTSuat><TSuat>" + VAT_GROUP + "%</TSuat>");
-                                        sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dTHANH_TIEN) : dTHANH_TIEN) * iSignOn, 6)) + "</ThTien>");
-                                        sbOutput.Append("<TThue>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dVAT) : dVAT) * iSignOn, 6)) + "</TThue>");
+                                        sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dTHANH_TIEN) : dTHANH_TIEN) * iSignOn, 6)) + "</ThTien>");
+                                        sbOutput.Append("<TThue>" + (Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dVAT) : dVAT) * iSignOn, 6)) + "</TThue>");
                                         sbOutput.Append("</LTSuat>");
                                     }
                                 }
@@ -1030,7 +1025,7 @@ namespace HoaDonBangKeToXML
                                                 if (Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) != 0 && (Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) == 1 || Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) == -1))
                                                     iSignOnItem = Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]);
 
-                                                if (TrangThaiDieuChinh == 5 && Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) != 0)
+                                                if (TrangThaiDieuChinh == (int)HOA_DON_DIEU_CHINH && Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) != 0)
                                                     iSignOnItem = Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]);
                                                 if (Common.Common.CheckNullInt(drVat[i]["TINH_CHAT"]) == 3)
                                                     iSignOnItem = -1;
@@ -1044,8 +1039,8 @@ namespace HoaDonBangKeToXML
                                         dVatTmp = dTienVAT5;
                                         dThanh_Tien = dTienHang5;
                                         sbOutput.Append("<LTSuat><TSuat>5%</TSuat>");
-                                        sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dThanh_Tien) : dThanh_Tien) * iSignOn, 6)) + "</ThTien>");
-                                        sbOutput.Append("<TThue>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dVatTmp) : dVatTmp) * iSignOn, 6)) + "</TThue>");
+                                        sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dThanh_Tien) : dThanh_Tien) * iSignOn, 6)) + "</ThTien>");
+                                        sbOutput.Append("<TThue>" + (Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dVatTmp) : dVatTmp) * iSignOn, 6)) + "</TThue>");
                                         sbOutput.Append("</LTSuat>");
                                     }
                                     else
@@ -1061,7 +1056,7 @@ namespace HoaDonBangKeToXML
                                                 if (Common.Common.CheckNullInt(drVat5NotGt30[i]["IS_DIEU_CHINH"]) != 0 && (Common.Common.CheckNullInt(drVat5NotGt30[i]["IS_DIEU_CHINH"]) == 1 || Common.Common.CheckNullInt(drVat5NotGt30[i]["IS_DIEU_CHINH"]) == -1))
                                                     iSignOnItem = Common.Common.CheckNullInt(drVat5NotGt30[i]["IS_DIEU_CHINH"]);
 
-                                                if (TrangThaiDieuChinh == 5 && Common.Common.CheckNullInt(drVat5NotGt30[i]["IS_DIEU_CHINH"]) != 0)
+                                                if (TrangThaiDieuChinh == (int)HOA_DON_DIEU_CHINH && Common.Common.CheckNullInt(drVat5NotGt30[i]["IS_DIEU_CHINH"]) != 0)
                                                     iSignOnItem = Common.Common.CheckNullInt(drVat5NotGt30[i]["IS_DIEU_CHINH"]);
                                                 if (Common.Common.CheckNullInt(drVat5NotGt30[i]["TINH_CHAT"]) == 3)
                                                     iSignOnItem = -1;
@@ -1070,8 +1065,8 @@ namespace HoaDonBangKeToXML
                                                 dThanh_Tien += Common.Common.CheckNullNumberD(drVat5NotGt30[i]["THANH_TIEN"]) * iSignOnItem;
                                             }
                                             sbOutput.Append("<LTSuat><TSuat>5%</TSuat>");
-                                            sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dThanh_Tien) : dThanh_Tien) * iSignOn, 6)) + "</ThTien>");
-                                            sbOutput.Append("<TThue>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dVatTmp) : dVatTmp) * iSignOn, 6)) + "</TThue>");
+                                            sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dThanh_Tien) : dThanh_Tien) * iSignOn, 6)) + "</ThTien>");
+                                            sbOutput.Append("<TThue>" + (Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dVatTmp) : dVatTmp) * iSignOn, 6)) + "</TThue>");
                                             sbOutput.Append("</LTSuat>");
                                         }
                                     }
@@ -1092,7 +1087,7 @@ namespace HoaDonBangKeToXML
                                             if (Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) != 0 && (Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) == 1 || Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) == -1))
                                                 iSignOnItem = Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]);
 
-                                            if (TrangThaiDieuChinh == 5 && Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) != 0)
+                                            if (TrangThaiDieuChinh == (int)HOA_DON_DIEU_CHINH && Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]) != 0)
                                                 iSignOnItem = Common.Common.CheckNullInt(drVat[i]["IS_DIEU_CHINH"]);
                                             if (Common.Common.CheckNullInt(drVat[i]["TINH_CHAT"]) == 3)
                                                 iSignOnItem = -1;
@@ -1101,34 +1096,34 @@ namespace HoaDonBangKeToXML
                                             dThanh_Tien += Common.Common.CheckNullNumberD(drVat[i]["THANH_TIEN"]) * iSignOnItem;
                                         }
                                         sbOutput.Append("<LTSuat><TSuat>10%</TSuat>");
-                                        sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dThanh_Tien) : dThanh_Tien) * iSignOn, 6)) + "</ThTien>");
-                                        sbOutput.Append("<TThue>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dVatTmp) : dVatTmp) * iSignOn, 6)) + "</TThue>");
+                                        sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dThanh_Tien) : dThanh_Tien) * iSignOn, 6)) + "</ThTien>");
+                                        sbOutput.Append("<TThue>" + (Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dVatTmp) : dVatTmp) * iSignOn, 6)) + "</TThue>");
                                         sbOutput.Append("</LTSuat>");
                                     }
                                     else
                                     {
-                                        DataRow[] drVat5NotGt30 = dsItem.Tables[0].Select("VAT=10 and (IS_GIAM_TRU_30=0 or IS_GIAM_TRU_30 is null)");
-                                        if (drVat5NotGt30.Length>0)
+                                        DataRow[] drVat10NotGt30 = dsItem.Tables[0].Select("VAT=10 and (IS_GIAM_TRU_30=0 or IS_GIAM_TRU_30 is null)");
+                                        if (drVat10NotGt30.Length>0)
                                         {
                                             decimal dVatTmp = 0;
                                             decimal dThanh_Tien = 0;
-                                            for (int i = 0; i < drVat5NotGt30.Length; i++)
+                                            for (int i = 0; i < drVat10NotGt30.Length; i++)
                                             {
                                                 int iSignOnItem = 1;
-                                                if (Common.Common.CheckNullInt(drVat5NotGt30[i]["IS_DIEU_CHINH"]) != 0 && (Common.Common.CheckNullInt(drVat5NotGt30[i]["IS_DIEU_CHINH"]) == 1 || Common.Common.CheckNullInt(drVat5NotGt30[i]["IS_DIEU_CHINH"]) == -1))
-                                                    iSignOnItem = Common.Common.CheckNullInt(drVat5NotGt30[i]["IS_DIEU_CHINH"]);
+                                                if (Common.Common.CheckNullInt(drVat10NotGt30[i]["IS_DIEU_CHINH"]) != 0 && (Common.Common.CheckNullInt(drVat10NotGt30[i]["IS_DIEU_CHINH"]) == 1 || Common.Common.CheckNullInt(drVat10NotGt30[i]["IS_DIEU_CHINH"]) == -1))
+                                                    iSignOnItem = Common.Common.CheckNullInt(drVat10NotGt30[i]["IS_DIEU_CHINH"]);
 
-                                                if (TrangThaiDieuChinh == 5 && Common.Common.CheckNullInt(drVat5NotGt30[i]["IS_DIEU_CHINH"]) != 0)
-                                                    iSignOnItem = Common.Common.CheckNullInt(drVat5NotGt30[i]["IS_DIEU_CHINH"]);
-                                                if (Common.Common.CheckNullInt(drVat5NotGt30[i]["TINH_CHAT"]) == 3)
+                                                if (TrangThaiDieuChinh == (int)HOA_DON_DIEU_CHINH && Common.Common.CheckNullInt(drVat10NotGt30[i]["IS_DIEU_CHINH"]) != 0)
+                                                    iSignOnItem = Common.Common.CheckNullInt(drVat10NotGt30[i]["IS_DIEU_CHINH"]);
+                                                if (Common.Common.CheckNullInt(drVat10NotGt30[i]["TINH_CHAT"]) == 3)
                                                     iSignOnItem = -1;
 
-                                                dVatTmp += Common.Common.CheckNullNumberD(drVat5NotGt30[i]["VAT_TIEN"]) * iSignOnItem;
-                                                dThanh_Tien += Common.Common.CheckNullNumberD(drVat5NotGt30[i]["THANH_TIEN"]) * iSignOnItem;
+                                                dVatTmp += Common.Common.CheckNullNumberD(drVat10NotGt30[i]["VAT_TIEN"]) * iSignOnItem;
+                                                dThanh_Tien += Common.Common.CheckNullNumberD(drVat10NotGt30[i]["THANH_TIEN"]) * iSignOnItem;
                                             }
                                             sbOutput.Append("<LTSuat><TSuat>10%</TSuat>");
-                                            sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dThanh_Tien) : dThanh_Tien) * iSignOn, 6)) + "</ThTien>");
-                                            sbOutput.Append("<TThue>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dVatTmp) : dVatTmp) * iSignOn, 6)) + "</TThue>");
+                                            sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dThanh_Tien) : dThanh_Tien) * iSignOn, 6)) + "</ThTien>");
+                                            sbOutput.Append("<TThue>" + (Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dVatTmp) : dVatTmp) * iSignOn, 6)) + "</TThue>");
                                             sbOutput.Append("</LTSuat>");
                                         }
                                     }
@@ -1154,20 +1149,20 @@ namespace HoaDonBangKeToXML
                                     else
                                     {
                                         int vt = dvat30.ToString().IndexOf(".");
-                                        string strTem = "";
-                                        string strTem2 = "";
+                                        string strPhanNguyen = "";
+                                        string strPhanThapPhan = "";
                                         if (vt >=0)
                                         {
-                                            strTem = "0" + dvat30.ToString().Substring(0,vt);
-                                            strTem2 = dvat30.ToString().Substring(vt+1, dvat30.ToString().Length-vt-1);
-                                            strTem2 +=strTem2.Length <=1?"0":"";
+                                            strPhanNguyen = "0" + dvat30.ToString().Substring(0,vt);
+                                            strPhanThapPhan = dvat30.ToString().Substring(vt+1, dvat30.ToString().Length-vt-1);
+                                            strPhanThapPhan +=strPhanThapPhan.Length <=1?"0":"";
                                         }
                                         else
                                         {
-                                            strTem = "0" + dvat30.ToString();
-                                            strTem2 = "00";
+                                            strPhanNguyen = "0" + dvat30.ToString();
+                                            strPhanThapPhan = "00";
                                         }
-                                        dv30 = "KHAC:" + strTem+"."+strTem2;
+                                        dv30 = "KHAC:" + strPhanNguyen+"."+strPhanThapPhan;
                                         
                                     }
                                     sbOutput.Append("<LTSuat><TSuat>"+ dv30 +"%</TSuat>");
@@ -1213,8 +1208,8 @@ namespace HoaDonBangKeToXML
                                                 dTienHang += Common.Common.CheckNullNumberD(drVatGT[i]["THANH_TIEN"]) * iSignOnItem;
                                         }
                                     }
-                                    sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dTienHang) : dTienHang) * iSignOn, 6)) + "</ThTien>");
-                                    sbOutput.Append("<TThue>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dTienVAT) : dTienVAT) * iSignOn, 6)) + "</TThue>");
+                                    sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dTienHang) : dTienHang) * iSignOn, 6)) + "</ThTien>");
+                                    sbOutput.Append("<TThue>" + (Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dTienVAT) : dTienVAT) * iSignOn, 6)) + "</TThue>");
                                     sbOutput.Append("</LTSuat>");
                                 }
                                 else
@@ -1280,26 +1275,26 @@ namespace HoaDonBangKeToXML
                                             else
                                             {
                                                 int vt = decVatFinal.ToString().IndexOf(".");
-                                                string strTem = "";
-                                                string strTem2 = "";
+                                                string strPhanNguyen = "";
+                                                string strPhanThapPhan = "";
                                                 if (vt >= 0)
                                                 {
-                                                    strTem = "0" + decVatFinal.ToString().Substring(0, vt);
-                                                    strTem2 = decVatFinal.ToString().Substring(vt + 1, decVatFinal.ToString().Length - vt - 1);
-                                                    strTem2 += strTem2.Length <= 1 ? "0" : "";
+                                                    strPhanNguyen = "0" + decVatFinal.ToString().Substring(0, vt);
+                                                    strPhanThapPhan = decVatFinal.ToString().Substring(vt + 1, decVatFinal.ToString().Length - vt - 1);
+                                                    strPhanThapPhan += strPhanThapPhan.Length <= 1 ? "0" : "";
                                                 }
                                                 else
                                                 {
-                                                    strTem = "0" + decVatFinal.ToString();
-                                                    strTem2 = "00";
+                                                    strPhanNguyen = "0" + decVatFinal.ToString();
+                                                    strPhanThapPhan = "00";
                                                 }
-                                                dv30 = "KHAC:" + strTem + "." + strTem2;
+                                                dv30 = "KHAC:" + strPhanNguyen + "." + strPhanThapPhan;
 
                                             }
 
                                             sbOutput.Append("<LTSuat><TSuat>" + dv30 + "%</TSuat>");
-                                            sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(amount30) : amount30) * iSignOn, 6)) + "</ThTien>");
-                                            sbOutput.Append("<TThue>" + (Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dTienVAT) : dTienVAT) * iSignOn, 6)) + "</TThue>");
+                                            sbOutput.Append("<ThTien>" + (Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(amount30) : amount30) * iSignOn, 6)) + "</ThTien>");
+                                            sbOutput.Append("<TThue>" + (Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dTienVAT) : dTienVAT) * iSignOn, 6)) + "</TThue>");
                                             sbOutput.Append("</LTSuat>");
                                             
                                         }
@@ -1326,13 +1321,13 @@ namespace HoaDonBangKeToXML
                         {
                             dTienThue = Common.Common.CheckNullNumber(dr["TONG_VAT"]) + Common.Common.CheckNullNumber(dr["TONG_VAT5"]);
                         }
-                        sbOutput.Append("<TgTCThue>" + Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dTongTienHang) : dTongTienHang) * iSignOn, 6) + "</TgTCThue>");
-                        sbOutput.Append("<TgTThue>" + Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(dTienThue) : dTienThue) * iSignOn, 6) + "</TgTThue>");
+                        sbOutput.Append("<TgTCThue>" + Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dTongTienHang) : dTongTienHang) * iSignOn, 6) + "</TgTCThue>");
+                        sbOutput.Append("<TgTThue>" + Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dTienThue) : dTienThue) * iSignOn, 6) + "</TgTThue>");
                     }
                     else
-                    if (ma_loai_hoa_don_dieu_chinh == "02" || ma_loai_hoa_don_dieu_chinh == "04")
+                    if (ma_loai_hoa_don == "02" || ma_loai_hoa_don == "04")
                     {
-                        strNote_Master_Info = "<TTin><TTruong>Tổng tiền hàng</TTruong><KDLieu>numeric</KDLieu><DLieu>" + Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(Common.Common.CheckNullNumber(dr["TONG_TIEN_HANG"])) : Common.Common.CheckNullNumber(dr["TONG_TIEN_HANG"])) * iSignOn, 6) + "</DLieu></TTin>";
+                        strNote_Master_Info = "<TTin><TTruong>Tổng tiền hàng</TTruong><KDLieu>numeric</KDLieu><DLieu>" + Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(Common.Common.CheckNullNumber(dr["TONG_TIEN_HANG"])) : Common.Common.CheckNullNumber(dr["TONG_TIEN_HANG"])) * iSignOn, 6) + "</DLieu></TTin>";
                     }
                     
 
@@ -1355,12 +1350,12 @@ namespace HoaDonBangKeToXML
 
                     // The discount total is written when it is positive, or when it is any
                     // non-zero value in status 5.
-                    if (Common.Common.CheckNullNumber(dr["TONG_CHIET_KHAU"]) > 0 || (TrangThaiDieuChinh == 5 && Common.Common.CheckNullNumber(dr["TONG_CHIET_KHAU"]) != 0))
-                        sbOutput.Append("<TTCKTMai>" + Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(Common.Common.CheckNullNumber(dr["TONG_CHIET_KHAU"])) : Common.Common.CheckNullNumber(dr["TONG_CHIET_KHAU"])) * iSignOn, 6) + "</TTCKTMai>");
-                    sbOutput.Append("<TgTTTBSo>" + Math.Round((TrangThaiDieuChinh == 9 || TrangThaiDieuChinh_ForCKTM == 9 ? Math.Abs(Common.Common.CheckNullNumber(dr["TONG_THANH_TOAN"])) : Common.Common.CheckNullNumber(dr["TONG_THANH_TOAN"])) * iSignOn, 6) + "</TgTTTBSo>");
+                    if (Common.Common.CheckNullNumber(dr["TONG_CHIET_KHAU"]) > 0 || (TrangThaiDieuChinh == (int)HOA_DON_DIEU_CHINH && Common.Common.CheckNullNumber(dr["TONG_CHIET_KHAU"]) != 0))
+                        sbOutput.Append("<TTCKTMai>" + Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(Common.Common.CheckNullNumber(dr["TONG_CHIET_KHAU"])) : Common.Common.CheckNullNumber(dr["TONG_CHIET_KHAU"])) * iSignOn, 6) + "</TTCKTMai>");
+                    sbOutput.Append("<TgTTTBSo>" + Math.Round((TrangThaiDieuChinh == (int)HOA_DON_DC_CHIET_KHAU || TrangThaiDieuChinh_ForCKTM == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(Common.Common.CheckNullNumber(dr["TONG_THANH_TOAN"])) : Common.Common.CheckNullNumber(dr["TONG_THANH_TOAN"])) * iSignOn, 6) + "</TgTTTBSo>");
                     sbOutput.Append("<TgTTTBChu>" + dr["TONG_THANH_TOAN_BANG_CHU"].ToString() + "</TgTTTBChu>");
 
-                    strNote_Master_Info += CreateNoteExtension_TT68_HoaDon(4, ma_loai_hoa_don_dieu_chinh, TrangThaiDieuChinh.ToString(), dr, dtConfigTable, dsExtendMaster, false);
+                    strNote_Master_Info += CreateNoteExtension_TT68_HoaDon(4, ma_loai_hoa_don, TrangThaiDieuChinh.ToString(), dr, dtConfigTable, dsExtendMaster, false);
 
                     string stringError = "";
                     string strInfoGBH = "";
@@ -1394,7 +1389,7 @@ namespace HoaDonBangKeToXML
                 sbOutput.Append("<TTKhac>");
                 sbOutput.Append("<TTin><TTruong>Loại hiển thị</TTruong><KDLieu>string</KDLieu><DLieu>" + strLoaiHienThi + "</DLieu></TTin>");
                 
-                strNote_Master_Info = CreateNoteExtension_TT68_HoaDon(5, ma_loai_hoa_don_dieu_chinh, TrangThaiDieuChinh.ToString(), dr, dtConfigTable, dsExtendMaster, false);
+                strNote_Master_Info = CreateNoteExtension_TT68_HoaDon(5, ma_loai_hoa_don, TrangThaiDieuChinh.ToString(), dr, dtConfigTable, dsExtendMaster, false);
                 if (!string.IsNullOrEmpty(strNote_Master_Info))
                     sbOutput.Append(strNote_Master_Info);
                 string vstringError = "";
