@@ -6,6 +6,7 @@ using System.Data;
 using System.Threading;
 using System.Text;
 using Ict.HDDT.DA;
+using static HoaDonBangKeToXML.TRANG_THAI_DIEU_CHINH_HOA_DON;
 
 
 namespace HoaDonBangKeToXML
@@ -156,7 +157,7 @@ namespace HoaDonBangKeToXML
                 // Imported tables without this column read as discount state 0.
                 if (dsrhd.Tables[0].Columns.Contains("TRANG_THAI_DIEU_CHINH_CK_THUONG_MAI")) tthaidcCKT = Common.CheckNullInt(dr["TRANG_THAI_DIEU_CHINH_CK_THUONG_MAI"]);
                 string strTTinKhac = "";
-                if (tthaidc == 3 || tthaidc == 5)
+                if (tthaidc == (int)HOA_DON_THAY_THE || tthaidc == (int)HOA_DON_DIEU_CHINH)
                 {
                     // LHDCLQuan stays 3 unless the referenced invoice is found in DHOADON with
                     // IS_TT68 = 3, which gives 1. That invoice is looked up by DHOADONID_GOC when
@@ -186,7 +187,7 @@ namespace HoaDonBangKeToXML
                     xmls.Append("<TTHDLQuan>");
                     // State 3 writes TCHDon 1 and state 5 writes TCHDon 2. No other state writes
                     // TTHDLQuan.
-                    xmls.Append("<TCHDon>" + (tthaidc == 3 ? "1" : "2") + "</TCHDon>");
+                    xmls.Append("<TCHDon>" + (tthaidc == (int)HOA_DON_THAY_THE ? "1" : "2") + "</TCHDon>");
                     xmls.Append("<LHDCLQuan>" + isloaiHD32_GOC.ToString() + "</LHDCLQuan>");
                     xmls.Append("<KHMSHDCLQuan>" + dr["MAU_SO_GOC"].ToString() + "</KHMSHDCLQuan>");
                     xmls.Append("<KHHDCLQuan>" + dr["KY_HIEU_GOC"].ToString() + "</KHHDCLQuan>");
@@ -250,20 +251,20 @@ namespace HoaDonBangKeToXML
                     }
                     // Seller contact details for layouts 05 and 06 are packed as child tags, held
                     // as text in one BanMR DLieu. Empty parts are skipped.
-                    string strDIaChi = "<DC>" + Common.ConvertXMLData(dr["BEN_BAN_DIA_CHI"].ToString().Trim()) + "</DC>";
+                    string strBanMR = "<DC>" + Common.ConvertXMLData(dr["BEN_BAN_DIA_CHI"].ToString().Trim()) + "</DC>";
                     if (dr["BEN_BAN_DIEN_THOAI"].ToString().Trim() != "")
-                        strDIaChi = strDIaChi + "<DT>" + Common.ConvertXMLData(dr["BEN_BAN_DIEN_THOAI"].ToString().Trim()) + "</DT>";
+                        strBanMR = strBanMR + "<DT>" + Common.ConvertXMLData(dr["BEN_BAN_DIEN_THOAI"].ToString().Trim()) + "</DT>";
                     if (dr["BEN_BAN_NGAN_HANG_TEN"].ToString().Trim() != "")
-                        strDIaChi = strDIaChi + "<NH>" + Common.ConvertXMLData(dr["BEN_BAN_NGAN_HANG_TEN"].ToString().Trim()) + "</NH>";
+                        strBanMR = strBanMR + "<NH>" + Common.ConvertXMLData(dr["BEN_BAN_NGAN_HANG_TEN"].ToString().Trim()) + "</NH>";
                     if (dr["BEN_BAN_NGAN_HANG_TAI_KHOAN"].ToString().Trim() != "")
-                        strDIaChi = strDIaChi + "<TK>" + Common.ConvertXMLData(dr["BEN_BAN_NGAN_HANG_TAI_KHOAN"].ToString().Trim()) + "</TK>";
+                        strBanMR = strBanMR + "<TK>" + Common.ConvertXMLData(dr["BEN_BAN_NGAN_HANG_TAI_KHOAN"].ToString().Trim()) + "</TK>";
                     if (dr["BEN_BAN_FAX"].ToString().Trim() != "")
-                        strDIaChi = strDIaChi + "<FX>" + Common.ConvertXMLData(dr["BEN_BAN_FAX"].ToString().Trim()) + "</FX>";
+                        strBanMR = strBanMR + "<FX>" + Common.ConvertXMLData(dr["BEN_BAN_FAX"].ToString().Trim()) + "</FX>";
                     if (dr["LENH_DIEU_DONG_CUA"].ToString().Trim() != "")
-                        strDIaChi = strDIaChi + "<LDD>" + Common.ConvertXMLData(dr["LENH_DIEU_DONG_CUA"].ToString().Trim()) + "</LDD>";
+                        strBanMR = strBanMR + "<LDD>" + Common.ConvertXMLData(dr["LENH_DIEU_DONG_CUA"].ToString().Trim()) + "</LDD>";
                     if (dr["LENH_DIEU_DONG_VE_VIEC"].ToString().Trim() != "")
-                        strDIaChi = strDIaChi + "<VV>" + Common.ConvertXMLData(dr["LENH_DIEU_DONG_VE_VIEC"].ToString().Trim()) + "</VV>";
-                    strTTinKhac = strTTinKhac + "<TTin><TTruong>BanMR</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.ConvertXMLData(strDIaChi) + "</DLieu></TTin>";
+                        strBanMR = strBanMR + "<VV>" + Common.ConvertXMLData(dr["LENH_DIEU_DONG_VE_VIEC"].ToString().Trim()) + "</VV>";
+                    strTTinKhac = strTTinKhac + "<TTin><TTruong>BanMR</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.ConvertXMLData(strBanMR) + "</DLieu></TTin>";
                 }
                 if (!String.IsNullOrEmpty(strTTinKhac)) xmls.Append("<TTKhac>" + strTTinKhac + "</TTKhac>");
                 strTTinKhac = "";
@@ -317,20 +318,15 @@ namespace HoaDonBangKeToXML
                     foreach (DataRow dr1 in dstctu.Tables[0].Rows)
                     {
                         xmls.Append("<HHDVu>");
-                        int Is_DieuChinh = 1;
-                        if (tthaidc == 5 && Common.CheckNullInt(dr1["IS_DIEU_CHINH"]) != 0)
-                            Is_DieuChinh = Common.CheckNullInt(dr1["IS_DIEU_CHINH"]);
-                        if (tthaidc == 5 && tthaidcCKT == 9 && Is_DieuChinh < 0)
-                            Is_DieuChinh = 1;
                         string TChat = "1";
-                        if (dr1["IS_DIEU_CHINH"].ToString() == "-1" && tthaidc != 5) TChat = "3";
+                        if (dr1["IS_DIEU_CHINH"].ToString() == "-1" && tthaidc != (int)HOA_DON_DIEU_CHINH) TChat = "3";
                         // A positive TINH_CHAT from the line query takes precedence over the
                         // sign-based value above. The line query selects it as 1.
                         if (dstctu.Tables[0].Columns.Contains("TINH_CHAT")
                             && Common.CheckNullInt(dr1["TINH_CHAT"]) > 0) TChat = dr1["TINH_CHAT"].ToString();
                         // In state 9, or discount state 9, every line becomes TChat 3 unless it is
                         // TChat 4 or the invoice is in state 5.
-                        if ((tthaidc == 9 || tthaidcCKT == 9) && TChat != "4" && tthaidc != 5) TChat = "3";
+                        if ((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU) && TChat != "4" && tthaidc != (int)HOA_DON_DIEU_CHINH) TChat = "3";
                         // TChat 4 lines carry no amount, rate or tax. ktraHHDV records whether any
                         // other line exists; in state 5 the rate summary is written only if one
                         // does.
@@ -373,28 +369,28 @@ namespace HoaDonBangKeToXML
                                 // to two.
                                 if (Common.CheckNullDecimal(Vatc) >= 0)
                                 {
-                                    strThueHH = Vatc.ToString() + "%";
+                                    strThueHH = Vatc + "%";
                                     if (IS_GIAM_TRU_30 > 0)
                                     {
-                                        decimal ddChieitKhauThueHH = (Convert.ToDecimal((100 - IS_GIAM_TRU_30) * Common.CheckNullDecimal(Vatc)) / 100);
-                                        if (ddChieitKhauThueHH == 8) strThueHH = Common.CheckNullInt(ddChieitKhauThueHH).ToString() + "%";
+                                        decimal dvat30 = (((100 - IS_GIAM_TRU_30) * Common.CheckNullDecimal(Vatc)) / 100);
+                                        if (dvat30 == 8) strThueHH = Common.CheckNullInt(dvat30).ToString() + "%";
                                         else
                                         {
-                                            int kitu = ddChieitKhauThueHH.ToString().IndexOf(".");
-                                            string itc = "";
-                                            string dtc = "";
-                                            if (kitu >= 0)
+                                            int viTriCham = dvat30.ToString().IndexOf(".");
+                                            string strPhanNguyen = "";
+                                            string strPhanThapPhan = "";
+                                            if (viTriCham >= 0)
                                             {
-                                                itc = "0" + ddChieitKhauThueHH.ToString().Substring(0, kitu);
-                                                dtc = ddChieitKhauThueHH.ToString().Substring(kitu + 1, ddChieitKhauThueHH.ToString().Length - kitu - 1);
-                                                dtc += dtc.Length <= 1 ? "0" : "";
+                                                strPhanNguyen = "0" + dvat30.ToString().Substring(0, viTriCham);
+                                                strPhanThapPhan = dvat30.ToString().Substring(viTriCham + 1, dvat30.ToString().Length - viTriCham - 1);
+                                                strPhanThapPhan += strPhanThapPhan.Length <= 1 ? "0" : "";
                                             }
                                             else
                                             {
-                                                itc = "0" + ddChieitKhauThueHH.ToString();
-                                                dtc = "00";
+                                                strPhanNguyen = "0" + dvat30.ToString();
+                                                strPhanThapPhan = "00";
                                             }
-                                            strThueHH = "KHAC:" + itc + "." + dtc + "%";
+                                            strThueHH = "KHAC:" + strPhanNguyen + "." + strPhanThapPhan + "%";
                                         }
                                     }
                                     else if (tblSTHUE.Rows.Count > 0)
@@ -404,24 +400,24 @@ namespace HoaDonBangKeToXML
                                         // with the same padding; for example, an unlisted 8
                                         // becomes "KHAC:08.00%". An empty STHUE leaves every
                                         // non-negative rate as plain "N%".
-                                        DataRow[] dr2 = tblSTHUE.Select("VAT=" + Vatc.ToString() + " AND IS_XML=1");
+                                        DataRow[] dr2 = tblSTHUE.Select("VAT=" + Vatc + " AND IS_XML=1");
                                         if (dr2.Length == 0)
                                         {
-                                            int kitu = Vatc.ToString().IndexOf(".");
-                                            string itc = "";
-                                            string dtc = "";
-                                            if (kitu >= 0)
+                                            int viTriCham = Vatc.IndexOf(".");
+                                            string strPhanNguyen = "";
+                                            string strPhanThapPhan = "";
+                                            if (viTriCham >= 0)
                                             {
-                                                itc = "0" + Vatc.ToString().Substring(0, kitu);
-                                                dtc = Vatc.ToString().Substring(kitu + 1, Vatc.ToString().Length - kitu - 1);
-                                                dtc += dtc.Length <= 1 ? "0" : "";
+                                                strPhanNguyen = "0" + Vatc.Substring(0, viTriCham);
+                                                strPhanThapPhan = Vatc.Substring(viTriCham + 1, Vatc.Length - viTriCham - 1);
+                                                strPhanThapPhan += strPhanThapPhan.Length <= 1 ? "0" : "";
                                             }
                                             else
                                             {
-                                                itc = "0" + Vatc.ToString();
-                                                dtc = "00";
+                                                strPhanNguyen = "0" + Vatc;
+                                                strPhanThapPhan = "00";
                                             }
-                                            strThueHH = "KHAC:" + itc + "." + dtc + "%";
+                                            strThueHH = "KHAC:" + strPhanNguyen + "." + strPhanThapPhan + "%";
                                         }
                                     }
                                 }
@@ -436,13 +432,13 @@ namespace HoaDonBangKeToXML
                         // TCDChinh is written only for state 5 or 9 on non-4 lines. State 9, or
                         // discount state 9, forces the value to 2; otherwise 2 is written for -1
                         // and 1 for 1.
-                        int kiemCheckVATTD = Common.CheckNullInt(dr1["IS_DIEU_CHINH"]);
-                        if (tthaidc == 9 || tthaidcCKT == 9)
-                            kiemCheckVATTD = -1;
+                        int isDieuChinhHH = Common.CheckNullInt(dr1["IS_DIEU_CHINH"]);
+                        if (tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU)
+                            isDieuChinhHH = -1;
 
-                        if (kiemCheckVATTD != 0 && (tthaidc == 5 || tthaidc == 9) && TChat != "4")
-                            if (kiemCheckVATTD == -1) strTTinKhacHH = "<TTin><TTruong>TCDChinh</TTruong><KDLieu>numeric</KDLieu><DLieu>2</DLieu></TTin>";
-                            else if (kiemCheckVATTD == 1) strTTinKhacHH = "<TTin><TTruong>TCDChinh</TTruong><KDLieu>numeric</KDLieu><DLieu>1</DLieu></TTin>";
+                        if (isDieuChinhHH != 0 && (tthaidc == (int)HOA_DON_DIEU_CHINH || tthaidc == (int)HOA_DON_DC_CHIET_KHAU) && TChat != "4")
+                            if (isDieuChinhHH == -1) strTTinKhacHH = "<TTin><TTruong>TCDChinh</TTruong><KDLieu>numeric</KDLieu><DLieu>2</DLieu></TTin>";
+                            else if (isDieuChinhHH == 1) strTTinKhacHH = "<TTin><TTruong>TCDChinh</TTruong><KDLieu>numeric</KDLieu><DLieu>1</DLieu></TTin>";
 
                         if (((TypeTT32 == "01" || TypeTT32 == "03" || TypeTT32 == "11") && TChat != "4"))
                         {
@@ -464,13 +460,13 @@ namespace HoaDonBangKeToXML
                     // -1,000,000 both come out as -1000000. When SYSPARA sets
                     // DIEU_CHINH_CHIET_KHAU_TIEN_DUONG to "1", the multiplier stays 1, and the
                     // same amount comes out as 1000000.
-                    int isCheckMauSoXuatHuyGiamTru = 1;
+                    int iSignOn = 1;
                     if (isDieuChinhCKTienDuong == 0)
                     {
-                        if (tthaidc == 9 || (tthaidcCKT == 9 && tthaidc != 5))
-                            isCheckMauSoXuatHuyGiamTru = -1;
-                        else if (tthaidcCKT == 9 && tthaidc == 5 && (Common.CheckNullNumber(dr["TONG_TIEN_HANG"]) > 0 || Common.CheckNullNumber(dr["TONG_TIEN_THANH_TOAN"]) > 0))
-                            isCheckMauSoXuatHuyGiamTru = -1;
+                        if (tthaidc == (int)HOA_DON_DC_CHIET_KHAU || (tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU && tthaidc != (int)HOA_DON_DIEU_CHINH))
+                            iSignOn = -1;
+                        else if (tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU && tthaidc == (int)HOA_DON_DIEU_CHINH && (Common.CheckNullNumber(dr["TONG_TIEN_HANG"]) > 0 || Common.CheckNullNumber(dr["TONG_TIEN_THANH_TOAN"]) > 0))
+                            iSignOn = -1;
                     }
                     xmls.Append("<TToan>");
 
@@ -478,7 +474,7 @@ namespace HoaDonBangKeToXML
                     {
                         // The summary block is skipped only for state 5 when no line outside TChat
                         // 4 exists.
-                        if (tthaidc != 5 || (tthaidc == 5 && dstctu.Tables[0].Rows.Count > 0 && ktraHHDV))
+                        if (tthaidc != (int)HOA_DON_DIEU_CHINH || (tthaidc == (int)HOA_DON_DIEU_CHINH && dstctu.Tables[0].Rows.Count > 0 && ktraHHDV))
                         {
                             xmls.Append("<THTTLTSuat>");
                             // KKKNT lines form their own group with zero tax. The net amount is
@@ -492,7 +488,7 @@ namespace HoaDonBangKeToXML
                                 for (int i = 0; i < drr.Length; i++)
                                 {
                                     int isDieuChinhKKKNT = 1;
-                                    if (tthaidc == 5 && Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) != 0)
+                                    if (tthaidc == (int)HOA_DON_DIEU_CHINH && Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) != 0)
                                         isDieuChinhKKKNT = Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]);
                                     if (Common.CheckNullInt(drr[i]["TINH_CHAT"]) == 3) isDieuChinhKKKNT = -1;
                                     dThtienKKKNT += Common.CheckNullNumberD(drr[i]["THANH_TIEN"]) * isDieuChinhKKKNT;
@@ -500,25 +496,25 @@ namespace HoaDonBangKeToXML
                                 xmls.Append("<LTSuat><TSuat>KKKNT</TSuat>");
                                 // In state 9 the net is made absolute before the multiplier. In
                                 // other states the signed net is kept.
-                                xmls.Append("<ThTien>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dThtienKKKNT) : dThtienKKKNT) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</ThTien>");
+                                xmls.Append("<ThTien>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dThtienKKKNT) : dThtienKKKNT) * iSignOn, 6).ToString() + "</ThTien>");
                                 xmls.Append("<TThue>0</TThue>");
                                 xmls.Append("</LTSuat>");
                             }
                             drr = dstctu.Tables[0].Select("VAT=-1");
-                            if (Common.CheckNullNumber(drr.Length) > 0)
+                            if (drr.Length > 0)
                             {
                                 decimal dThtienKCT = 0;
                                 dThtienKCT = 0;
                                 for (int i = 0; i < drr.Length; i++)
                                 {
                                     int isDieuChinhKCT = 1;
-                                    if (tthaidc == 5 && Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) != 0)
+                                    if (tthaidc == (int)HOA_DON_DIEU_CHINH && Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) != 0)
                                         isDieuChinhKCT = Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]);
                                     if (Common.CheckNullInt(drr[i]["TINH_CHAT"]) == 3) isDieuChinhKCT = -1;
                                     dThtienKCT += Common.CheckNullNumberD(drr[i]["THANH_TIEN"]) * isDieuChinhKCT;
                                 }
                                 xmls.Append("<LTSuat><TSuat>KCT</TSuat>");
-                                xmls.Append("<ThTien>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dThtienKCT) : dThtienKCT) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</ThTien>");
+                                xmls.Append("<ThTien>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dThtienKCT) : dThtienKCT) * iSignOn, 6).ToString() + "</ThTien>");
                                 xmls.Append("<TThue>0</TThue>");
                                 xmls.Append("</LTSuat>");
                             }
@@ -538,14 +534,14 @@ namespace HoaDonBangKeToXML
                                     for (int i = 0; i < drr.Length; i++)
                                     {
                                         int isDieuChinh0 = 1;
-                                        if (tthaidc == 5 && Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) != 0)
+                                        if (tthaidc == (int)HOA_DON_DIEU_CHINH && Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) != 0)
                                             isDieuChinh0 = Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]);
                                         if (Common.CheckNullInt(drr[i]["TINH_CHAT"]) == 3) isDieuChinh0 = -1;
                                         dThtien0 += Common.CheckNullNumberD(drr[i]["THANH_TIEN"]) * isDieuChinh0;
                                     }
                                 }
                                 xmls.Append("<LTSuat><TSuat>0%</TSuat>");
-                                xmls.Append("<ThTien>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dThtien0) : dThtien0) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</ThTien>");
+                                xmls.Append("<ThTien>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dThtien0) : dThtien0) * iSignOn, 6).ToString() + "</ThTien>");
                                 xmls.Append("<TThue>0</TThue>");
                                 xmls.Append("</LTSuat>");
                             }
@@ -571,14 +567,14 @@ namespace HoaDonBangKeToXML
                                     dTVat5 = Common.CheckNullNumberD(dr["TONG_VAT5"]);
                                     if (dThtien5 == 0 || dTVat5 == 0)
                                     {
-                                        bool tthien5 = (dThtien5 == 0 ? true : false), tvat5 = (dTVat5 == 0 ? true : false);
+                                        bool tthien5 = (dThtien5 == 0), tvat5 = (dTVat5 == 0);
                                         for (int i = 0; i < drr.Length; i++)
                                         {
                                             int isDieuChinh5 = 1;
                                             if (Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) != 0 &&
                                                 (Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) == 1 || Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) == -1))
                                                 isDieuChinh5 = Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]);
-                                            if (tthaidc == 5 && Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) != 0)
+                                            if (tthaidc == (int)HOA_DON_DIEU_CHINH && Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) != 0)
                                                 isDieuChinh5 = Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]);
                                             if (Common.CheckNullInt(drr[i]["TINH_CHAT"]) == 3) isDieuChinh5 = -1;
                                             if (tvat5) dTVat5 += Common.CheckNullNumberD(drr[i]["VAT_TIEN"]) * isDieuChinh5;
@@ -586,8 +582,8 @@ namespace HoaDonBangKeToXML
                                         }
                                     }
                                     xmls.Append("<LTSuat><TSuat>5%</TSuat>");
-                                    xmls.Append("<ThTien>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dThtien5) : dThtien5) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</ThTien>");
-                                    xmls.Append("<TThue>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dTVat5) : dTVat5) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</TThue>");
+                                    xmls.Append("<ThTien>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dThtien5) : dThtien5) * iSignOn, 6).ToString() + "</ThTien>");
+                                    xmls.Append("<TThue>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dTVat5) : dTVat5) * iSignOn, 6).ToString() + "</TThue>");
                                     xmls.Append("</LTSuat>");
                                 }
 
@@ -600,14 +596,14 @@ namespace HoaDonBangKeToXML
                                     dTVat10 = Common.CheckNullNumberD(dr["TONG_VAT"]);
                                     if (dThtien10 == 0 || dTVat10 == 0)
                                     {
-                                        bool tthien10 = (dThtien10 == 0 ? true : false), tvat10 = (dTVat10 == 0 ? true : false);
+                                        bool tthien10 = (dThtien10 == 0), tvat10 = (dTVat10 == 0);
                                         for (int i = 0; i < drr.Length; i++)
                                         {
                                             int isDieuChinh10 = 1;
                                             if (Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) != 0 &&
                                                 (Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) == 1 || Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) == -1))
                                                 isDieuChinh10 = Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]);
-                                            if (tthaidc == 5 && Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) != 0)
+                                            if (tthaidc == (int)HOA_DON_DIEU_CHINH && Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) != 0)
                                                 isDieuChinh10 = Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]);
                                             if (Common.CheckNullInt(drr[i]["TINH_CHAT"]) == 3) isDieuChinh10 = -1;
                                             if (tvat10) dTVat10 += Common.CheckNullNumberD(drr[i]["VAT_TIEN"]) * isDieuChinh10;
@@ -615,8 +611,8 @@ namespace HoaDonBangKeToXML
                                         }
                                     }
                                     xmls.Append("<LTSuat><TSuat>10%</TSuat>");
-                                    xmls.Append("<ThTien>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dThtien10) : dThtien10) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</ThTien>");
-                                    xmls.Append("<TThue>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dTVat10) : dTVat10) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</TThue>");
+                                    xmls.Append("<ThTien>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dThtien10) : dThtien10) * iSignOn, 6).ToString() + "</ThTien>");
+                                    xmls.Append("<TThue>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dTVat10) : dTVat10) * iSignOn, 6).ToString() + "</TThue>");
                                     xmls.Append("</LTSuat>");
                                 }
 
@@ -630,34 +626,34 @@ namespace HoaDonBangKeToXML
                                     foreach (DataRow drX in dtVatConfig.Rows)
                                     {
                                         decimal phtramThue = Common.CheckNullNumberD(drX["VAT"]);
-                                        string lstVat = "";
+                                        string stthue = "";
                                         DataRow[] drXT = tblSTHUE.Select("VAT=" + phtramThue.ToString() + " AND IS_XML=1");
-                                        if (drXT.Length != 0) lstVat = Common.CheckNullInt(phtramThue).ToString();
+                                        if (drXT.Length != 0) stthue = Common.CheckNullInt(phtramThue).ToString();
                                         else
                                         {
-                                            int kitu = phtramThue.ToString().IndexOf(".");
-                                            string itc = "";
-                                            string dtc = "";
-                                            if (kitu >= 0)
+                                            int viTriCham = phtramThue.ToString().IndexOf(".");
+                                            string strPhanNguyen = "";
+                                            string strPhanThapPhan = "";
+                                            if (viTriCham >= 0)
                                             {
-                                                itc = "0" + phtramThue.ToString().Substring(0, kitu);
-                                                dtc = phtramThue.ToString().Substring(kitu + 1, phtramThue.ToString().Length - kitu - 1);
-                                                dtc += dtc.Length <= 1 ? "0" : "";
+                                                strPhanNguyen = "0" + phtramThue.ToString().Substring(0, viTriCham);
+                                                strPhanThapPhan = phtramThue.ToString().Substring(viTriCham + 1, phtramThue.ToString().Length - viTriCham - 1);
+                                                strPhanThapPhan += strPhanThapPhan.Length <= 1 ? "0" : "";
                                             }
                                             else
                                             {
-                                                itc = "0" + phtramThue.ToString();
-                                                dtc = "00";
+                                                strPhanNguyen = "0" + phtramThue.ToString();
+                                                strPhanThapPhan = "00";
                                             }
-                                            lstVat = "KHAC:" + itc + "." + dtc;
+                                            stthue = "KHAC:" + strPhanNguyen + "." + strPhanThapPhan;
                                         }
 
                                         double dxThtien = Common.CheckNullNumber(drX["TONG_TIEN_HANG"]);
                                         double dxThuevat = Common.CheckNullNumber(drX["TONG_TIEN_THUE"]);
 
-                                        xmls.Append("<LTSuat><TSuat>" + lstVat.ToString() + "%</TSuat>");
-                                        xmls.Append("<ThTien>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dxThtien) : dxThtien) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</ThTien>");
-                                        xmls.Append("<TThue>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dxThuevat) : dxThuevat) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</TThue>");
+                                        xmls.Append("<LTSuat><TSuat>" + stthue + "%</TSuat>");
+                                        xmls.Append("<ThTien>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dxThtien) : dxThtien) * iSignOn, 6).ToString() + "</ThTien>");
+                                        xmls.Append("<TThue>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dxThuevat) : dxThuevat) * iSignOn, 6).ToString() + "</TThue>");
                                         xmls.Append("</LTSuat>");
 
                                     }
@@ -679,14 +675,14 @@ namespace HoaDonBangKeToXML
                                         dTVat5 = Common.CheckNullNumberD(dr["TONG_VAT5"]);
                                         if (dThtien5 == 0 || dTVat5 == 0)
                                         {
-                                            bool tthien5 = (dThtien5 == 0 ? true : false), tvat5 = (dTVat5 == 0 ? true : false);
+                                            bool tthien5 = (dThtien5 == 0), tvat5 = (dTVat5 == 0);
                                             for (int i = 0; i < drr.Length; i++)
                                             {
                                                 int isDieuChinh5 = 1;
                                                 if (Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) != 0 &&
                                                     (Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) == 1 || Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) == -1))
                                                     isDieuChinh5 = Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]);
-                                                if (tthaidc == 5 && Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) != 0)
+                                                if (tthaidc == (int)HOA_DON_DIEU_CHINH && Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) != 0)
                                                     isDieuChinh5 = Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]);
                                                 if (Common.CheckNullInt(drr[i]["TINH_CHAT"]) == 3) isDieuChinh5 = -1;
                                                 if (tvat5) dTVat5 += Common.CheckNullNumberD(drr[i]["VAT_TIEN"]) * isDieuChinh5;
@@ -694,8 +690,8 @@ namespace HoaDonBangKeToXML
                                             }
                                         }
                                         xmls.Append("<LTSuat><TSuat>5%</TSuat>");
-                                        xmls.Append("<ThTien>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dThtien5) : dThtien5) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</ThTien>");
-                                        xmls.Append("<TThue>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dTVat5) : dTVat5) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</TThue>");
+                                        xmls.Append("<ThTien>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dThtien5) : dThtien5) * iSignOn, 6).ToString() + "</ThTien>");
+                                        xmls.Append("<TThue>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dTVat5) : dTVat5) * iSignOn, 6).ToString() + "</TThue>");
                                         xmls.Append("</LTSuat>");
                                     }
                                     else
@@ -714,15 +710,15 @@ namespace HoaDonBangKeToXML
                                                 if (Common.CheckNullInt(drX[i]["IS_DIEU_CHINH"]) != 0 &&
                                                     (Common.CheckNullInt(drX[i]["IS_DIEU_CHINH"]) == 1 || Common.CheckNullInt(drX[i]["IS_DIEU_CHINH"]) == -1))
                                                     isDieuChinh5 = Common.CheckNullInt(drX[i]["IS_DIEU_CHINH"]);
-                                                if (tthaidc == 5 && Common.CheckNullInt(drX[i]["IS_DIEU_CHINH"]) != 0)
+                                                if (tthaidc == (int)HOA_DON_DIEU_CHINH && Common.CheckNullInt(drX[i]["IS_DIEU_CHINH"]) != 0)
                                                     isDieuChinh5 = Common.CheckNullInt(drX[i]["IS_DIEU_CHINH"]);
                                                 if (Common.CheckNullInt(drX[i]["TINH_CHAT"]) == 3) isDieuChinh5 = -1;
                                                 dTVat5 += Common.CheckNullNumberD(drX[i]["VAT_TIEN"]) * isDieuChinh5;
                                                 dThtien5 += Common.CheckNullNumberD(drX[i]["THANH_TIEN"]) * isDieuChinh5;
                                             }
                                             xmls.Append("<LTSuat><TSuat>5%</TSuat>");
-                                            xmls.Append("<ThTien>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dThtien5) : dThtien5) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</ThTien>");
-                                            xmls.Append("<TThue>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dTVat5) : dTVat5) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</TThue>");
+                                            xmls.Append("<ThTien>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dThtien5) : dThtien5) * iSignOn, 6).ToString() + "</ThTien>");
+                                            xmls.Append("<TThue>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dTVat5) : dTVat5) * iSignOn, 6).ToString() + "</TThue>");
                                             xmls.Append("</LTSuat>");
                                         }
                                     }
@@ -746,7 +742,7 @@ namespace HoaDonBangKeToXML
                                             if (Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) != 0 &&
                                                 (Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) == 1 || Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) == -1))
                                                 isDieuChinh10 = Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]);
-                                            if (tthaidc == 5 && Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) != 0)
+                                            if (tthaidc == (int)HOA_DON_DIEU_CHINH && Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]) != 0)
                                                 isDieuChinh10 = Common.CheckNullInt(drr[i]["IS_DIEU_CHINH"]);
                                             if (Common.CheckNullInt(drr[i]["TINH_CHAT"]) == 3) isDieuChinh10 = -1;
                                             dTVat10 += Common.CheckNullNumberD(drr[i]["VAT_TIEN"]) * isDieuChinh10;
@@ -754,8 +750,8 @@ namespace HoaDonBangKeToXML
                                         }
 
                                         xmls.Append("<LTSuat><TSuat>10%</TSuat>");
-                                        xmls.Append("<ThTien>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dThtien10) : dThtien10) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</ThTien>");
-                                        xmls.Append("<TThue>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dTVat10) : dTVat10) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</TThue>");
+                                        xmls.Append("<ThTien>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dThtien10) : dThtien10) * iSignOn, 6).ToString() + "</ThTien>");
+                                        xmls.Append("<TThue>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dTVat10) : dTVat10) * iSignOn, 6).ToString() + "</TThue>");
                                         xmls.Append("</LTSuat>");
                                     }
                                     else
@@ -772,15 +768,15 @@ namespace HoaDonBangKeToXML
                                                 if (Common.CheckNullInt(drX[i]["IS_DIEU_CHINH"]) != 0 &&
                                                     (Common.CheckNullInt(drX[i]["IS_DIEU_CHINH"]) == 1 || Common.CheckNullInt(drX[i]["IS_DIEU_CHINH"]) == -1))
                                                     isDieuChinh10 = Common.CheckNullInt(drX[i]["IS_DIEU_CHINH"]);
-                                                if (tthaidc == 5 && Common.CheckNullInt(drX[i]["IS_DIEU_CHINH"]) != 0)
+                                                if (tthaidc == (int)HOA_DON_DIEU_CHINH && Common.CheckNullInt(drX[i]["IS_DIEU_CHINH"]) != 0)
                                                     isDieuChinh10 = Common.CheckNullInt(drX[i]["IS_DIEU_CHINH"]);
                                                 if (Common.CheckNullInt(drX[i]["TINH_CHAT"]) == 3) isDieuChinh10 = -1;
                                                 dTVat10 += Common.CheckNullNumberD(drX[i]["VAT_TIEN"]) * isDieuChinh10;
                                                 dThtien10 += Common.CheckNullNumberD(drX[i]["THANH_TIEN"]) * isDieuChinh10;
                                             }
                                             xmls.Append("<LTSuat><TSuat>10%</TSuat>");
-                                            xmls.Append("<ThTien>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dThtien10) : dThtien10) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</ThTien>");
-                                            xmls.Append("<TThue>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dTVat10) : dTVat10) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</TThue>");
+                                            xmls.Append("<ThTien>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dThtien10) : dThtien10) * iSignOn, 6).ToString() + "</ThTien>");
+                                            xmls.Append("<TThue>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dTVat10) : dTVat10) * iSignOn, 6).ToString() + "</TThue>");
                                             xmls.Append("</LTSuat>");
                                         }
                                     }
@@ -791,7 +787,7 @@ namespace HoaDonBangKeToXML
                                 // reduction percentage of the first reduced line drives every
                                 // group below. Only lines carrying that same IS_GIAM_TRU_30 are
                                 // summed into the reduced groups.
-                                int ientp = Common.CheckNullInt(drDK[0]["IS_GIAM_TRU_30"]);
+                                int iGT30 = Common.CheckNullInt(drDK[0]["IS_GIAM_TRU_30"]);
 
                                 // When every line is reduced, a single group is written from the
                                 // first line's VAT and reduction. Header totals are chosen by the
@@ -800,31 +796,31 @@ namespace HoaDonBangKeToXML
                                 // by 20 gives 8, so the 10% header fields are read.
                                 if (drDK.Length == dstctu.Tables[0].Rows.Count)
                                 {
-                                    int istvatdk = Common.CheckNullInt(drDK[0]["VAT"]);
+                                    int iVat = Common.CheckNullInt(drDK[0]["VAT"]);
                                     string stthue = "";
-                                    decimal ddChieitKhauThueHH = (Convert.ToDecimal((100 - ientp) * istvatdk) / 100);
-                                    if (ddChieitKhauThueHH == 8) stthue = Common.CheckNullInt(ddChieitKhauThueHH).ToString();
+                                    decimal dvat30 = (Convert.ToDecimal((100 - iGT30) * iVat) / 100);
+                                    if (dvat30 == 8) stthue = Common.CheckNullInt(dvat30).ToString();
                                     else
                                     {
-                                        int kitu = ddChieitKhauThueHH.ToString().IndexOf(".");
-                                        string itc = "";
-                                        string dtc = "";
-                                        if (kitu >= 0)
+                                        int viTriCham = dvat30.ToString().IndexOf(".");
+                                        string strPhanNguyen = "";
+                                        string strPhanThapPhan = "";
+                                        if (viTriCham >= 0)
                                         {
-                                            itc = "0" + ddChieitKhauThueHH.ToString().Substring(0, kitu);
-                                            dtc = ddChieitKhauThueHH.ToString().Substring(kitu + 1, ddChieitKhauThueHH.ToString().Length - kitu - 1);
-                                            dtc += dtc.Length <= 1 ? "0" : "";
+                                            strPhanNguyen = "0" + dvat30.ToString().Substring(0, viTriCham);
+                                            strPhanThapPhan = dvat30.ToString().Substring(viTriCham + 1, dvat30.ToString().Length - viTriCham - 1);
+                                            strPhanThapPhan += strPhanThapPhan.Length <= 1 ? "0" : "";
                                         }
                                         else
                                         {
-                                            itc = "0" + ddChieitKhauThueHH.ToString();
-                                            dtc = "00";
+                                            strPhanNguyen = "0" + dvat30.ToString();
+                                            strPhanThapPhan = "00";
                                         }
-                                        stthue = "KHAC:" + itc + "." + dtc;
+                                        stthue = "KHAC:" + strPhanNguyen + "." + strPhanThapPhan;
                                     }
                                     xmls.Append("<LTSuat><TSuat>" + stthue + "%</TSuat>");
                                     decimal dThtien10 = 0, dTVat10 = 0;
-                                    if (ddChieitKhauThueHH > 5)
+                                    if (dvat30 > 5)
                                     {
                                         dThtien10 = Common.CheckNullNumberD(dr["TONG_TIEN_HANG10"]);
                                         dTVat10 = Common.CheckNullNumberD(dr["TONG_VAT"]);
@@ -837,8 +833,8 @@ namespace HoaDonBangKeToXML
 
                                     if (dThtien10 == 0 || dTVat10 == 0)
                                     {
-                                        bool tthien10 = (dThtien10 == 0 ? true : false), tvat10 = (dTVat10 == 0 ? true : false);
-                                        DataRow[] drX = dstctu.Tables[0].Select("VAT=" + istvatdk + " AND IS_GIAM_TRU_30=" + ientp.ToString());
+                                        bool tthien10 = (dThtien10 == 0), tvat10 = (dTVat10 == 0);
+                                        DataRow[] drX = dstctu.Tables[0].Select("VAT=" + iVat + " AND IS_GIAM_TRU_30=" + iGT30.ToString());
 
                                         for (int i = 0; i < drX.Length; i++)
                                         {
@@ -855,8 +851,8 @@ namespace HoaDonBangKeToXML
                                             if (tthien10) dThtien10 += Common.CheckNullNumberD(drX[i]["THANH_TIEN"]) * isDieuChinh10;
                                         }
                                     }
-                                    xmls.Append("<ThTien>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dThtien10) : dThtien10) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</ThTien>");
-                                    xmls.Append("<TThue>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dTVat10) : dTVat10) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</TThue>");
+                                    xmls.Append("<ThTien>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dThtien10) : dThtien10) * iSignOn, 6).ToString() + "</ThTien>");
+                                    xmls.Append("<TThue>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dTVat10) : dTVat10) * iSignOn, 6).ToString() + "</TThue>");
                                     xmls.Append("</LTSuat>");
                                 }
                                 else
@@ -867,37 +863,37 @@ namespace HoaDonBangKeToXML
                                     DataTable dt = dstctu.Tables[0].DefaultView.ToTable(true, "VAT");
                                     for (int i = 0; i < dt.Rows.Count; i++)
                                     {
-                                        int istvatdk = Common.CheckNullInt(dt.Rows[i]["VAT"]);
-                                        DataRow[] druVat = dstctu.Tables[0].Select("VAT=" + istvatdk + " AND IS_GIAM_TRU_30=" + ientp.ToString());
+                                        int iVat = Common.CheckNullInt(dt.Rows[i]["VAT"]);
+                                        DataRow[] druVat = dstctu.Tables[0].Select("VAT=" + iVat + " AND IS_GIAM_TRU_30=" + iGT30.ToString());
                                         if (druVat.Length != 0)
                                         {
                                             decimal dThtien10 = 0;
                                             decimal dTVat10 = 0;
                                             string stthue = "";
-                                            decimal ddChieitKhauThueHH = (Convert.ToDecimal((100 - ientp) * istvatdk) / 100);
-                                            if (ddChieitKhauThueHH == 8) stthue = Common.CheckNullInt(ddChieitKhauThueHH).ToString();
+                                            decimal dvat30 = (Convert.ToDecimal((100 - iGT30) * iVat) / 100);
+                                            if (dvat30 == 8) stthue = Common.CheckNullInt(dvat30).ToString();
                                             else
                                             {
-                                                int kitu = ddChieitKhauThueHH.ToString().IndexOf(".");
-                                                string itc = "";
-                                                string dtc = "";
-                                                if (kitu >= 0)
+                                                int viTriCham = dvat30.ToString().IndexOf(".");
+                                                string strPhanNguyen = "";
+                                                string strPhanThapPhan = "";
+                                                if (viTriCham >= 0)
                                                 {
-                                                    itc = "0" + ddChieitKhauThueHH.ToString().Substring(0, kitu);
-                                                    dtc = ddChieitKhauThueHH.ToString().Substring(kitu + 1, ddChieitKhauThueHH.ToString().Length - kitu - 1);
-                                                    dtc += dtc.Length <= 1 ? "0" : "";
+                                                    strPhanNguyen = "0" + dvat30.ToString().Substring(0, viTriCham);
+                                                    strPhanThapPhan = dvat30.ToString().Substring(viTriCham + 1, dvat30.ToString().Length - viTriCham - 1);
+                                                    strPhanThapPhan += strPhanThapPhan.Length <= 1 ? "0" : "";
                                                 }
                                                 else
                                                 {
-                                                    itc = "0" + ddChieitKhauThueHH.ToString();
-                                                    dtc = "00";
+                                                    strPhanNguyen = "0" + dvat30.ToString();
+                                                    strPhanThapPhan = "00";
                                                 }
-                                                stthue = "KHAC:" + itc + "." + dtc;
+                                                stthue = "KHAC:" + strPhanNguyen + "." + strPhanThapPhan;
                                             }
 
                                             if (dThtien10 == 0 || dTVat10 == 0)
                                             {
-                                                bool tthien10 = (dThtien10 == 0 ? true : false), tvat10 = (dTVat10 == 0 ? true : false);
+                                                bool tthien10 = (dThtien10 == 0), tvat10 = (dTVat10 == 0);
 
                                                 for (int ii = 0; ii < druVat.Length; ii++)
                                                 {
@@ -915,8 +911,8 @@ namespace HoaDonBangKeToXML
                                                 dTVat10 = Common.CheckNullNumberD(dr["TONG_VAT"]);
 
                                             xmls.Append("<LTSuat><TSuat>" + stthue + "%</TSuat>");
-                                            xmls.Append("<ThTien>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dThtien10) : dThtien10) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</ThTien>");
-                                            xmls.Append("<TThue>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(dTVat10) : dTVat10) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</TThue>");
+                                            xmls.Append("<ThTien>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dThtien10) : dThtien10) * iSignOn, 6).ToString() + "</ThTien>");
+                                            xmls.Append("<TThue>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(dTVat10) : dTVat10) * iSignOn, 6).ToString() + "</TThue>");
                                             xmls.Append("</LTSuat>");
                                         }
                                     }
@@ -941,12 +937,12 @@ namespace HoaDonBangKeToXML
                             tgTThue = Common.CheckNullNumber(dr["TONG_VAT"]) + Common.CheckNullNumber(dr["TONG_VAT5"]); // Cộng tiền thuế
                         }
 
-                        xmls.Append("<TgTCThue>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(tgTCThue) : tgTCThue) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</TgTCThue>");
-                        xmls.Append("<TgTThue>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(tgTThue) : tgTThue) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</TgTThue>");
+                        xmls.Append("<TgTCThue>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(tgTCThue) : tgTCThue) * iSignOn, 6).ToString() + "</TgTCThue>");
+                        xmls.Append("<TgTThue>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(tgTThue) : tgTThue) * iSignOn, 6).ToString() + "</TgTThue>");
 
                     }
                     else if (TypeTT32 == "02" || TypeTT32 == "04")
-                        strTTinKhac = "<TTin><TTruong>Tổng tiền hàng</TTruong><KDLieu>numeric</KDLieu><DLieu>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(Common.CheckNullNumber(dr["TONG_TIEN_HANG"])) : Common.CheckNullNumber(dr["TONG_TIEN_HANG"])) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</DLieu></TTin>";
+                        strTTinKhac = "<TTin><TTruong>Tổng tiền hàng</TTruong><KDLieu>numeric</KDLieu><DLieu>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(Common.CheckNullNumber(dr["TONG_TIEN_HANG"])) : Common.CheckNullNumber(dr["TONG_TIEN_HANG"])) * iSignOn, 6).ToString() + "</DLieu></TTin>";
                     // Fees and discount are written only when positive. The fee total is not
                     // signed by the multiplier.
                     if (Common.CheckNullNumber(dr["TIEN_PHI_KHAC"]) > 0)
@@ -960,10 +956,10 @@ namespace HoaDonBangKeToXML
                         xmls.Append("</DSLPhi>");
                     }
                     if (Common.CheckNullNumber(dr["TIEN_CHIET_KHAU"]) > 0)
-                        xmls.Append("<TTCKTMai>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(Common.CheckNullNumber(dr["TIEN_CHIET_KHAU"])) : Common.CheckNullNumber(dr["TIEN_CHIET_KHAU"])) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</TTCKTMai>");
+                        xmls.Append("<TTCKTMai>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(Common.CheckNullNumber(dr["TIEN_CHIET_KHAU"])) : Common.CheckNullNumber(dr["TIEN_CHIET_KHAU"])) * iSignOn, 6).ToString() + "</TTCKTMai>");
                     // The amount is signed like the others, but the amount in words is copied as
                     // stored.
-                    xmls.Append("<TgTTTBSo>" + Math.Round((tthaidc == 9 || tthaidcCKT == 9 ? Math.Abs(Common.CheckNullNumber(dr["TONG_TIEN_THANH_TOAN"])) : Common.CheckNullNumber(dr["TONG_TIEN_THANH_TOAN"])) * isCheckMauSoXuatHuyGiamTru, 6).ToString() + "</TgTTTBSo>");
+                    xmls.Append("<TgTTTBSo>" + Math.Round((tthaidc == (int)HOA_DON_DC_CHIET_KHAU || tthaidcCKT == (int)HOA_DON_DC_CHIET_KHAU ? Math.Abs(Common.CheckNullNumber(dr["TONG_TIEN_THANH_TOAN"])) : Common.CheckNullNumber(dr["TONG_TIEN_THANH_TOAN"])) * iSignOn, 6).ToString() + "</TgTTTBSo>");
                     xmls.Append("<TgTTTBChu>" + dr["TONG_TIEN_THANH_TOAN_BANG_CHU"].ToString() + "</TgTTTBChu>");
 
                     if (!String.IsNullOrEmpty(strTTinKhac)) xmls.Append("<TTKhac>" + strTTinKhac + "</TTKhac>");
@@ -990,12 +986,12 @@ namespace HoaDonBangKeToXML
                 xmls.Append("</HDon>");
                 string strXMLNoiDung = xmls.ToString();
                 Common.RemoveAll_InvalidChar(ref strXMLNoiDung);
-                XmlDocument xmlPr = new XmlDocument();
+                XmlDocument doc = new XmlDocument();
                 // LoadXml throws on any malformed text, so a value appended without escaping ends
                 // in the catch and an empty result. The document is returned re-serialized through
                 // OuterXml, so the single-quoted attributes come back double-quoted.
-                xmlPr.LoadXml(strXMLNoiDung);
-                return xmlPr.OuterXml;
+                doc.LoadXml(strXMLNoiDung);
+                return doc.OuterXml;
 
             }
             catch (Exception ex)
