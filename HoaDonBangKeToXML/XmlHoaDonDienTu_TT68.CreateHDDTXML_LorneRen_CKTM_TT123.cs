@@ -6,6 +6,7 @@ using System.Xml;
 using System.Globalization;
 using System.Threading;
 using Ict.HDDT.DA;
+using static HoaDonBangKeToXML.TRANG_THAI_DIEU_CHINH_HOA_DON;
 
 namespace HoaDonBangKeToXML
 {
@@ -23,19 +24,18 @@ namespace HoaDonBangKeToXML
         /// </summary>
         public static string CreateHDDTXML_LorneRen_CKTM_TT123(decimal dHoadonId, ref MsgError error, SqlConnection connection, string glbUrlWebTraCuu, bool isBangKe_ShowHangChung, SqlTransaction sTransaction = null, int isSuDungTran = 0, int isChiNhanh = 0)
         {
-            CultureInfo GetCulture = Thread.CurrentThread.CurrentCulture;
+            CultureInfo oldCI = Thread.CurrentThread.CurrentCulture;
             // Numbers and dates written into SQL text and XML are formatted under en-US, so
             // decimals use "." regardless of the server culture. The previous culture is restored
             // in the finally block.
             Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
             DataSet ds = null;
             DataSet dsHangHoa = null;
-            DataSet dsPara = null;
+            DataSet dsExtension = null;
             DataSet dsPara_HangHoa = null;
             DataSet dsVAT = null;
             DataSet dsHangChung = null;
             DataSet dsHangHoa_Extension = null;
-            string fileName = string.Empty;
             string docTienAmCode = string.Empty;
             try
             {
@@ -60,11 +60,11 @@ namespace HoaDonBangKeToXML
                 // Throws when no row matches, because DHOADON_DIEN_TU is inner-joined. The catch
                 // turns this into an export error and an empty result.
                 DataRow row = ds.Tables[0].Rows[0];
-                var isBanGiaoHangHoa = Common.CheckNullNumber(row["THONG_BAO_BANG_KE"]);
+                var show_bang_ke = Common.CheckNullNumber(row["THONG_BAO_BANG_KE"]);
                 int trang_thai_dieu_chinh = Common.CheckNullInt(row["TRANG_THAI_DIEU_CHINH"]);
-                // dsHangChung is only loaded under this exact condition, and 353 repeats it, so it
-                // is never null where it is read.
-                if (isBanGiaoHangHoa == 1 && isBangKe_ShowHangChung )
+                // dsHangChung is only loaded under this exact condition, and the summary-mode branch
+                // below repeats it, so it is never null where it is read.
+                if (show_bang_ke == 1 && isBangKe_ShowHangChung )
                 {
                     // lấy dữ liệu hàng hóa chung
                     sSql = String.Format(@"SELECT * FROM DHOADON_HANG_CHUNG WHERE DHOADONID = {0}", dHoadonId);
@@ -99,9 +99,9 @@ namespace HoaDonBangKeToXML
 
                 sSql = String.Format("SELECT a.*, b.* FROM DHOADON_EXTENSION  a INNER JOIN [DHOADON_EXTENSION_CAUHINH] b on a.MA_TIEU_CHI=b.MA_TIEU_CHI WHERE a.DHOADONID={0} and b.MA_DV=@MA_DV ", dHoadonId);
                 if (isSuDungTran == 0)
-                    dsPara = SqlHelper.ExecuteDataset(connection, CommandType.Text, sSql, new SqlParameter("@MA_DV", ds.Tables[0].Rows[0]["BEN_BAN_MA_DV"].ToString()));
+                    dsExtension = SqlHelper.ExecuteDataset(connection, CommandType.Text, sSql, new SqlParameter("@MA_DV", ds.Tables[0].Rows[0]["BEN_BAN_MA_DV"].ToString()));
                 else
-                    dsPara = SqlHelper.ExecuteDataset(sTransaction, CommandType.Text, sSql, new SqlParameter("@MA_DV", ds.Tables[0].Rows[0]["BEN_BAN_MA_DV"].ToString()));
+                    dsExtension = SqlHelper.ExecuteDataset(sTransaction, CommandType.Text, sSql, new SqlParameter("@MA_DV", ds.Tables[0].Rows[0]["BEN_BAN_MA_DV"].ToString()));
                 // lấy dữ liệu mở rộng hàng hóa
                 sSql = string.Format("SELECT * FROM DHOADON_HANG_EXTENSION WHERE DHOADONID = {0}", dHoadonId);
                 if (isSuDungTran == 0)
@@ -112,7 +112,7 @@ namespace HoaDonBangKeToXML
                 // lấy danh sách dữ liệu mở rộng theo mã đơn vị lập hóa đơn
                 sSql = "SELECT * FROM DHOADON_HANG_EXTENSION_CAUHINH WHERE MA_DV = @MA_DV";
                 // Only rates in use and at or above 0, in ascending order. The negative codes -1
-                // and -2 are summed separately at 495 and 513.
+                // and -2 are summed separately in the TToan block.
                 string sSql_Vat = "SELECT * FROM STHUE where LOAI = 'GTGT' and isnull(IS_SU_DUNG,0)=1 and isnull(VAT,0)>=0 order by  VAT ";
                 if (isSuDungTran == 0)
                 {
@@ -131,8 +131,8 @@ namespace HoaDonBangKeToXML
                 }
                 else
                     docTienAmCode = Common.CheckNullString(SqlHelper.ExecuteScalar(sTransaction, CommandType.Text, sSql, new SqlParameter("@MA_DV", ds.Tables[0].Rows[0]["BEN_BAN_MA_DV"].ToString())));
-                string LOAI_HOA_DON = row["TEN_LOAI_HOA_DON"].ToString();
-                if (String.IsNullOrEmpty(LOAI_HOA_DON)) LOAI_HOA_DON = "Hóa đơn giá trị gia tăng";
+                string TenLoaiHoaDon = row["TEN_LOAI_HOA_DON"].ToString();
+                if (String.IsNullOrEmpty(TenLoaiHoaDon)) TenLoaiHoaDon = "Hóa đơn giá trị gia tăng";
 
                 DataTable tableConfig = null;
                 DataTable tableConfigHH = null;
@@ -156,9 +156,9 @@ namespace HoaDonBangKeToXML
                 else
                     xmlBuild_HDon.Append(@"<PBan>2.0.0</PBan>");
 
-                // These values skip ConvertXMLData. A "<" or "&" in them makes LoadXml at 612
-                // throw, and the whole export then fails.
-                xmlBuild_HDon.Append(@"<THDon>" + LOAI_HOA_DON + "</THDon>");
+                // These values skip ConvertXMLData. A "<" or "&" in them makes the LoadXml at the
+                // end throw, and the whole export then fails.
+                xmlBuild_HDon.Append(@"<THDon>" + TenLoaiHoaDon + "</THDon>");
                 xmlBuild_HDon.Append(@"<KHMSHDon>" + row["MAU_SO"].ToString() + "</KHMSHDon>");
                 xmlBuild_HDon.Append(@"<KHHDon>" + row["KY_HIEU"].ToString() + "</KHHDon>");
                 xmlBuild_HDon.Append(@"<SHDon>" + row["SO_HOA_DON"].ToString() + "</SHDon>");
@@ -171,8 +171,9 @@ namespace HoaDonBangKeToXML
                 if (MA_LOAI_HOA_DON == "02") xmlBuild_HDon.Append(@"<HDDCKPTQuan>0</HDDCKPTQuan>");
                 else if (MA_LOAI_HOA_DON == "04") xmlBuild_HDon.Append(@"<HDDCKPTQuan>1</HDDCKPTQuan>");
                 // Status 9 takes the related-list number and date, with the invoice date as
-                // fallback. It also negates every line amount (398) and every total (485).
-                if (trang_thai_dieu_chinh == 9)
+                // fallback. It also negates every line amount (goods loop) and every total (TToan
+                // block).
+                if (trang_thai_dieu_chinh == (int)HOA_DON_DC_CHIET_KHAU)
                 {
 
                     xmlBuild_HDon.Append(@"<SBKe>" + row["SO_BANG_KE_LIEN_QUAN"].ToString() + "</SBKe>");
@@ -187,7 +188,7 @@ namespace HoaDonBangKeToXML
                 else
                 {
                     //Bảng kê hàng hóa không hợp nhất
-                    if (isBanGiaoHangHoa == 1 && isBangKe_ShowHangChung)
+                    if (show_bang_ke == 1 && isBangKe_ShowHangChung)
                     {
                         xmlBuild_HDon.Append(@"<SBKe>" + row["SO_DON_HANG"].ToString() + "</SBKe>");
                         if (row["NGAY_IN_BANG_KE"].ToString() != "")
@@ -210,7 +211,7 @@ namespace HoaDonBangKeToXML
                 string xmlSubItem = "";
                 // Related-invoice block only for status 3 (TCHDon 1) and status 5 (TCHDon 2).
                 // LHDCLQuan stays 3 unless the original invoice's IS_TT68 is 3.
-                if (trang_thai_dieu_chinh == 3 || trang_thai_dieu_chinh == 5)
+                if (trang_thai_dieu_chinh == (int)HOA_DON_THAY_THE || trang_thai_dieu_chinh == (int)HOA_DON_DIEU_CHINH)
                 {
                     int LHDCLQuan = 3;
                     if (Common.CheckNullNumber(row["DHOADONID_GOC"]) > 0)
@@ -228,7 +229,7 @@ namespace HoaDonBangKeToXML
 
                     }
                     xmlBuild_HDon.Append(@"<TTHDLQuan>");
-                    xmlBuild_HDon.Append(@"<TCHDon>" + (trang_thai_dieu_chinh == 3 ? "1" : "2") + "</TCHDon>");
+                    xmlBuild_HDon.Append(@"<TCHDon>" + (trang_thai_dieu_chinh == (int)HOA_DON_THAY_THE ? "1" : "2") + "</TCHDon>");
                     xmlBuild_HDon.Append(@"<LHDCLQuan>" + LHDCLQuan.ToString() + "</LHDCLQuan>");
                     xmlBuild_HDon.Append(@"<KHMSHDCLQuan>" + row["MAU_SO_GOC"].ToString() + "</KHMSHDCLQuan>");
                     xmlBuild_HDon.Append(@"<KHHDCLQuan>" + row["KY_HIEU_GOC"].ToString() + "</KHHDCLQuan>");
@@ -251,7 +252,7 @@ namespace HoaDonBangKeToXML
                 // The first argument selects the section: 1 general, 2 seller, 3 buyer, 4 payment,
                 // 5 document level. The last argument is the sign factor, always 1 for header
                 // data.
-                xmlSubItem += CreateNoteExtension_TT68_HoaDon(1, MA_LOAI_HOA_DON, trang_thai_dieu_chinh.ToString(), row, tableConfig, dsPara,false,1);
+                xmlSubItem += CreateNoteExtension_TT68_HoaDon(1, MA_LOAI_HOA_DON, trang_thai_dieu_chinh.ToString(), row, tableConfig, dsExtension,false,1);
                 if (!String.IsNullOrEmpty(xmlSubItem))
                     xmlBuild_HDon.Append(@"<TTKhac>" + xmlSubItem + "</TTKhac>");
                 // Reset so that the seller section starts empty for types other than 05/06.
@@ -266,7 +267,7 @@ namespace HoaDonBangKeToXML
                 xmlBuild_HDon.Append(@"<MST>" + row["BEN_BAN_MA_DV"].ToString().Trim() + "</MST>");
                 if (MA_LOAI_HOA_DON != "05" && MA_LOAI_HOA_DON != "06")
                 {
-                    xmlBuild_HDon.Append(@"<DChi>" + Common.ConvertXMLData(row["BEN_BAN_DIA_CHI"].ToString().Trim().Trim()) + "</DChi>");
+                    xmlBuild_HDon.Append(@"<DChi>" + Common.ConvertXMLData(row["BEN_BAN_DIA_CHI"].ToString().Trim()) + "</DChi>");
                     xmlBuild_HDon.Append(@"<SDThoai>" + Common.ConvertXMLData(row["BEN_BAN_DIEN_THOAI"].ToString().Trim()) + "</SDThoai>");
                     xmlBuild_HDon.Append(@"<DCTDTu>" + Common.ConvertXMLData(row["EMAIL"].ToString().Trim()) + "</DCTDTu>");
                     xmlBuild_HDon.Append(@"<STKNHang>" + Common.ConvertXMLData(row["BEN_BAN_NGAN_HANG_TAI_KHOAN"].ToString().Trim()) + "</STKNHang>");
@@ -279,7 +280,7 @@ namespace HoaDonBangKeToXML
                     {
                         xmlBuild_HDon.Append(@"<LDDNBo>" + Common.ConvertXMLData(row["LENH_DIEU_DONG_SO"].ToString().Trim()) + "</LDDNBo>");
                         // For type 05 the seller DChi carries the dispatch warehouse code. The
-                        // seller's own address goes into BanMR at 274.
+                        // seller's own address goes into the BanMR block below.
                         xmlBuild_HDon.Append(@"<DChi>" + Common.ConvertXMLData(row["MA_KHO_XUAT"].ToString().Trim()) + "</DChi>");
                         xmlBuild_HDon.Append(@"<HDSo>" + Common.ConvertXMLData(row["SO_HOP_DONG_VAN_CHUYEN"].ToString().Trim()) + "</HDSo>");
                         if (row["NGUOI_XUAT_HANG"].ToString().Trim() != "")
@@ -302,27 +303,27 @@ namespace HoaDonBangKeToXML
                     }
                     // dữ liệu sau khi bỏ
                     // lên hóa đơn
-                    string XmlTTKhac = "<DC>" + Common.ConvertXMLData(row["BEN_BAN_DIA_CHI"].ToString().Trim()) + "</DC>";
+                    string strBanMR = "<DC>" + Common.ConvertXMLData(row["BEN_BAN_DIA_CHI"].ToString().Trim()) + "</DC>";
                     if (row["BEN_BAN_DIEN_THOAI"].ToString().Trim() != "")
-                        XmlTTKhac += "<DT>" + Common.ConvertXMLData(row["BEN_BAN_DIEN_THOAI"].ToString().Trim()) + "</DT>";
+                        strBanMR += "<DT>" + Common.ConvertXMLData(row["BEN_BAN_DIEN_THOAI"].ToString().Trim()) + "</DT>";
                     if (row["BEN_BAN_NGAN_HANG_TEN"].ToString().Trim() != "")
-                        XmlTTKhac += "<NH>" + Common.ConvertXMLData(row["BEN_BAN_NGAN_HANG_TEN"].ToString().Trim()) + "</NH>";
+                        strBanMR += "<NH>" + Common.ConvertXMLData(row["BEN_BAN_NGAN_HANG_TEN"].ToString().Trim()) + "</NH>";
                     if (row["BEN_BAN_NGAN_HANG_TAI_KHOAN"].ToString().Trim() != "")
-                        XmlTTKhac += "<TK>" + Common.ConvertXMLData(row["BEN_BAN_NGAN_HANG_TAI_KHOAN"].ToString().Trim()) + "</TK>";
+                        strBanMR += "<TK>" + Common.ConvertXMLData(row["BEN_BAN_NGAN_HANG_TAI_KHOAN"].ToString().Trim()) + "</TK>";
                     if (row["BEN_BAN_FAX"].ToString().Trim() != "")
-                        XmlTTKhac += "<FX>" + Common.ConvertXMLData(row["BEN_BAN_FAX"].ToString().Trim()) + "</FX>";
+                        strBanMR += "<FX>" + Common.ConvertXMLData(row["BEN_BAN_FAX"].ToString().Trim()) + "</FX>";
                     if (row["LENH_DIEU_DONG_CUA"].ToString().Trim() != "")
-                        XmlTTKhac += "<LDD>" + Common.ConvertXMLData(row["LENH_DIEU_DONG_CUA"].ToString().Trim()) + "</LDD>";
+                        strBanMR += "<LDD>" + Common.ConvertXMLData(row["LENH_DIEU_DONG_CUA"].ToString().Trim()) + "</LDD>";
                     if (row["LENH_DIEU_DONG_VE_VIEC"].ToString() != "")
-                        XmlTTKhac += "<VV>" + Common.ConvertXMLData(row["LENH_DIEU_DONG_VE_VIEC"].ToString()) + "</VV>";
-                    xmlSubItem += "<TTin><TTruong>BanMR</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.ConvertXMLData(XmlTTKhac) + "</DLieu></TTin>";
+                        strBanMR += "<VV>" + Common.ConvertXMLData(row["LENH_DIEU_DONG_VE_VIEC"].ToString()) + "</VV>";
+                    xmlSubItem += "<TTin><TTruong>BanMR</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.ConvertXMLData(strBanMR) + "</DLieu></TTin>";
 
 
 
                 }
                 // += keeps the BanMR entry built above for 05/06. For other types xmlSubItem is
                 // already "" here.
-                xmlSubItem += CreateNoteExtension_TT68_HoaDon(2, MA_LOAI_HOA_DON, trang_thai_dieu_chinh.ToString(), row, tableConfig, dsPara, false, 1);
+                xmlSubItem += CreateNoteExtension_TT68_HoaDon(2, MA_LOAI_HOA_DON, trang_thai_dieu_chinh.ToString(), row, tableConfig, dsExtension, false, 1);
                 if (!String.IsNullOrEmpty(xmlSubItem))
                     xmlBuild_HDon.Append(@"<TTKhac>" + xmlSubItem + "</TTKhac>");
                 xmlSubItem = "";
@@ -372,7 +373,7 @@ namespace HoaDonBangKeToXML
                     }
                     
                 }
-                xmlSubItem = CreateNoteExtension_TT68_HoaDon(3, MA_LOAI_HOA_DON, trang_thai_dieu_chinh.ToString(), row, tableConfig, dsPara, false, 1);
+                xmlSubItem = CreateNoteExtension_TT68_HoaDon(3, MA_LOAI_HOA_DON, trang_thai_dieu_chinh.ToString(), row, tableConfig, dsExtension, false, 1);
                 if (!String.IsNullOrEmpty(xmlSubItem))
                     xmlBuild_HDon.Append(@"<TTKhac>" + xmlSubItem + "</TTKhac>");
                 xmlSubItem = "";
@@ -383,14 +384,14 @@ namespace HoaDonBangKeToXML
 
                 #region Thông tin hàng hóa dịch  vụ
                 // thông tin hàng hóa dịch vụ
-                bool checkThanhTien = false;
+                bool IsShowHang = false;
                 int soNhanTinhHuong_HangHoa = 1;
                 // Consolidated-list mode emits a single line. ThTien is the absolute value of
                 // goods total minus discount, rounded to 6 places. Example: -200,000 - 0 gives
                 // 200,000, and 1,000,000 - 50,000 gives 950,000.
-                if (isBanGiaoHangHoa == 1 && isBangKe_ShowHangChung)
+                if (show_bang_ke == 1 && isBangKe_ShowHangChung)
                 {
-                    checkThanhTien = true;
+                    IsShowHang = true;
                     String sTenHangChung = "";
                     if (dsHangChung.Tables[0].Rows.Count > 0)
                         sTenHangChung = dsHangChung.Tables[0].Rows[0]["TEN_HANG"].ToString().Trim();
@@ -409,7 +410,7 @@ namespace HoaDonBangKeToXML
                         if (dtVat.Rows.Count == 1)
                         {
                             // Mapping: 0 or above gives "n%", -1 gives KCT, -2 gives KKKNT, and
-                            // any other negative value gives KHAC. The same rule appears at 450.
+                            // any other negative value gives KHAC. The same rule appears in the goods loop.
                             int VAT = Common.CheckNullInt(dtVat.Rows[0]["VAT"]);
                             String TSuat = "KHAC";
                             if (VAT >= 0)
@@ -438,9 +439,9 @@ namespace HoaDonBangKeToXML
                             // case uses 1. Example: IS_DIEU_CHINH -1 with SO_LUONG 2 emits SLuong
                             // -2.
                             int soTinhHuong_hang = 1;
-                            if (trang_thai_dieu_chinh == 5 && (Common.CheckNullInt(rowHangHoa["IS_DIEU_CHINH"]) != 0))
+                            if (trang_thai_dieu_chinh == (int)HOA_DON_DIEU_CHINH && (Common.CheckNullInt(rowHangHoa["IS_DIEU_CHINH"]) != 0))
                                 soTinhHuong_hang = Common.CheckNullInt(rowHangHoa["IS_DIEU_CHINH"]);
-                            else if (trang_thai_dieu_chinh == 9)
+                            else if (trang_thai_dieu_chinh == (int)HOA_DON_DC_CHIET_KHAU)
                                 soTinhHuong_hang = -1;
                             // TChat is settled in this order: default 1, promotion 2, reduced
                             // adjustment line outside status 5/9 gives 3, a positive TINH_CHAT
@@ -456,18 +457,18 @@ namespace HoaDonBangKeToXML
                                 TChat = "2";
                             // Tính chất hàng hóa theo hướng dẫn của thông tư 68
                             if (rowHangHoa["IS_DIEU_CHINH"].ToString() == "-1"
-                                && trang_thai_dieu_chinh != 5 && trang_thai_dieu_chinh != 9) // nếu là hóa đơn điều chỉnh và có số lượng có giá trị đã giảm.
+                                && trang_thai_dieu_chinh != (int)HOA_DON_DIEU_CHINH && trang_thai_dieu_chinh != (int)HOA_DON_DC_CHIET_KHAU) // nếu là hóa đơn điều chỉnh và có số lượng có giá trị đã giảm.
                             {
                                 TChat = "3";
                             }
                             if (dsHangHoa.Tables[0].Columns.Contains("TINH_CHAT") && Common.CheckNullInt(rowHangHoa["TINH_CHAT"]) > 0)
                                 TChat = rowHangHoa["TINH_CHAT"].ToString();
-                            // Evaluated before the forced "4" at 417, so on a zero-total status-5
+                            // Evaluated before the forced "4" below, so on a zero-total status-5
                             // invoice, ordinary lines still count as priced lines for the TToan
-                            // decision at 487.
+                            // decision.
                             if (TChat != "4")
-                                checkThanhTien = true;
-                            if (trang_thai_dieu_chinh == 5  && Common.CheckNullNumber(row["TONG_THANH_TOAN"]) == 0)
+                                IsShowHang = true;
+                            if (trang_thai_dieu_chinh == (int)HOA_DON_DIEU_CHINH  && Common.CheckNullNumber(row["TONG_THANH_TOAN"]) == 0)
                                 TChat = "4";
                             xmlBuild_HDon.Append(@"<TChat>" + TChat + "</TChat>");
 
@@ -489,26 +490,26 @@ namespace HoaDonBangKeToXML
                                 xmlBuild_HDon.Append(@"<SLuong>" + (Math.Round(Common.CheckNullNumber(rowHangHoa["SO_LUONG"]), 6) * soTinhHuong_hang).ToString() + "</SLuong>");
                             if (Common.CheckNullNumber(rowHangHoa["DON_GIA"]) > 0)
                                 xmlBuild_HDon.Append(@"<DGia>" + (Math.Round(Common.CheckNullNumber(rowHangHoa["DON_GIA"]), 6) * soTinhHuong_hang).ToString() + "</DGia>");
-                            double cukhau = 0;
+                            double chiet_khau_t = 0;
                             if (MA_LOAI_HOA_DON != "05" && MA_LOAI_HOA_DON != "06")
                             {
                                 if (Common.CheckNullNumber(rowHangHoa["CHIET_KHAU_TIEN"]) > 0)
                                 {
                                    // Division binds before subtraction, so only a third of
                                    // CHIET_KHAU_TIEN is taken off the gross. When the result still
-                                   // exceeds THANH_TIEN, the discount is added back into ThTien at
-                                   // 447. Example: price 100, quantity 10, discount 100 and
+                                   // exceeds THANH_TIEN, the discount is added back into ThTien
+                                   // below. Example: price 100, quantity 10, discount 100 and
                                    // THANH_TIEN 900 give 1000 - 33.33 = 966.67 > 900, so ThTien
                                    // becomes 1000.
                                    if(Common.CheckNullNumber(rowHangHoa["DON_GIA"])* Common.CheckNullNumber(rowHangHoa["SO_LUONG"]) - Common.CheckNullNumber(rowHangHoa["CHIET_KHAU_TIEN"])/3> Common.CheckNullNumber(rowHangHoa["THANH_TIEN"]))
-                                         cukhau =Common.CheckNullNumber(rowHangHoa["CHIET_KHAU_TIEN"]);
+                                         chiet_khau_t =Common.CheckNullNumber(rowHangHoa["CHIET_KHAU_TIEN"]);
                                     // The rate is rounded to 4 places and the amount to 6, both
                                     // signed with the line multiplier.
                                     xmlBuild_HDon.Append(@"<TLCKhau>" + (Math.Round(Common.CheckNullNumber(rowHangHoa["CHIET_KHAU_PHAN_TRAM"]),4) * soTinhHuong_hang).ToString() + "</TLCKhau>");
                                     xmlBuild_HDon.Append(@"<STCKhau>" + (Math.Round(Common.CheckNullNumber(rowHangHoa["CHIET_KHAU_TIEN"]), 6) * soTinhHuong_hang).ToString() + "</STCKhau>");
                                 }
                             }
-                            xmlBuild_HDon.Append(@"<ThTien>" + Math.Round(Common.CheckNullNumber(rowHangHoa["THANH_TIEN"])* soTinhHuong_hang+ (cukhau* soTinhHuong_hang), 6).ToString() + "</ThTien>");
+                            xmlBuild_HDon.Append(@"<ThTien>" + Math.Round(Common.CheckNullNumber(rowHangHoa["THANH_TIEN"])* soTinhHuong_hang+ (chiet_khau_t* soTinhHuong_hang), 6).ToString() + "</ThTien>");
                             if (MA_LOAI_HOA_DON == "01" || MA_LOAI_HOA_DON == "03")
                             {
                                 String TSuat = "KHAC";
@@ -529,7 +530,7 @@ namespace HoaDonBangKeToXML
                             int IS_DIEU_CHINH = Common.CheckNullInt(rowHangHoa["IS_DIEU_CHINH"]);
                             // TCDChinh is written only for status 5 or 9: IS_DIEU_CHINH -1 maps to
                             // 2 and 1 maps to 1. Other non-zero values add nothing.
-                            if (IS_DIEU_CHINH == 0 || (trang_thai_dieu_chinh != 5 && trang_thai_dieu_chinh!=9))
+                            if (IS_DIEU_CHINH == 0 || (trang_thai_dieu_chinh != (int)HOA_DON_DIEU_CHINH && trang_thai_dieu_chinh!=(int)HOA_DON_DC_CHIET_KHAU))
                                 xmlSubItem = "";
                             else if (IS_DIEU_CHINH == -1)
                                 xmlSubItem = "<TTin><TTruong>TCDChinh</TTruong><KDLieu>numeric</KDLieu><DLieu>2</DLieu></TTin>";
@@ -553,12 +554,12 @@ namespace HoaDonBangKeToXML
                 {
                     // Only status 9 changes the total multiplier, and only for types other than
                     // 05/06.
-                    if (trang_thai_dieu_chinh == 9)
+                    if (trang_thai_dieu_chinh == (int)HOA_DON_DC_CHIET_KHAU)
                         soNhanTinhHuong_HangHoa = -1;
                     // TToan is skipped only for status 5 when there are no lines or every line is
-                    // TChat 4. In the consolidated-list branch checkThanhTien is already true, so
+                    // TChat 4. In the consolidated-list branch IsShowHang is already true, so
                     // TToan is always written there.
-                    if (!(trang_thai_dieu_chinh == 5 && (dsHangHoa.Tables[0].Rows.Count <= 0 || !checkThanhTien)))
+                    if (!(trang_thai_dieu_chinh == (int)HOA_DON_DIEU_CHINH && (dsHangHoa.Tables[0].Rows.Count <= 0 || !IsShowHang)))
                     {
                         {
                             xmlBuild_HDon.Append(@"<TToan>");
@@ -578,7 +579,7 @@ namespace HoaDonBangKeToXML
                                         // soNhanTinhHuong_HangHoa. Example: lines of 1,000
                                         // (IS_DIEU_CHINH 1) and 400 (IS_DIEU_CHINH -1) give ThTien
                                         // 600.
-                                        if (trang_thai_dieu_chinh == 5 && (Common.CheckNullInt(arrDetail[i]["IS_DIEU_CHINH"]) != 0))
+                                        if (trang_thai_dieu_chinh == (int)HOA_DON_DIEU_CHINH && (Common.CheckNullInt(arrDetail[i]["IS_DIEU_CHINH"]) != 0))
                                             so_nhan = Common.CheckNullInt(arrDetail[i]["IS_DIEU_CHINH"]);
                                         dTongTien += Common.CheckNullNumberD(arrDetail[i]["THANH_TIEN"]) * so_nhan;
 
@@ -590,13 +591,13 @@ namespace HoaDonBangKeToXML
                                 }
 
                                 arrDetail = dsHangHoa.Tables[0].Select("VAT=-1");
-                                if (Common.CheckNullNumber(arrDetail.Length) > 0)
+                                if (arrDetail.Length > 0)
                                 {
                                     decimal dTongTien = 0;
                                     for (int i = 0; i < arrDetail.Length; i++)
                                     {
                                         int so_nhan = 1;
-                                        if (trang_thai_dieu_chinh == 5 && (Common.CheckNullInt(arrDetail[i]["IS_DIEU_CHINH"]) != 0))
+                                        if (trang_thai_dieu_chinh == (int)HOA_DON_DIEU_CHINH && (Common.CheckNullInt(arrDetail[i]["IS_DIEU_CHINH"]) != 0))
                                             so_nhan = Common.CheckNullInt(arrDetail[i]["IS_DIEU_CHINH"]);
                                         dTongTien += Common.CheckNullNumberD(arrDetail[i]["THANH_TIEN"]) * so_nhan;
                                     }
@@ -610,8 +611,8 @@ namespace HoaDonBangKeToXML
                                 {
                                     String VAT = dsVAT.Tables[0].Rows[j]["VAT"].ToString();
                                     // The catalog value is formatted under the en-US culture set
-                                    // at 26, so a fractional rate keeps the "." that the DataTable
-                                    // filter syntax expects.
+                                    // at the start, so a fractional rate keeps the "." that the
+                                    // DataTable filter syntax expects.
                                     arrDetail = dsHangHoa.Tables[0].Select("VAT=" + VAT);
                                     if (arrDetail.Length > 0)
                                     {
@@ -620,7 +621,7 @@ namespace HoaDonBangKeToXML
                                         for (int i = 0; i < arrDetail.Length; i++)
                                         {
                                             int so_nhan = 1;
-                                            if (trang_thai_dieu_chinh == 5 && (Common.CheckNullInt(arrDetail[i]["IS_DIEU_CHINH"]) != 0))
+                                            if (trang_thai_dieu_chinh == (int)HOA_DON_DIEU_CHINH && (Common.CheckNullInt(arrDetail[i]["IS_DIEU_CHINH"]) != 0))
                                                 so_nhan = Common.CheckNullInt(arrDetail[i]["IS_DIEU_CHINH"]);
                                             dTongTien_VAT += Common.CheckNullNumberD(arrDetail[i]["VAT_TIEN"]) * so_nhan;
                                             dTongTien += Common.CheckNullNumberD(arrDetail[i]["THANH_TIEN"]) * so_nhan;
@@ -656,7 +657,7 @@ namespace HoaDonBangKeToXML
                             // chiết khấu thương mại
                             if (Common.CheckNullNumber(row["TONG_CHIET_KHAU"]) > 0)
                                 xmlBuild_HDon.Append(@"<TTCKTMai>" + Math.Round(Common.CheckNullNumber(row["TONG_CHIET_KHAU"]), 6).ToString() + "</TTCKTMai>");
-                            string sbangchu = Common.CheckNullString(row["TONG_THANH_TOAN_BANG_CHU"].ToString());
+                            string sbangchu = Common.CheckNullString(row["TONG_THANH_TOAN_BANG_CHU"]);
                             // The amount in words is rewritten only for status 5 with a negative
                             // total, a configured DOC_TIEN_AM code and non-empty text.
                             if (row["TRANG_THAI_DIEU_CHINH"].ToString() == "5" && Common.CheckNullNumber(row["TONG_THANH_TOAN"]) < 0 && !String.IsNullOrEmpty(docTienAmCode) && sbangchu != "")
@@ -666,7 +667,7 @@ namespace HoaDonBangKeToXML
                             xmlBuild_HDon.Append(@"<TgTTTBSo>" + Math.Round(Common.CheckNullNumber(row["TONG_THANH_TOAN"]) * soNhanTinhHuong_HangHoa, 6).ToString() + "</TgTTTBSo>");
                             xmlBuild_HDon.Append(@"<TgTTTBChu>" + sbangchu + "</TgTTTBChu>");
 
-                            xmlSubItem += CreateNoteExtension_TT68_HoaDon(4, MA_LOAI_HOA_DON, trang_thai_dieu_chinh.ToString(), row, tableConfig, dsPara, false, 1);
+                            xmlSubItem += CreateNoteExtension_TT68_HoaDon(4, MA_LOAI_HOA_DON, trang_thai_dieu_chinh.ToString(), row, tableConfig, dsExtension, false, 1);
                             if (!String.IsNullOrEmpty(xmlSubItem))
                                 xmlBuild_HDon.Append(@"<TTKhac>" + xmlSubItem + "</TTKhac>");
                             xmlSubItem = "";
@@ -685,11 +686,11 @@ namespace HoaDonBangKeToXML
                 // "BK" follows THONG_BAO_BANG_KE alone, even when isBangKe_ShowHangChung is false
                 // and the lines are listed individually.
                 string loaiHienThi = "HD";
-                if (isBanGiaoHangHoa == 1) loaiHienThi = "BK";
+                if (show_bang_ke == 1) loaiHienThi = "BK";
                 xmlBuild_HDon.Append(@"<TTKhac>");
                 xmlBuild_HDon.Append(@"<TTin><TTruong>Loại hiển thị</TTruong><KDLieu>string</KDLieu><DLieu>" + loaiHienThi + "</DLieu></TTin>");
-                xmlSubItem = CreateNoteExtension_TT68_HoaDon(5, MA_LOAI_HOA_DON, trang_thai_dieu_chinh.ToString(), row, tableConfig, dsPara, false, 1);
-                // Section 5 items go straight into the TTKhac opened at 600, with no extra
+                xmlSubItem = CreateNoteExtension_TT68_HoaDon(5, MA_LOAI_HOA_DON, trang_thai_dieu_chinh.ToString(), row, tableConfig, dsExtension, false, 1);
+                // Section 5 items go straight into the TTKhac opened above, with no extra
                 // wrapper.
                 if (!String.IsNullOrEmpty(xmlSubItem))
                     xmlBuild_HDon.Append(xmlSubItem);
@@ -718,7 +719,7 @@ namespace HoaDonBangKeToXML
                 // beforehand.
                 if (isSuDungTran == 0)
                     connection.Close();
-                Thread.CurrentThread.CurrentCulture = GetCulture;
+                Thread.CurrentThread.CurrentCulture = oldCI;
             }
 
         }

@@ -5,6 +5,7 @@ using System.Xml;
 using System.Data.SqlClient;
 using System.Globalization;
 using Ict.HDDT.DA;
+using static HoaDonBangKeToXML.TRANG_THAI_DIEU_CHINH_HOA_DON;
 
 namespace HoaDonBangKeToXML
 {
@@ -31,7 +32,6 @@ namespace HoaDonBangKeToXML
             DataSet dsAdditional = null;
             DataSet dsThueSuat = null;
             string doc_tien_am = string.Empty;
-            string tien_chu = string.Empty;
             try
             {
                 if (isSuDungTran == 0)
@@ -58,7 +58,7 @@ namespace HoaDonBangKeToXML
               
                 // Status 9 is handed to the CKTM builder with the same arguments before any XML is
                 // built. The finally below still runs afterwards.
-                if (trang_thai_hddt == 9)
+                if (trang_thai_hddt == (int)HOA_DON_DC_CHIET_KHAU)
                 {
                     return CreateHDDTXML_LorneRen_CKTM_TT123(dHoadonId, ref error, connection, glbUrlWebTraCuu, isBangKe_ShowHangChung, sTransaction, isSuDungTran, isChiNhanh);
 
@@ -177,7 +177,7 @@ namespace HoaDonBangKeToXML
                 strXml.Append("<?xml version='1.0' encoding='utf-8'?>");
                 strXml.Append("<HDon>");
 
-                strXml.Append(string.Format(@"<DLHDon Id='data123'>"));
+                strXml.Append(@"<DLHDon Id='data123'>");
 
                 #region Thông tin chung
                 // The version from PHIEN_BAN_XML is kept only if, with the dots removed, it reads
@@ -209,7 +209,7 @@ namespace HoaDonBangKeToXML
                 else if (MA_LOAI_HOA_DON == "02") strXml.Append("<HDDCKPTQuan>0</HDDCKPTQuan>");
                 else if (MA_LOAI_HOA_DON == "04") strXml.Append("<HDDCKPTQuan>1</HDDCKPTQuan>");
                 //<SBKe>Số bảng kê</SBKe>
-                if (dchinh_nhieu_hoadon==2 || trang_thai_hddt==9)
+                if (dchinh_nhieu_hoadon==2 || trang_thai_hddt==(int)HOA_DON_DC_CHIET_KHAU)
                 {
                     // When several invoices are adjusted, the related list number is used. Its
                     // date falls back to the invoice date, then to an empty element.
@@ -244,13 +244,13 @@ namespace HoaDonBangKeToXML
 
                 // Shared buffer for each TTKhac block. It is cleared after every block so no entry
                 // leaks into the next one.
-                string strTTtKhac = "";
+                string strTTKhac = "";
                 
                 // The related-invoice block is built only for statuses 3, 5 and 9. loai_ddch comes
                 // from DIEU_CHINH_NHIEU_HD and the status. With 0: 3 gives 1 and 5 gives 2. With
                 // 1: 3 gives 3 and 5 gives 4. With any other value: 9 gives 5, otherwise the same
                 // as 0. Any combination not listed leaves 0.
-                if (trang_thai_hddt == 3 || trang_thai_hddt == 5 || trang_thai_hddt == 9)
+                if (trang_thai_hddt == (int)HOA_DON_THAY_THE || trang_thai_hddt == (int)HOA_DON_DIEU_CHINH || trang_thai_hddt == (int)HOA_DON_DC_CHIET_KHAU)
                 {
                     // LoaiHddt starts at 3. It becomes 1 only when the original invoice's IS_TT68
                     // is 3. In the symbol lookup it also becomes 1 when the original template
@@ -259,21 +259,21 @@ namespace HoaDonBangKeToXML
                     int loai_ddch = 0;
                     if (dchinh_nhieu_hoadon == 0)
                     {
-                        if (trang_thai_hddt == 3) loai_ddch = 1;
-                        else if (trang_thai_hddt == 5) loai_ddch = 2;
+                        if (trang_thai_hddt == (int)HOA_DON_THAY_THE) loai_ddch = 1;
+                        else if (trang_thai_hddt == (int)HOA_DON_DIEU_CHINH) loai_ddch = 2;
                     }
                     else if (dchinh_nhieu_hoadon == 1)
                     {
-                        if (trang_thai_hddt == 3) loai_ddch = 3;
-                        else if (trang_thai_hddt == 5) loai_ddch = 4;
+                        if (trang_thai_hddt == (int)HOA_DON_THAY_THE) loai_ddch = 3;
+                        else if (trang_thai_hddt == (int)HOA_DON_DIEU_CHINH) loai_ddch = 4;
                     }
                     else
                     {
-                        if (trang_thai_hddt == 9) loai_ddch = 5;
+                        if (trang_thai_hddt == (int)HOA_DON_DC_CHIET_KHAU) loai_ddch = 5;
                         else
                         {
-                            if (trang_thai_hddt == 3) loai_ddch = 1;
-                            else if (trang_thai_hddt == 5) loai_ddch = 2;
+                            if (trang_thai_hddt == (int)HOA_DON_THAY_THE) loai_ddch = 1;
+                            else if (trang_thai_hddt == (int)HOA_DON_DIEU_CHINH) loai_ddch = 2;
                         }
                     }
                         
@@ -332,25 +332,25 @@ namespace HoaDonBangKeToXML
                 }
 
                 //Chua biet danh cho truong
-                strTTtKhac = strTTtKhac + "<TTin><TTruong>Mã TC</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.ConvertXMLData(drDm["MA_NHAN_HOA_DON"].ToString()) + "</DLieu></TTin>";
+                strTTKhac = strTTKhac + "<TTin><TTruong>Mã TC</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.ConvertXMLData(drDm["MA_NHAN_HOA_DON"].ToString()) + "</DLieu></TTin>";
 
 
                 // The URL entry is added only when a URL is known after the SYSPARA fallback.
                 if (!string.IsNullOrEmpty(glbUrlWebTraCuu))
                 {
-                    strTTtKhac = strTTtKhac + "<TTin><TTruong>DCTC</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.ConvertXMLData(glbUrlWebTraCuu) + "</DLieu></TTin>";
+                    strTTKhac = strTTKhac + "<TTin><TTruong>DCTC</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.ConvertXMLData(glbUrlWebTraCuu) + "</DLieu></TTin>";
                 }
 
-                strTTtKhac = strTTtKhac + "<TTin><TTruong>Trang thái DC</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.ConvertXMLData(trang_thai_hddt.ToString()) + "</DLieu></TTin>";
+                strTTKhac = strTTKhac + "<TTin><TTruong>Trang thái DC</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.ConvertXMLData(trang_thai_hddt.ToString()) + "</DLieu></TTin>";
 
                 // The first argument matches the block being built. Calls here use 1 for general
                 // info, 2 for the seller, 3 for the buyer, 4 for payment and 5 for the root block.
                 // Line items use 1 with the detail flag.
-                strTTtKhac += CreateNoteExtension_TT68_HoaDon(1, MA_LOAI_HOA_DON, trang_thai_hddt.ToString(), drDm, m_dtMainDetail, dsExtension, false);
+                strTTKhac += CreateNoteExtension_TT68_HoaDon(1, MA_LOAI_HOA_DON, trang_thai_hddt.ToString(), drDm, m_dtMainDetail, dsExtension, false);
 
-                if (!string.IsNullOrEmpty(strTTtKhac))
-                    strXml.Append("<TTKhac>" + strTTtKhac + "</TTKhac>");
-                strTTtKhac = "";
+                if (!string.IsNullOrEmpty(strTTKhac))
+                    strXml.Append("<TTKhac>" + strTTKhac + "</TTKhac>");
+                strTTKhac = "";
 
 
                 strXml.Append("</TTChung>");
@@ -368,7 +368,7 @@ namespace HoaDonBangKeToXML
                 // bank data go into the BanMR entry instead.
                 if (MA_LOAI_HOA_DON != "05" && MA_LOAI_HOA_DON != "06")
                 {
-                    strXml.Append("<DChi>" + Common.ConvertXMLData(drDm["BEN_BAN_DIA_CHI"].ToString().Trim().Trim()) + "</DChi>");
+                    strXml.Append("<DChi>" + Common.ConvertXMLData(drDm["BEN_BAN_DIA_CHI"].ToString().Trim()) + "</DChi>");
 
                     if (drDm["MA_CN"].ToString().Trim() != "") strXml.Append("<MCHang>" + Common.ConvertXMLData(drDm["MA_CN"].ToString().Trim()) + "</MCHang>");
                     
@@ -413,21 +413,21 @@ namespace HoaDonBangKeToXML
                     }
                     // The value is built as nested tags, each inner value escaped on its own, and
                     // DLieu holds it as text.
-                    string m_strDiaChi = "<DC>" + Common.ConvertXMLData(drDm["BEN_BAN_DIA_CHI"].ToString().Trim()) + "</DC>";
-                    if (drDm["BEN_BAN_DIEN_THOAI"].ToString().Trim()!="") m_strDiaChi = m_strDiaChi + "<DT>" + Common.ConvertXMLData(drDm["BEN_BAN_DIEN_THOAI"].ToString().Trim()) + "</DT>";
-                    if (drDm["BEN_BAN_NGAN_HANG_TEN"].ToString().Trim()!="") m_strDiaChi = m_strDiaChi + "<NH>" + Common.ConvertXMLData(drDm["BEN_BAN_NGAN_HANG_TEN"].ToString().Trim()) + "</NH>";
-                    if (drDm["BEN_BAN_NGAN_HANG_TAI_KHOAN"].ToString().Trim()!="") m_strDiaChi = m_strDiaChi + "<TK>" + Common.ConvertXMLData(drDm["BEN_BAN_NGAN_HANG_TAI_KHOAN"].ToString().Trim()) + "</TK>";
-                    if (drDm["BEN_BAN_FAX"].ToString().Trim()!="") m_strDiaChi = m_strDiaChi + "<FX>" + Common.ConvertXMLData(drDm["BEN_BAN_FAX"].ToString().Trim()) + "</FX>";
-                    if (drDm["LENH_DIEU_DONG_CUA"].ToString().Trim()!="") m_strDiaChi = m_strDiaChi + "<LDD>" + Common.ConvertXMLData(drDm["LENH_DIEU_DONG_CUA"].ToString().Trim()) + "</LDD>";
-                    if (drDm["LENH_DIEU_DONG_VE_VIEC"].ToString() != "") m_strDiaChi = m_strDiaChi + "<VV>" + Common.ConvertXMLData(drDm["LENH_DIEU_DONG_VE_VIEC"].ToString()) + "</VV>";
-                    strTTtKhac = strTTtKhac + "<TTin><TTruong>BanMR</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.ConvertXMLData(m_strDiaChi) + "</DLieu></TTin>";
+                    string strBanMR = "<DC>" + Common.ConvertXMLData(drDm["BEN_BAN_DIA_CHI"].ToString().Trim()) + "</DC>";
+                    if (drDm["BEN_BAN_DIEN_THOAI"].ToString().Trim()!="") strBanMR = strBanMR + "<DT>" + Common.ConvertXMLData(drDm["BEN_BAN_DIEN_THOAI"].ToString().Trim()) + "</DT>";
+                    if (drDm["BEN_BAN_NGAN_HANG_TEN"].ToString().Trim()!="") strBanMR = strBanMR + "<NH>" + Common.ConvertXMLData(drDm["BEN_BAN_NGAN_HANG_TEN"].ToString().Trim()) + "</NH>";
+                    if (drDm["BEN_BAN_NGAN_HANG_TAI_KHOAN"].ToString().Trim()!="") strBanMR = strBanMR + "<TK>" + Common.ConvertXMLData(drDm["BEN_BAN_NGAN_HANG_TAI_KHOAN"].ToString().Trim()) + "</TK>";
+                    if (drDm["BEN_BAN_FAX"].ToString().Trim()!="") strBanMR = strBanMR + "<FX>" + Common.ConvertXMLData(drDm["BEN_BAN_FAX"].ToString().Trim()) + "</FX>";
+                    if (drDm["LENH_DIEU_DONG_CUA"].ToString().Trim()!="") strBanMR = strBanMR + "<LDD>" + Common.ConvertXMLData(drDm["LENH_DIEU_DONG_CUA"].ToString().Trim()) + "</LDD>";
+                    if (drDm["LENH_DIEU_DONG_VE_VIEC"].ToString() != "") strBanMR = strBanMR + "<VV>" + Common.ConvertXMLData(drDm["LENH_DIEU_DONG_VE_VIEC"].ToString()) + "</VV>";
+                    strTTKhac = strTTKhac + "<TTin><TTruong>BanMR</TTruong><KDLieu>string</KDLieu><DLieu>" + Common.ConvertXMLData(strBanMR) + "</DLieu></TTin>";
                 }
 
-                strTTtKhac += CreateNoteExtension_TT68_HoaDon(2, MA_LOAI_HOA_DON, trang_thai_hddt.ToString(), drDm, m_dtMainDetail, dsExtension, false);
+                strTTKhac += CreateNoteExtension_TT68_HoaDon(2, MA_LOAI_HOA_DON, trang_thai_hddt.ToString(), drDm, m_dtMainDetail, dsExtension, false);
 
-                if (!string.IsNullOrEmpty(strTTtKhac))
-                    strXml.Append("<TTKhac>" + strTTtKhac + "</TTKhac>");
-                strTTtKhac = "";
+                if (!string.IsNullOrEmpty(strTTKhac))
+                    strXml.Append("<TTKhac>" + strTTKhac + "</TTKhac>");
+                strTTKhac = "";
 
                 strXml.Append("</NBan>");
 
@@ -502,11 +502,11 @@ namespace HoaDonBangKeToXML
                     }
                 }
 
-                strTTtKhac = CreateNoteExtension_TT68_HoaDon(3, MA_LOAI_HOA_DON, trang_thai_hddt.ToString(), drDm, m_dtMainDetail, dsExtension, false);
+                strTTKhac = CreateNoteExtension_TT68_HoaDon(3, MA_LOAI_HOA_DON, trang_thai_hddt.ToString(), drDm, m_dtMainDetail, dsExtension, false);
 
-                if (!string.IsNullOrEmpty(strTTtKhac))
-                    strXml.Append("<TTKhac>" + strTTtKhac + "</TTKhac>");
-                strTTtKhac = "";
+                if (!string.IsNullOrEmpty(strTTKhac))
+                    strXml.Append("<TTKhac>" + strTTKhac + "</TTKhac>");
+                strTTKhac = "";
 
                 strXml.Append("</NMua>");
 
@@ -532,8 +532,8 @@ namespace HoaDonBangKeToXML
                     
                     strXml.Append("<DSHHDVu>");
                     strXml.Append("<HHDVu>");
-                    strXml.Append(string.Format(@"<TChat>1</TChat>"));
-                    strXml.Append(string.Format(@"<STT>1</STT>"));
+                    strXml.Append(@"<TChat>1</TChat>");
+                    strXml.Append(@"<STT>1</STT>");
                     strXml.Append("<THHDVu>" + Common.ConvertXMLData(Ten_hang_chung) + "</THHDVu>");
                     strXml.Append("<ThTien>" + Math.Abs(Math.Round(Common.CheckNullNumber(drDm["TONG_TIEN_HANG"]) - Common.CheckNullNumber(drDm["TONG_CHIET_KHAU"]),6)).ToString() + "</ThTien>");
                     if (MA_LOAI_HOA_DON == "01" || MA_LOAI_HOA_DON == "03")
@@ -580,25 +580,25 @@ namespace HoaDonBangKeToXML
                             // Sign applied to quantity, price, discount and amount of this line.
                             // In status 5 a non-zero IS_DIEU_CHINH replaces the default 1; for
                             // example, -1 makes a decrease line print negative values.
-                            int IS_DIEU_CHINH = 1;
+                            int soTinhHuong_hang = 1;
                             int loai_hhdt = Common.CheckNullInt(dr["LOAI_HANG_HOA_DAC_TRUNG"]);
-                            if (trang_thai_hddt == 5 && Common.CheckNullInt(dr["IS_DIEU_CHINH"]) != 0)
-                                IS_DIEU_CHINH = Common.CheckNullInt(dr["IS_DIEU_CHINH"]);
-                            else if (trang_thai_hddt == 9)
-                                IS_DIEU_CHINH = -1;
+                            if (trang_thai_hddt == (int)HOA_DON_DIEU_CHINH && Common.CheckNullInt(dr["IS_DIEU_CHINH"]) != 0)
+                                soTinhHuong_hang = Common.CheckNullInt(dr["IS_DIEU_CHINH"]);
+                            else if (trang_thai_hddt == (int)HOA_DON_DC_CHIET_KHAU)
+                                soTinhHuong_hang = -1;
 
                             string str_tchat = "1";
                             if (dr["IS_KHUYEN_MAI"].ToString() == "1") str_tchat = "2";
-                            if (dr["IS_DIEU_CHINH"].ToString() == "-1" && trang_thai_hddt != 5 && trang_thai_hddt != 9) str_tchat = "3";
+                            if (dr["IS_DIEU_CHINH"].ToString() == "-1" && trang_thai_hddt != (int)HOA_DON_DIEU_CHINH && trang_thai_hddt != (int)HOA_DON_DC_CHIET_KHAU) str_tchat = "3";
 
                             // The column test lets the same code run on tables without TINH_CHAT.
                             if (dsHangHoa.Tables[0].Columns.Contains("TINH_CHAT") && Common.CheckNullInt(dr["TINH_CHAT"]) > 0) str_tchat = dr["TINH_CHAT"].ToString();
 
                             if (loai_hhdt > 0) str_tchat = "5";
 
-                            if (trang_thai_hddt == 9 && str_tchat != "4")
+                            if (trang_thai_hddt == (int)HOA_DON_DC_CHIET_KHAU && str_tchat != "4")
                             {
-                                IS_DIEU_CHINH = -1;
+                                soTinhHuong_hang = -1;
                                 str_tchat = "1";                                
                             }
 
@@ -608,7 +608,7 @@ namespace HoaDonBangKeToXML
                             if (str_tchat != "4")
                                 IsShowHang = true;
 
-                            if (trang_thai_hddt == 5 && Common.CheckNullNumber(drDm["TONG_THANH_TOAN"]) == 0)
+                            if (trang_thai_hddt == (int)HOA_DON_DIEU_CHINH && Common.CheckNullNumber(drDm["TONG_THANH_TOAN"]) == 0)
                                 str_tchat = "4";
 
                             strXml.Append(string.Format(@"<TChat>{0}</TChat>", str_tchat));
@@ -622,8 +622,8 @@ namespace HoaDonBangKeToXML
                                 strXml.Append(string.Format(@"<DVTinh>{0}</DVTinh>", Common.ConvertXMLData(Ten_dvt)));
                             // Quantity and price are written only when positive. They are rounded
                             // to 6 places and then signed.
-                            if (Common.CheckNullNumber(dr["SO_LUONG"]) > 0) strXml.Append(string.Format(@"<SLuong>{0}</SLuong>", (Math.Round(Common.CheckNullNumber(dr["SO_LUONG"]), 6) * IS_DIEU_CHINH).ToString()));
-                            if (Common.CheckNullNumber(dr["DON_GIA"]) > 0) strXml.Append(string.Format(@"<DGia>{0}</DGia>", (Math.Round(Common.CheckNullNumber(dr["DON_GIA"]), 6) * IS_DIEU_CHINH).ToString()));
+                            if (Common.CheckNullNumber(dr["SO_LUONG"]) > 0) strXml.Append(string.Format(@"<SLuong>{0}</SLuong>", (Math.Round(Common.CheckNullNumber(dr["SO_LUONG"]), 6) * soTinhHuong_hang).ToString()));
+                            if (Common.CheckNullNumber(dr["DON_GIA"]) > 0) strXml.Append(string.Format(@"<DGia>{0}</DGia>", (Math.Round(Common.CheckNullNumber(dr["DON_GIA"]), 6) * soTinhHuong_hang).ToString()));
                             
                             double chiet_khau_t = 0;
                             if (MA_LOAI_HOA_DON != "05" && MA_LOAI_HOA_DON != "06")
@@ -641,12 +641,12 @@ namespace HoaDonBangKeToXML
                                     // With THANH_TIEN 1000 the test fails and ThTien stays 1000.
                                     if (Common.CheckNullNumber(dr["DON_GIA"]) * Common.CheckNullNumber(dr["SO_LUONG"]) - Common.CheckNullNumber(dr["CHIET_KHAU_TIEN"])/3 >Common.CheckNullNumber(dr["THANH_TIEN"]))
                                         chiet_khau_t = Common.CheckNullNumber(dr["CHIET_KHAU_TIEN"]);
-                                    strXml.Append(string.Format(@"<TLCKhau>{0}</TLCKhau>", (Math.Round(Common.CheckNullNumber(dr["CHIET_KHAU_PHAN_TRAM"]), 4) * IS_DIEU_CHINH).ToString()));
-                                    strXml.Append(string.Format(@"<STCKhau>{0}</STCKhau>", (Math.Round(Common.CheckNullNumber(dr["CHIET_KHAU_TIEN"]), 6) * IS_DIEU_CHINH).ToString()));                                    
+                                    strXml.Append(string.Format(@"<TLCKhau>{0}</TLCKhau>", (Math.Round(Common.CheckNullNumber(dr["CHIET_KHAU_PHAN_TRAM"]), 4) * soTinhHuong_hang).ToString()));
+                                    strXml.Append(string.Format(@"<STCKhau>{0}</STCKhau>", (Math.Round(Common.CheckNullNumber(dr["CHIET_KHAU_TIEN"]), 6) * soTinhHuong_hang).ToString()));                                    
                                 }
                             }
 
-                            strXml.Append(string.Format(@"<ThTien>{0}</ThTien>", (Math.Round((Common.CheckNullNumber(dr["THANH_TIEN"]) * IS_DIEU_CHINH) + (chiet_khau_t*IS_DIEU_CHINH), 6)).ToString() ));
+                            strXml.Append(string.Format(@"<ThTien>{0}</ThTien>", (Math.Round((Common.CheckNullNumber(dr["THANH_TIEN"]) * soTinhHuong_hang) + (chiet_khau_t*soTinhHuong_hang), 6)).ToString() ));
                            
                             if (MA_LOAI_HOA_DON == "01" || MA_LOAI_HOA_DON == "03")
                             {
@@ -677,11 +677,11 @@ namespace HoaDonBangKeToXML
                             // IS_DIEU_CHINH: -1 gives 2 and 1 gives 1. Any other value adds
                             // nothing.
                             int index_dchinh = Common.CheckNullInt(dr["IS_DIEU_CHINH"]);
-                            if ((index_dchinh == 0) || (trang_thai_hddt != 5 && trang_thai_hddt != 9)) strTTK = "";
+                            if ((index_dchinh == 0) || (trang_thai_hddt != (int)HOA_DON_DIEU_CHINH && trang_thai_hddt != (int)HOA_DON_DC_CHIET_KHAU)) strTTK = "";
                             else if (index_dchinh == -1) strTTK = "<TTin><TTruong>TCDChinh</TTruong><KDLieu>numeric</KDLieu><DLieu>2</DLieu></TTin>";
                             else if (index_dchinh == 1) strTTK = "<TTin><TTruong>TCDChinh</TTruong><KDLieu>numeric</KDLieu><DLieu>1</DLieu></TTin>";
 
-                            strTTK = strTTK + CreateNoteExtension_TT68_HoaDon(1, MA_LOAI_HOA_DON, trang_thai_hddt.ToString(), dr, m_dtExtraDetail, dsExtensionMoRong, true, IS_DIEU_CHINH);
+                            strTTK = strTTK + CreateNoteExtension_TT68_HoaDon(1, MA_LOAI_HOA_DON, trang_thai_hddt.ToString(), dr, m_dtExtraDetail, dsExtensionMoRong, true, soTinhHuong_hang);
 
                             if (!string.IsNullOrEmpty(strTTK)) strXml.Append("<TTKhac>" + strTTK + "</TTKhac>");
 
@@ -699,11 +699,11 @@ namespace HoaDonBangKeToXML
                 {
                     #region Thong tin thanh toan
 
-                    if (trang_thai_hddt == 9)
+                    if (trang_thai_hddt == (int)HOA_DON_DC_CHIET_KHAU)
                         hd_is_tcdc = -1;
                     // For status 5 the payment block is written only when there are line items and
                     // at least one of them was not TChat 4. Every other status always gets it.
-                    if ((trang_thai_hddt != 5) || (trang_thai_hddt == 5 && dsHangHoa.Tables[0].Rows.Count > 0 && IsShowHang))
+                    if ((trang_thai_hddt != (int)HOA_DON_DIEU_CHINH) || (trang_thai_hddt == (int)HOA_DON_DIEU_CHINH && dsHangHoa.Tables[0].Rows.Count > 0 && IsShowHang))
                     {
                         strXml.Append("<TToan>");
                         // Types 02 and 04 get no per-rate breakdown; their goods total goes into a
@@ -718,7 +718,7 @@ namespace HoaDonBangKeToXML
                                 for (int i = 0; i < dr_temp.Length; i++)
                                 {
                                     int index_dchinh = 1;
-                                    if (trang_thai_hddt == 5 && Common.CheckNullInt(dr_temp[i]["IS_DIEU_CHINH"]) != 0)
+                                    if (trang_thai_hddt == (int)HOA_DON_DIEU_CHINH && Common.CheckNullInt(dr_temp[i]["IS_DIEU_CHINH"]) != 0)
                                         index_dchinh = Common.CheckNullInt(dr_temp[i]["IS_DIEU_CHINH"]);
                                     // In status 5 each line counts with its own adjustment sign.
                                     // Example: a +1,000,000 line and a line with IS_DIEU_CHINH -1
@@ -731,13 +731,13 @@ namespace HoaDonBangKeToXML
                                 strXml.Append("</LTSuat>");
                             }
                             dr_temp = dsHangHoa.Tables[0].Select("VAT=-1");
-                            if (Common.CheckNullNumber(dr_temp.Length) > 0)
+                            if (dr_temp.Length > 0)
                             {
                                 decimal tong_thanh_tien = 0;
                                 for (int i = 0; i < dr_temp.Length; i++)
                                 {
                                     int index_dchinh = 1;
-                                    if (trang_thai_hddt == 5 && Common.CheckNullInt(dr_temp[i]["IS_DIEU_CHINH"]) != 0)
+                                    if (trang_thai_hddt == (int)HOA_DON_DIEU_CHINH && Common.CheckNullInt(dr_temp[i]["IS_DIEU_CHINH"]) != 0)
                                         index_dchinh = Common.CheckNullInt(dr_temp[i]["IS_DIEU_CHINH"]);
                                     tong_thanh_tien += Common.CheckNullNumberD(dr_temp[i]["THANH_TIEN"]) * index_dchinh;
                                 }
@@ -761,7 +761,7 @@ namespace HoaDonBangKeToXML
                                     for (int j = 0; j < dr_temp.Length; j++)
                                     {
                                         int index_dchinh = 1;
-                                        if (trang_thai_hddt == 5 && Common.CheckNullInt(dr_temp[j]["IS_DIEU_CHINH"]) != 0)
+                                        if (trang_thai_hddt == (int)HOA_DON_DIEU_CHINH && Common.CheckNullInt(dr_temp[j]["IS_DIEU_CHINH"]) != 0)
                                             index_dchinh = Common.CheckNullInt(dr_temp[j]["IS_DIEU_CHINH"]);
                                         tong_tien_thue += Common.CheckNullNumberD(dr_temp[j]["VAT_TIEN"]) * index_dchinh;
                                         tong_thanh_tien += Common.CheckNullNumberD(dr_temp[j]["THANH_TIEN"]) * index_dchinh;
@@ -779,7 +779,7 @@ namespace HoaDonBangKeToXML
                             strXml.Append("<TgTThue>" + Math.Round(Common.CheckNullNumber(drDm["TONG_TIEN_THUE"]) * hd_is_tcdc, 6).ToString() + "</TgTThue>");
                         }
                         else if (MA_LOAI_HOA_DON == "02" || MA_LOAI_HOA_DON == "04")
-                            strTTtKhac = "<TTin><TTruong>Tổng tiền hàng</TTruong><KDLieu>numeric</KDLieu><DLieu>" + Math.Round(Common.CheckNullNumber(drDm["TONG_TIEN_HANG"]) * hd_is_tcdc, 6).ToString() + "</DLieu></TTin>";
+                            strTTKhac = "<TTin><TTruong>Tổng tiền hàng</TTruong><KDLieu>numeric</KDLieu><DLieu>" + Math.Round(Common.CheckNullNumber(drDm["TONG_TIEN_HANG"]) * hd_is_tcdc, 6).ToString() + "</DLieu></TTin>";
 
 
                         // The fee list is written only for a positive fee, as one fixed-name
@@ -796,22 +796,22 @@ namespace HoaDonBangKeToXML
 
                         if (Common.CheckNullNumber(drDm["TONG_CHIET_KHAU"]) > 0) strXml.Append("<TTCKTMai>" + Math.Round(Common.CheckNullNumber(drDm["TONG_CHIET_KHAU"]), 6).ToString() + "</TTCKTMai>");
 
-                        string strBaTu = Common.CheckNullString(drDm["TONG_THANH_TOAN_BANG_CHU"].ToString());
+                        string strBangChu = Common.CheckNullString(drDm["TONG_THANH_TOAN_BANG_CHU"]);
                         // Negative-amount wording applies only to status 5 with a negative total,
                         // a DOC_TIEN_AM setting and non-empty amount-in-words.
-                        if (drDm["TRANG_THAI_DIEU_CHINH"].ToString() == "5" && Common.CheckNullNumber(drDm["TONG_THANH_TOAN"]) < 0 && !string.IsNullOrEmpty(doc_tien_am) && strBaTu != "")
+                        if (drDm["TRANG_THAI_DIEU_CHINH"].ToString() == "5" && Common.CheckNullNumber(drDm["TONG_THANH_TOAN"]) < 0 && !string.IsNullOrEmpty(doc_tien_am) && strBangChu != "")
                         {
-                            strBaTu = DocTienAm(doc_tien_am, strBaTu);
+                            strBangChu = DocTienAm(doc_tien_am, strBangChu);
                         }
                         strXml.Append("<TgTTTBSo>" + Math.Round(Common.CheckNullNumber(drDm["TONG_THANH_TOAN"]) * hd_is_tcdc, 6).ToString() + "</TgTTTBSo>");
-                        strXml.Append("<TgTTTBChu>" + strBaTu + "</TgTTTBChu>");
+                        strXml.Append("<TgTTTBChu>" + strBangChu + "</TgTTTBChu>");
 
                         //note mo rpng 
-                        strTTtKhac += CreateNoteExtension_TT68_HoaDon(4, MA_LOAI_HOA_DON, trang_thai_hddt.ToString(), drDm, m_dtMainDetail, dsExtension, false);
+                        strTTKhac += CreateNoteExtension_TT68_HoaDon(4, MA_LOAI_HOA_DON, trang_thai_hddt.ToString(), drDm, m_dtMainDetail, dsExtension, false);
 
-                        if (!string.IsNullOrEmpty(strTTtKhac))
-                            strXml.Append("<TTKhac>" + strTTtKhac + "</TTKhac>");
-                        strTTtKhac = "";
+                        if (!string.IsNullOrEmpty(strTTKhac))
+                            strXml.Append("<TTKhac>" + strTTKhac + "</TTKhac>");
+                        strTTKhac = "";
 
                         strXml.Append("</TToan>");
                         #endregion
@@ -833,10 +833,10 @@ namespace HoaDonBangKeToXML
                 strXml.Append("<TTKhac>");
                 strXml.Append("<TTin><TTruong>Loại hiển thị</TTruong><KDLieu>string</KDLieu><DLieu>" + loai_hien_thi+"</DLieu></TTin>");
 
-                strTTtKhac = CreateNoteExtension_TT68_HoaDon(5, MA_LOAI_HOA_DON, trang_thai_hddt.ToString(), drDm, m_dtMainDetail, dsExtension, false);
+                strTTKhac = CreateNoteExtension_TT68_HoaDon(5, MA_LOAI_HOA_DON, trang_thai_hddt.ToString(), drDm, m_dtMainDetail, dsExtension, false);
 
-                if (!string.IsNullOrEmpty(strTTtKhac))
-                    strXml.Append(strTTtKhac);
+                if (!string.IsNullOrEmpty(strTTKhac))
+                    strXml.Append(strTTKhac);
 
                 strXml.Append("</TTKhac>");
 
