@@ -92,7 +92,6 @@ namespace HoaDonBangKeToXML
             // The caller's culture is put back in finally.
             Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
             DataSet dsHoadon = null;
-            string _xmlLink = string.Empty;
             try
             {
                 // With isSuDungTran 0 the method works on the connection alone. It opens the
@@ -124,7 +123,6 @@ namespace HoaDonBangKeToXML
 
                 // Rows[0] assumes the invoice exists. A missing id throws here and ends in the
                 // catch below.
-                string _maLoaiHoaDon = dsHoadon.Tables[0].Rows[0]["MA_LOAI_HOA_DON"].ToString();
                 DataRow _hoaDonRow = dsHoadon.Tables[0].Rows[0];
                 #endregion
 
@@ -272,15 +270,15 @@ namespace HoaDonBangKeToXML
                 _strXml.Append("</BKe>");
 
 
-                string _curData = _strXml.ToString();
-                Common.RemoveAll_InvalidChar(ref _curData);
+                string _xmlData = _strXml.ToString();
+                Common.RemoveAll_InvalidChar(ref _xmlData);
 
 
                 // Load xml
                 XmlDocument xDoc = new XmlDocument();
                 // Parsing checks that the built text is well-formed. Any failure lands in the
                 // catch, which sets error and returns an empty string instead of throwing.
-                xDoc.LoadXml(_curData);
+                xDoc.LoadXml(_xmlData);
                 return xDoc.OuterXml;
                 #endregion
             }
@@ -310,7 +308,6 @@ namespace HoaDonBangKeToXML
             Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
             DataSet dsHoadon = null;
             DataSet dsHoadon_chiTiet = null;
-            string _xmlLink = string.Empty;
             try
             {
                 if (isSuDungTran == 0)
@@ -334,9 +331,7 @@ namespace HoaDonBangKeToXML
                     dsHoadon = SqlHelper.ExecuteDataset(sTransaction, CommandType.Text, _sql);
 
                 DataRow _hoaDonRow = dsHoadon.Tables[0].Rows[0];
-                string _maLoaiHoaDon = _hoaDonRow["MA_LOAI_HOA_DON"].ToString();
                 string _MA_CN = _hoaDonRow["MA_CN"].ToString();
-                int _trangThaiDieuChinh = Common.CheckNullInt( _hoaDonRow["TRANG_THAI_DIEU_CHINH"]);
 
                 // Lay thong tin chi tiet hoa don,ung voi loai hoa don
                 _sql = string.Format("SELECT h.* FROM DPGHANG_CHITIET h " +
@@ -446,14 +441,12 @@ namespace HoaDonBangKeToXML
 
 
 
-                bool isTongheBangker = false;
                 #region hang hoa dich vu
                 // hang hoa dich vu
                 if (dsHoadon_chiTiet.Tables[0].Rows.Count > 0)
                 {
                     _strXml.Append("<DSHHDVu>");
 
-                    int i = 1;
                     foreach (DataRow dr in dsHoadon_chiTiet.Tables[0].Rows)
                     {
                         _strXml.Append("<HHDVu>");
@@ -531,11 +524,11 @@ namespace HoaDonBangKeToXML
         /// ConvertXMLData is non-empty, so a DBNull column (ToString gives "") leaves no tag. The
         /// column must exist in the row, or the indexer throws.
         /// </summary>
-        private static void AppendTag(StringBuilder str, DataRow row, string col, string tagName)
+        private static void AppendTag(StringBuilder sb, DataRow row, string col, string tagName)
         {
             string val = Common.ConvertXMLData(row[col]?.ToString());
             if (!string.IsNullOrEmpty(val))
-                str.Append($"<{tagName}>{val}</{tagName}>");
+                sb.Append($"<{tagName}>{val}</{tagName}>");
         }
     }
 

@@ -56,9 +56,9 @@ namespace HoaDonBangKeToXML
 
                 // Only rates in use and 0 or above are read, sorted ascending. This order drives
                 // the order of the per-rate summary.
-                string strMaVAT = "SELECT VAT FROM STHUE where LOAI = 'GTGT' and isnull(IS_SU_DUNG,0)=1 and isnull(VAT,0)>=0 order by  VAT ";
+                string sqlMaVAT = "SELECT VAT FROM STHUE where LOAI = 'GTGT' and isnull(IS_SU_DUNG,0)=1 and isnull(VAT,0)>=0 order by  VAT ";
 
-                DataTable dtMaVAT = SqlHelper.ExecuteDataset(connection, CommandType.Text, strMaVAT).Tables[0];
+                DataTable dtMaVAT = SqlHelper.ExecuteDataset(connection, CommandType.Text, sqlMaVAT).Tables[0];
 
                 string pt_thanh_toan = Common.CheckNullString(dsMaster.Tables[0].Rows[0]["TEN_HINHTHUCTT"]) == "" ? Common.CheckNullString(dsMaster.Tables[0].Rows[0]["MA_HINHTHUCTT"]) : Common.CheckNullString(dsMaster.Tables[0].Rows[0]["TEN_HINHTHUCTT"]);
 
@@ -231,9 +231,9 @@ namespace HoaDonBangKeToXML
                 #region thành tiền theo thuế
                 if (ma_hd != "05" && ma_hd != "06")
                 {
-                    // revese_pos_tien stays 1 throughout, so every total keeps the sign it has
+                    // reverse_pos_tien stays 1 throughout, so every total keeps the sign it has
                     // after the state 9 absolute-value step.
-                    int revese_pos_tien = 1;
+                    int reverse_pos_tien = 1;
                     sNoiDung.Append("<TToan>");
                     if (ma_hd == "01" || ma_hd == "03" || ma_hd == "11")
                     {
@@ -263,13 +263,13 @@ namespace HoaDonBangKeToXML
                                     TienHang += Common.CheckNullNumberD(rTuongUngThue[k]["THANH_TIEN"]) * reverse_pos;
                                 }
                                 sNoiDung.Append("<LTSuat><TSuat>KKKNT</TSuat>");
-                                sNoiDung.Append("<ThTien>" + Math.Round(((TrangThaiHD == 9) ? Math.Abs(TienHang) : TienHang) * revese_pos_tien, 6).ToString() + "</ThTien>");
+                                sNoiDung.Append("<ThTien>" + Math.Round(((TrangThaiHD == 9) ? Math.Abs(TienHang) : TienHang) * reverse_pos_tien, 6).ToString() + "</ThTien>");
                                 sNoiDung.Append("<TThue>0</TThue>");
                                 sNoiDung.Append("</LTSuat>");
                             }
 
                             rTuongUngThue = dsDetail.Tables[0].Select("VAT=-1");
-                            if (Common.CheckNullNumber(rTuongUngThue.Length) > 0)
+                            if (rTuongUngThue.Length > 0)
                             {
                                 decimal TienHang = 0;
                                 for (int k = 0; k < rTuongUngThue.Length; k++)
@@ -284,7 +284,7 @@ namespace HoaDonBangKeToXML
                                     TienHang += Common.CheckNullNumberD(rTuongUngThue[k]["THANH_TIEN"]) * reverse_pos;
                                 }
                                 sNoiDung.Append("<LTSuat><TSuat>KCT</TSuat>");
-                                sNoiDung.Append("<ThTien>" + Math.Round(((TrangThaiHD == 9) ? Math.Abs(TienHang) : TienHang) * revese_pos_tien, 6).ToString() + "</ThTien>");
+                                sNoiDung.Append("<ThTien>" + Math.Round(((TrangThaiHD == 9) ? Math.Abs(TienHang) : TienHang) * reverse_pos_tien, 6).ToString() + "</ThTien>");
                                 sNoiDung.Append("<TThue>0</TThue>");
                                 sNoiDung.Append("</LTSuat>");
 
@@ -315,8 +315,8 @@ namespace HoaDonBangKeToXML
                                         TienHang += Common.CheckNullNumberD(rTuongUngThue[k]["THANH_TIEN"]) * reverse_pos;
                                     }
                                     sNoiDung.Append("<LTSuat><TSuat>" + ma_vat + "%</TSuat>");
-                                    sNoiDung.Append("<ThTien>" + Math.Round(TienHang * revese_pos_tien, 6).ToString() + "</ThTien>");
-                                    sNoiDung.Append("<TThue>" + Math.Round(tong_tien_vat * revese_pos_tien, 6).ToString() + "</TThue>");
+                                    sNoiDung.Append("<ThTien>" + Math.Round(TienHang * reverse_pos_tien, 6).ToString() + "</ThTien>");
+                                    sNoiDung.Append("<TThue>" + Math.Round(tong_tien_vat * reverse_pos_tien, 6).ToString() + "</TThue>");
                                     sNoiDung.Append("</LTSuat>");
                                 }
                             }
@@ -340,11 +340,11 @@ namespace HoaDonBangKeToXML
                         }
                         // State 9 header totals are written as absolute values, so they are always
                         // non-negative.
-                        sNoiDung.Append("<TgTCThue>" + Math.Round(((TrangThaiHD == 9) ? Math.Abs(TONG_TIEN_HANG) : TONG_TIEN_HANG) * revese_pos_tien, 6).ToString() + "</TgTCThue>");
-                        sNoiDung.Append("<TgTThue>" + Math.Round(((TrangThaiHD == 9) ? Math.Abs(TONG_VAT) : TONG_VAT) * revese_pos_tien, 6).ToString() + "</TgTThue>");
+                        sNoiDung.Append("<TgTCThue>" + Math.Round(((TrangThaiHD == 9) ? Math.Abs(TONG_TIEN_HANG) : TONG_TIEN_HANG) * reverse_pos_tien, 6).ToString() + "</TgTCThue>");
+                        sNoiDung.Append("<TgTThue>" + Math.Round(((TrangThaiHD == 9) ? Math.Abs(TONG_VAT) : TONG_VAT) * reverse_pos_tien, 6).ToString() + "</TgTThue>");
                     }
                     sNoiDung.Append("<TgTTTBSo>" + Math.Round(((TrangThaiHD == 9) ? Math.Abs(Common.CheckNullNumber(row_chung["TONG_THANH_TOAN"]))
-                        : Common.CheckNullNumber(row_chung["TONG_THANH_TOAN"])) * revese_pos_tien, 6).ToString() + "</TgTTTBSo>");//template
+                        : Common.CheckNullNumber(row_chung["TONG_THANH_TOAN"])) * reverse_pos_tien, 6).ToString() + "</TgTTTBSo>");//template
                     sNoiDung.Append("<TgTTTBChu>" + row_chung["TONG_THANH_TOAN_BANG_CHU"].ToString() + "</TgTTTBChu>");//template
                     sNoiDung.Append("</TToan>");
                 }
@@ -352,30 +352,30 @@ namespace HoaDonBangKeToXML
                 sNoiDung.Append("</NDHDon>");
                 #endregion
                 #region lý do xuất hóa đơn
-                string NOI_MUA_HD = "HD";
+                string loai_hien_thi = "HD";
                 #region Thông tin khác
                 sNoiDung.Append("<TTKhac>");
-                sNoiDung.Append("<TTin><TTruong>Loại hiển thị</TTruong><KDLieu>string</KDLieu><DLieu>" + NOI_MUA_HD + "</DLieu></TTin>");
+                sNoiDung.Append("<TTin><TTruong>Loại hiển thị</TTruong><KDLieu>string</KDLieu><DLieu>" + loai_hien_thi + "</DLieu></TTin>");
                 sNoiDung.Append("</TTKhac>");
                 #endregion
                 #endregion
                 sNoiDung.Append("</DLHDon>");
                 sNoiDung.Append("</HDon>");
                 #endregion
-                string _strAmbiguousChars = sNoiDung.ToString();
+                string strXml = sNoiDung.ToString();
 
                 // Strips characters not allowed in XML before parsing. Otherwise LoadXml would
                 // throw on them.
-                Common.RemoveAll_InvalidChar(ref _strAmbiguousChars);
+                Common.RemoveAll_InvalidChar(ref strXml);
 
 
                 XmlDocument xml = new XmlDocument();
                 // Parsing checks that the assembled string is well-formed. Any failure is caught
                 // and returns "".
-                xml.LoadXml(_strAmbiguousChars);
+                xml.LoadXml(strXml);
 
                 // Returns the document as re-serialized by XmlDocument, not the raw built string.
-                return xml.OuterXml.ToString();
+                return xml.OuterXml;
             }
             catch (Exception ex)
             {
