@@ -13,8 +13,9 @@ using Xunit;
 
 namespace Tests
 {
-    // HoaDonBangKeToXML's import, discount-list, delivery-slip, income-tax and registration-form builders,
-    // called as a caller calls them on the SQL Server stand-in; EVTARO.ValidXML checks what it covers.
+    // HoaDonBangKeToXML's import, discount-list, delivery-slip, income-tax and registration-form
+    // builders, called as a caller calls them on the SQL Server stand-in; EVTARO.ValidXML checks
+    // what it covers.
     [Collection("Database")]
     public class ChungTuXmlTests : IClassFixture<SqlStandIn>
     {

@@ -10,10 +10,11 @@ using Xunit;
 
 namespace Tests
 {
-    // HoaDonBangKeToXML's invoice builders (XmlHoaDonDienTu_TT68, XmlHoaDonDienTu) as a caller runs them: a
-    // SqlConnection to the SQL Server stand-in, the rows added with parameterized INSERTs, the HDon
-    // read back and checked against EVTARO.ValidXML's schema. "LR" is CreateHDDTXML_LorneRen_TT123, "CK"
-    // CreateHDDTXML_LorneRen_CKTM_TT123, "TT68" CreateHDDTXML_TT123_ChietKhauThuongMai.
+    // HoaDonBangKeToXML's invoice builders (XmlHoaDonDienTu_TT68, XmlHoaDonDienTu) as a caller runs
+    // them: a SqlConnection to the SQL Server stand-in, the rows added with parameterized INSERTs,
+    // the HDon read back and checked against EVTARO.ValidXML's schema. "LR" is
+    // CreateHDDTXML_LorneRen_TT123, "CK" CreateHDDTXML_LorneRen_CKTM_TT123, "TT68"
+    // CreateHDDTXML_TT123_ChietKhauThuongMai.
     [Collection("Database")]
     public class HoaDonXmlTests : IClassFixture<SqlStandIn>
     {
