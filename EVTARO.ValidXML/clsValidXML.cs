@@ -186,7 +186,6 @@ namespace EVTARO.ValidXML
             strOutput = "";
             string KHMSHDon = string.Empty;
             string strKyHieuHD = string.Empty;
-            refXML = refXML.Replace("<?xml version='1.0' encoding='utf-8'?>", "");
             refXML = Regex.Replace(refXML, "<\\?xml [^>]*\\?>", "");
             refXML = refXML.Replace("<?xml version='1.0'>", "");
             // The xmldsig prefix declaration on each root is replaced by a default namespace
